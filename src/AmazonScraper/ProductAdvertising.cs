@@ -1,0 +1,90 @@
+#region Using Directives
+
+using System;
+using System.Collections.Generic;
+using MiroLix.IO;
+using MiroLix.Search;
+using MiroLix.Search.AmazonPai;
+
+#endregion
+
+namespace AmazonScraper
+{
+    /// <summary>
+    /// 商品広告API使用クラス
+    /// </summary>
+    class ProductAdvertising
+    {
+        /// <summary>
+        /// PAリスト
+        /// </summary>
+        private static List<string[]> pa = new List<string[]>();
+
+        /// <summary>
+        /// コンストラクタ
+        /// </summary>
+        static ProductAdvertising()
+        {
+            List<string[]> addList = new List<string[]>()
+            {
+                new string[]{ "YOUR_ASSOCIATE_TAG", "YOUR_ACCESS_KEY", "YOUR_SECRET_KEY" },
+                new string[]{ "YOUR_ASSOCIATE_TAG", "YOUR_ACCESS_KEY", "YOUR_SECRET_KEY" },
+                new string[]{ "YOUR_ASSOCIATE_TAG", "YOUR_ACCESS_KEY", "YOUR_SECRET_KEY" },
+                new string[]{ "YOUR_ASSOCIATE_TAG", "YOUR_ACCESS_KEY", "YOUR_SECRET_KEY" },
+                new string[]{ "YOUR_ASSOCIATE_TAG", "YOUR_ACCESS_KEY", "YOUR_SECRET_KEY" },
+                new string[]{ "YOUR_ASSOCIATE_TAG", "YOUR_ACCESS_KEY", "YOUR_SECRET_KEY" },
+                new string[]{ "YOUR_ASSOCIATE_TAG", "YOUR_ACCESS_KEY", "YOUR_SECRET_KEY" },
+                new string[]{ "YOUR_ASSOCIATE_TAG", "YOUR_ACCESS_KEY", "YOUR_SECRET_KEY" },
+                new string[]{ "YOUR_ASSOCIATE_TAG", "YOUR_ACCESS_KEY", "YOUR_SECRET_KEY" },
+                new string[]{ "YOUR_ASSOCIATE_TAG", "YOUR_ACCESS_KEY", "YOUR_SECRET_KEY" },
+                new string[]{ "YOUR_ASSOCIATE_TAG", "YOUR_ACCESS_KEY", "YOUR_SECRET_KEY" },
+                new string[]{ "YOUR_ASSOCIATE_TAG", "YOUR_ACCESS_KEY", "YOUR_SECRET_KEY" },
+                new string[]{ "YOUR_ASSOCIATE_TAG", "YOUR_ACCESS_KEY", "YOUR_SECRET_KEY" },
+                new string[]{ "YOUR_ASSOCIATE_TAG", "YOUR_ACCESS_KEY", "YOUR_SECRET_KEY" },
+                new string[]{ "YOUR_ASSOCIATE_TAG", "YOUR_ACCESS_KEY", "YOUR_SECRET_KEY" },
+                new string[]{ "YOUR_ASSOCIATE_TAG", "YOUR_ACCESS_KEY", "YOUR_SECRET_KEY" },
+                new string[]{ "YOUR_ASSOCIATE_TAG", "YOUR_ACCESS_KEY", "YOUR_SECRET_KEY" },
+            };
+            pa.AddRange(addList);
+
+            // Each row is read as associate tag, access key, secret key in that order, the same
+            // layout as the built-in entries. The file is decoded as Shift_JIS.
+            foreach (var temp in new CSV("pa.csv", ",", "Shift_JIS"))
+            {
+                // AmazonPai takes the access key, secret key, then tag, so the columns are passed
+                // as 1, 2, 0.
+                AmazonPai pai = new AmazonPai(Nation.Japan, temp[1], temp[2], temp[0], null);
+
+                // Only rows that pass this check join the pool. Built-in entries are never
+                // checked.
+                if (pai.Isvalid())
+                {
+                    pa.Add(temp);
+                }
+            }
+        }
+
+        /// <summary>
+        /// 指定アイテムの売れ筋順位(?)を取得
+        /// </summary>
+        public string SalesRank(string asin)
+        {
+            Random rnd = new Random();
+            // The upper bound is exclusive, so 17 built-in entries plus 3 valid rows give picks 0
+            // to 19.
+            int pick = rnd.Next(0, pa.Count);
+            string[] pair = pa[pick];
+            AmazonPai pai = new AmazonPai(Nation.Japan, pair[1], pair[2], pair[0], null);
+            // This pause runs outside the lock, so every call waits at least 500 ms.
+            System.Threading.Thread.Sleep(500);
+
+            string ret = string.Empty;
+            // Only the request itself is serialized, so parallel jobs take turns here.
+            lock (pa)
+            {
+                ret = pai.SalesRank(asin);
+            }
+            return ret;
+        }
+    }
+}

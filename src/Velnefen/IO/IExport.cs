@@ -1,0 +1,8 @@
+namespace Velnefen.IO
+{    
+    public interface IExport
+    {
+        string ToCSV { get; set; }
+        void Do(string[] data);
+    }    
+}

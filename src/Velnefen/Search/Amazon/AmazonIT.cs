@@ -1,0 +1,19 @@
+using Velnefen.Net;
+using Velnefen.Search;
+using Velnefen.Search.CSV;
+using Velnefen.Search.HtmlParser;
+using Velnefen.Search.AmazonMWS;
+
+namespace Velnefen.Search.Amazon
+{
+	/// <summary>
+	/// Italy storefront; all behaviour comes from the base class tables.
+	/// </summary>
+	public class AmazonIT : Amazon
+    {
+		public AmazonIT() : base(Nation.Italy)
+        {
+            
+        }
+	}
+}
