@@ -65,6 +65,7 @@ namespace MiroLix.WinForm
             if (this._HaveLicense)
             {
                 this.Close();
+                return;
             }
             try
             {

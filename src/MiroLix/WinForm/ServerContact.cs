@@ -31,12 +31,12 @@ namespace MiroLix.WinForm
 
         private void animateTimer_Tick(object sender, EventArgs e)
         {
-            // Even ticks show red and blank when a message is flagged, otherwise green with
-            // _showMsg. Odd ticks restore the default look. One blink cycle lasts 2 s.
+            // Even ticks show red with _showMsg when a message is flagged, otherwise green and
+            // blank. Odd ticks restore the default look. One blink cycle lasts 2 s.
             if (this.animateTimerCnt == 0)
             {
                 this.btnMsg.BackColor = this._shouldShowMsg ? System.Drawing.Color.Red : System.Drawing.Color.GreenYellow;
-                this.btnMsg.Text = this._shouldShowMsg ? string.Empty : this._showMsg;
+                this.btnMsg.Text = this._shouldShowMsg ? this._showMsg : string.Empty;
             }
             else
             {
