@@ -126,6 +126,14 @@ namespace MiroLix.IO
         }
 
         /// <summary>
+        /// 同じ場所・秘密鍵のサブキー
+        /// </summary>
+        internal RegKey SubKey(string name)
+        {
+            return new RegKey(_type, _writable, _path + @"\" + name, _secret);
+        }
+
+        /// <summary>
         /// キーをサブキーごと削除します
         /// </summary>
         public static void Remove(RegKey key)

@@ -110,7 +110,7 @@ namespace ext.calvovio
         /// </summary>
         void columnSelectorForm1_CurrentTemplateWillBeLost(object sender, SimpleEventArgs e)
         {
-            if (MessageBox.Show(Application.OpenForms[0], "Current editing template will be lost, do you want to save it?", "Confirm", MessageBoxButtons.YesNo) == DialogResult.Yes)
+            if (MessageBoxEx.Show("Current editing template will be lost, do you want to save it?", "Confirm", MessageBoxButtons.YesNo) == DialogResult.Yes)
             {
                 int index = templateList.FindIndex(t => Template.GetTemplate(t).Key.Equals(e.Object as string));
                 if (index >= 0)
@@ -137,7 +137,7 @@ namespace ext.calvovio
                 Template newTemplate = new Template(name, color.ToArgb(), allColumns, columnSelectorForm1.OutputColumns.Select(s => allColumns.ToList().IndexOf(s)).ToArray());
                 templateList.AddTemplate(newTemplate);
 
-                MessageBox.Show(Application.OpenForms[0], string.Format("Template [{0}] is created.", newTemplate.Name), "confirm");
+                MessageBoxEx.Show(string.Format("Template [{0}] is created.", newTemplate.Name), "confirm");
 
                 // The item is appended after AddTemplate so the list view stays index-aligned with
                 // templateList.
@@ -153,7 +153,7 @@ namespace ext.calvovio
                 if (index >= 0)
                 {
                     Template tplData = templateList.UpdateTemplate(e.Object as string, templateListView.Items[index].Text, templateList[index].HexColor.ToArgb(), allColumns, columnSelectorForm1.OutputColumns.Select(s => allColumns.ToList().IndexOf(s)).ToArray());
-                    MessageBox.Show(Application.OpenForms[0], string.Format("Template [{0}] is updated.", tplData.Name), "confirm");
+                    MessageBoxEx.Show(string.Format("Template [{0}] is updated.", tplData.Name), "confirm");
                 }
             }
         }
@@ -220,7 +220,7 @@ namespace ext.calvovio
         {
             get
             {
-                return CurrentTemplateIndex > 0;
+                return CurrentTemplateIndex >= 0;
             }
         }
 
@@ -284,7 +284,7 @@ namespace ext.calvovio
                 // The colour and columns are taken from the edited item's template, so only the
                 // name changes.
                 Template tplData = templateList.UpdateTemplate(CurrentTemplateKey, e.Label, templateList[e.Item].HexColor.ToArgb(), allColumns, templateList[e.Item].OutputColumns);
-                MessageBox.Show(Application.OpenForms[0], string.Format("Template [{0}] is updated.", tplData.Name), "confirm");
+                MessageBoxEx.Show(string.Format("Template [{0}] is updated.", tplData.Name), "confirm");
             }
         }
 

@@ -195,7 +195,7 @@ namespace ext.calvovio
 
         public bool CreateDefaultTable()
         {
-            if (!haveCorrectedsetting)
+            if (connectorView1.Connection == null || TableExist())
             {
                 return false;
             }

@@ -9,7 +9,7 @@ namespace MiroLix.Search.CustomizedForm
 	/// <summary>
 	/// プラグインの情報リストを扱います
 	/// </summary>
-	class PluginInfoList : List<RegKey>
+	public class PluginInfoList : List<RegKey>
 	{
 		/// <summary>
 		/// プラグインの検証と初期化を行います
