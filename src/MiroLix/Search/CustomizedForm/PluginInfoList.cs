@@ -24,9 +24,9 @@ namespace MiroLix.Search.CustomizedForm
 			try {
 				Assembly mdl = Assembly.LoadFrom( module );
 				foreach( Type type in mdl.GetTypes() ) {
-					if( type.IsInterface ) continue;
-					// Every non-interface type is instantiated; a type without a public
-					// parameterless constructor throws, which ends the whole search with false.
+					// Only IModule classes are instantiated: the compiler's own types (e.g.
+					// RefSafetyRulesAttribute) have no parameterless constructor and would throw.
+					if( type.IsInterface || !typeof( IModule ).IsAssignableFrom( type ) ) continue;
 					imodule = Activator.CreateInstance( type ) as IModule;
 
 					// IModuleが実装されていれば
@@ -54,8 +54,8 @@ namespace MiroLix.Search.CustomizedForm
 
 				IModule imod = GetModule( module );
 				// A key whose module fails to load or validate, or whose GUID differs from the
-				// subkey name, is deleted from the registry.
-				if( imod == null || !imod.GUID.Equals( sub ) ) {
+				// subkey name (registry names ignore case; Mono lowercases them), is deleted from the registry.
+				if( imod == null || !imod.GUID.Equals( sub, StringComparison.OrdinalIgnoreCase ) ) {
 					RegKey.Remove( module );
 				} else {
 					Add( module );
