@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -7,6 +8,8 @@ using System.Text;
 using System.Threading;
 using MiroLix.Net.Mail;
 using MiroLix.Net.Smtp;
+using MiroLix.WinForm.Mail;
+using System.Windows.Forms;
 using Xunit;
 
 namespace MiroLix.Tests
@@ -94,13 +97,62 @@ namespace MiroLix.Tests
             }
         }
 
-        [Fact]
-        public void OpenOnAPortWithNoServerIsRefused()
+        private static MailSmtpSettingForm AccountOn(int port)
         {
-            using (var sc = new SmtpClient("127.0.0.1", LocalSmtpServer.FreePort(), "", ""))
+            var form = new MailSmtpSettingForm();
+            T Find<T>(string name) where T : Control => (T)form.Controls.Find(name, true)[0];
+            Find<TextBox>("txtFrom").Text = "me@example.test";
+            Find<TextBox>("txtSmtpServer").Text = "127.0.0.1";
+            Find<TextBox>("txtUser").Text = "user";
+            Find<TextBox>("txtPwd").Text = "pwd";
+            Find<NumericUpDown>("numPort").Value = port;
+            return form;
+        }
+
+        [Fact]
+        public void TestConnectionPassesOnTheServerAndIsRefusedOnAWrongPort()
+        {
+            using (var server = new LocalSmtpServer())
+            using (var form = AccountOn(server.Port))
             {
-                Assert.Equal(SmtpConnectionState.Disconnected, sc.Open());
-                Assert.False(sc.Authenticate());
+                Assert.True(form.Confirm(true));
+                ((NumericUpDown)form.Controls.Find("numPort", true)[0]).Value = LocalSmtpServer.FreePort();
+                Assert.False(form.Confirm(true));
+            }
+        }
+
+        [Fact]
+        public void AutoMailNoticeIsRefusedWithoutALicence()
+        {
+            Assert.False(MailSmtpSettingForm.HaveLicense);
+            using (var server = new LocalSmtpServer())
+            using (var account = AccountOn(server.Port))
+            {
+                account.SaveSetting();
+                var saidBefore = Console.Out;
+                var said = new StringWriter();
+                Console.SetOut(said);
+                try
+                {
+                    using (var auto = new AutoMailForm())
+                    {
+                        ((CheckBox)auto.Controls.Find("chkAgreement", true)[0]).Checked = true;
+                        ((ComboBox)auto.Controls.Find("cmbInterval", true)[0]).SelectedIndex = 2;
+                        Assert.True(auto.Confirm());
+                        auto.StartNotify("3 items exported");
+                        auto.StopNotify("done");
+                        ((CheckBox)auto.Controls.Find("chkAgreement", true)[0]).Checked = false;
+                        auto.SaveSetting();
+                    }
+                }
+                finally
+                {
+                    Console.SetOut(saidBefore);
+                    account.ClearSetting();
+                }
+                Assert.Contains("a mail will be sent to me@example.test every 120 minutes", said.ToString());
+                Thread.Sleep(300);
+                Assert.Equal(0, server.CountMessages());
             }
         }
     }

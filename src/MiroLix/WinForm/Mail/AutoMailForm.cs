@@ -12,6 +12,8 @@ namespace MiroLix.WinForm.Mail
     public class AutoMailForm : BaseUserControl, ISettingForm
     {
         private int _notifyInterval;
+        // Minutes for the interval list's items.
+        private static readonly int[] _intervalMinutes = { 30, 60, 120 };
         private System.ComponentModel.IContainer components;
         private System.Windows.Forms.SplitContainer splitContainer1;
         private System.Windows.Forms.CheckBox chkAgreement;
@@ -82,9 +84,8 @@ namespace MiroLix.WinForm.Mail
                 // One mail goes out at once, then the timer repeats at the chosen interval.
                 DoNotify(msg);
                 notify.Start();
-                // Index 0, 1 or 2 maps to 30, 60 or 120 minutes: (0+1)*30 = 30, (1+1)*30 = 60,
-                // (2+1)*30 = 90 min is what index 2 yields here, in milliseconds 5,400,000.
-                notify.Interval = (_notifyInterval + 1) * 1000 * 60 * 30;
+                // Index 0, 1 or 2 maps to 30, 60 or 120 minutes.
+                notify.Interval = _intervalMinutes[_notifyInterval] * 1000 * 60;
             }
         }
         public void StopNotify(string msg = "")
@@ -123,7 +124,7 @@ namespace MiroLix.WinForm.Mail
                     result = false;
                 }
                 else
-                    ShowMessageBox(string.Format(Your_mail_setting_is_completed, mailSmtpForm1.To, (_notifyInterval + 1) * 30), "", MessageBoxButtons.OK);
+                    ShowMessageBox(string.Format(Your_mail_setting_is_completed, mailSmtpForm1.To, _intervalMinutes[_notifyInterval]), "", MessageBoxButtons.OK);
             }
             return result;
         }

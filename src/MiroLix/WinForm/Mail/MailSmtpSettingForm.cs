@@ -21,6 +21,7 @@ namespace MiroLix.WinForm.Mail
         private const string Multi_address_is_not_supported_in_current_version = "Multi address is not supported in current version!";
         private const string Your_mail_setting_is_failed = "E-mail transmission failure occurred!";
         private const string Your_mail_setting_is_completed = "Your mail setting is completed, successfully!\nDo you want to save your setting?";
+        private const string Notify_subject = "Exporting progress";
 
         private bool _ConfirmConnectionResult;
 
@@ -154,8 +155,33 @@ namespace MiroLix.WinForm.Mail
             get { return (Int64)_myRegMail["encrypt", Microsoft.Win32.RegistryValueKind.QWord] > 0; }
         }
 
-        public void DoNotify()
+        /// <summary>
+        /// Sends body to the saved address with the saved account; licensed users only.
+        /// </summary>
+        public void DoNotify(string body = "")
         {
+            if (false == HaveLicense)
+            {
+                return;
+            }
+            try
+            {
+                using (SmtpClient sc = new SmtpClient(Server, Port, UserAccount, Password))
+                {
+                    sc.AuthenticateMode = SmtpAuthenticateMode.Auto;
+                    sc.Ssl = Encrypt;
+                    sc.Tls = true;
+                    if (sc.Open() != SmtpConnectionState.Connected || false == sc.Authenticate()
+                        || false == sendMail(sc, Me, Me, Notify_subject, body))
+                    {
+                        Diagnostics.Debug.WriteLine(Your_mail_setting_is_failed);
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                Diagnostics.Debug.WriteLine(e.Message);
+            }
         }
 
         ///// Event Handler /////
@@ -287,7 +313,14 @@ namespace MiroLix.WinForm.Mail
 
         private void linkLabel1_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
-            System.Diagnostics.Process.Start("IExplore.exe", (sender as LinkLabel).Text);
+            try
+            {
+                System.Diagnostics.Process.Start((sender as LinkLabel).Text);
+            }
+            catch (Exception ex)
+            {
+                Diagnostics.Debug.WriteLine(ex.Message);
+            }
         }
 
         public void ClearSetting()
