@@ -96,7 +96,7 @@ namespace MiroLix.Net {
 
 				// A timeout of zero or less falls back to the class default of 1200000 ms, which
 				// is 20 min.
-				wr.Timeout = timeOut > 0 ? timeOut : HttpClientEx.timeout;
+				wr.Timeout = timeOut > 0 ? timeOut : this.timeout;
 				wr.KeepAlive = true;
 
 				if ( manualProxy != null ) {
@@ -164,7 +164,7 @@ namespace MiroLix.Net {
 		private static int _milisec = 30000;
 		private static int request_cnt = 0;
 		private static int request_cnt_max = 64;
-		public const int timeout = 1200000;	// 20min
+		public int timeout = 1200000;	// 20min
 		private static Ini _setting = new Ini( "./setting.ini" );
 		static string default_nic = _setting[ "nic", "default" ];
 

@@ -3,12 +3,12 @@ using System.Net.Security;
 using System.Web;
 using System.Management;
 
-namespace Velnefen.Net
+namespace MiroLix.Net
 {  
    /// <summary>
-   /// Returns true when the HTML is a robot-check page rather than normal content.
+   /// Returns true when the HTML (fetched from url) is a robot-check page rather than normal content.
    /// </summary>
-   public delegate bool IsRobotCheckPage(string html);
+   public delegate bool IsRobotCheckPage(string html, string url);
     public delegate void AntiRobotCheck(string url, string key);
 
 }
