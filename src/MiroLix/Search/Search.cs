@@ -8,8 +8,6 @@ using System.Collections;
 using MiroLix.Net;
 using MiroLix.Diagnostics;
 using MiroLix.Search.HtmlParser;
-using Microsoft.JScript;
-using MiroLix.Security.Cryptography;
 using Event = System.EventArgs;
 
 namespace MiroLix.Search {
@@ -283,33 +281,32 @@ namespace MiroLix.Search {
     }
 
     public class Condition {
-        public CondStatus Status { get; set; }
+        /// <summary>
+        /// 既定はカテゴリ検索（new Condition { Category = url } で使う）
+        /// </summary>
+        public CondStatus Status { get; set; } = CondStatus.CondCategory;
         /// <summary>
         /// サイトの商品IDを特定するコード
         /// </summary>
-        public string ASIN { get; set; }
+        public string ASIN { get; set; } = string.Empty;
         /// <summary>
         /// サイトのカテゴリ(第一階層)を指定
         /// </summary>
-        public string Category { get; set; }
+        public string Category { get; set; } = string.Empty;
         /// <summary>
         /// サイトの商品検索詳細ページへのurl
         /// </summary>
         public string Url { get; set; }
         public int Limit { get; set; }
-        public List<String> Keys { get; set; }
+        public List<String> Keys { get; set; } = new List<String>();
     }
 
     public class SearchEventArgs : Event {
         public byte[] postData { get; set; }
         public Object UserData { get; set; }
 
-        /// <summary>
-        /// Reads ErrMsg.Length, so ErrMsg must be set before Error is read; with ErrMsg null it
-        /// throws.
-        /// </summary>
         public bool Error { get { return ErrMsg.Length > 0; } }
-        public string ErrMsg { get; set; }
+        public string ErrMsg { get; set; } = string.Empty;
         public string ResultUrl { get; set; }
         public double Progress { get; set; }
         public Record Product {

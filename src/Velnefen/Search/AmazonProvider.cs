@@ -1,9 +1,9 @@
 using System;
 
 
-using Velnefen.Net;
+using MiroLix.Net;
 
-namespace Velnefen.Search {
+namespace MiroLix.Search {
     public class Provider : IProvider {
         protected ISearch _engine;
         protected String _id = String.Empty;
@@ -27,10 +27,10 @@ namespace Velnefen.Search {
         public String ID { get { return _id; } set { _id = value; } }
 
         /// <summary>
-        /// Defaults to 1 until set.
+        /// Defaults to New (1) until set.
         /// </summary>
-        private int _level = 1;
-        public virtual int Level {
+        private ConditionLevel _level = ConditionLevel.New;
+        public virtual ConditionLevel Level {
             get { return _level; }
             set { _level = value; }
         }
@@ -41,7 +41,7 @@ namespace Velnefen.Search {
         }
 
         public virtual String Price { get { return _price; } }
-        public virtual String Uri { get { return _link; } }
+        public virtual String Uri { get { return _link; } set { _link = value; } }
 
         public virtual String Condition {
             get { return _condition; }
@@ -104,5 +104,8 @@ namespace Velnefen.Search {
                 used_number = value;
             }
         }
+
+        public int CollectibleNumber { get; set; }
+        public int RefurbishedNumber { get; set; }
     }
 }

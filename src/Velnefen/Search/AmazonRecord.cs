@@ -4,16 +4,12 @@ using System.Collections.Generic;
 using System.Linq;
 
 using System.Diagnostics;
-using Velnefen.Net;
-using Velnefen.Search.HtmlParser;
+using MiroLix.Net;
+using MiroLix.Search.HtmlParser;
 
-using Velnefen.Search.Amazon;
-using Velnefen.Search.Ebay;
-using Velnefen.Search.Rakuten;
-using Velnefen.Search.Otoko;
-using Velnefen.Search.Shopping;
 
-namespace Velnefen.Search {
+namespace MiroLix.Search {
+#if VELNEFEN_RECORD // Record and Records duplicate the fuller MiroLix classes: only SearchStatus is built.
     [Serializable]
     public class Record : IRecord , IDisposable {
         private static Object myLock = new Object();
@@ -214,6 +210,8 @@ namespace Velnefen.Search {
             }
         }
     }
+
+#endif
 
     /// <summary>
     /// 検索状態の変化を通知するクラス。

@@ -1,15 +1,10 @@
-using Velnefen.Net;
+using MiroLix.Net;
 
-namespace Velnefen.Search
+namespace MiroLix.Search
 {
     /// <summary>
-    /// Members get values in declaration order, so Busy is 0 and Idle is 1 in both enums.
+    /// Members get values in declaration order, so Busy is 0 and Idle is 1.
     /// </summary>
-    public enum SearchStatus
-	{
-        Busy,
-        Idle,
-    }
     public enum SearchStats
     {
         Busy,

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
-using Velnefen.Net;
+using MiroLix.Net;
 using System.Xml.Serialization;
 
-namespace Velnefen.Search
+namespace MiroLix.Search
 {
     /// <summary>
     /// Code is the key type of IRecord.ID.
@@ -36,7 +36,7 @@ namespace Velnefen.Search
     /// Prices, shipping and condition are exposed only as strings. This interface offers no numeric
     /// form.
     /// </summary>
-    internal interface IProvider
+    public interface IProvider
     {
         ISearch Engine { get; }
         string ID { get; }
@@ -64,12 +64,12 @@ namespace Velnefen.Search
         List<string> ImageLinks { get; }
         List<Provider> ShopList { get; }
         ProviderSummary Summary { get; }
-        System.Drawing.Bitmap GetImage(string uri);
+        bool GetImage(string url, string localPath = "./test.jpg");
         void StockShopInfo(string uri, string refererS);
         /// <summary>
         /// One overload parses a brief from an HTML node and the other from an XML node.
         /// </summary>
-        bool GetBrief(HtmlParser.HtmlNode node);
+        bool GetBrief(HtmlNode node);
         bool GetBrief(System.Xml.XmlNode node);
         bool GetDetails(System.Uri uri);
         bool RefreshDetails();
@@ -104,8 +104,10 @@ namespace Velnefen.Search
         /// <summary>
         /// report receives progress as a double while the categories are produced.
         /// </summary>
-        IEnumerable<SiteCategory> Division(Provider provider, Action<double> report);
-        IEnumerable<SiteCategory> Division(string url, Action<double> report);
+        SiteCategories Division(Provider provider, Action<double> report);
+        SiteCategories Division(string url, Action<double> report);
+        string GetSearchingUrl(string keywords);
+        string Host { get; }
         SiteCategories MainCategories { get; }
         SiteCategories FeaturedCategories { get; }
         List<string> RecordColumn { get; }
@@ -158,5 +160,6 @@ namespace Velnefen.Search
         UnitedKingdom,
         UnitedStates,
         Vietnam,
+        Global,
     }
 }

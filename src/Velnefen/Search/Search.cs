@@ -1,6 +1,6 @@
-using Velnefen.IO;
-using Velnefen.Net;
-using Velnefen.Search.HtmlParser;
+using MiroLix.IO;
+using MiroLix.Net;
+using MiroLix.Search.HtmlParser;
 using Microsoft.WindowsAPICodePack.Taskbar;
 using System;
 using System.Collections;
@@ -11,6 +11,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web;
 using System.Windows.Forms;
@@ -18,7 +19,7 @@ using System.Windows.Threading;
 using System.Xml;
 using System.Xml.Serialization;
 
-namespace Velnefen.Search
+namespace MiroLix.Search
 {
     [XmlRoot("Search", IsNullable = false)]
     public class Search : ISearch, IXmlSerializable
@@ -29,7 +30,7 @@ namespace Velnefen.Search
         /// </summary>
         public static Speed ExtractSpeed = Speed.Car;
         static AssemblyTitleAttribute asmttl = (AssemblyTitleAttribute)Attribute.GetCustomAttribute(Assembly.GetExecutingAssembly(), typeof(AssemblyTitleAttribute));
-        public static string TempPath = Path.GetTempPath() + asmttl.Title + "\\";
+        public static string TempPath = Path.Combine(Path.GetTempPath(), asmttl.Title) + Path.DirectorySeparatorChar;
         protected static Ini _setting = new Ini("./setting.ini", false);
         private static DefaultTraceListener dtl = (DefaultTraceListener)Debug.Listeners["Default"];
 
@@ -96,6 +97,7 @@ namespace Velnefen.Search
             //This object keep the category as tree structure.
             //Please see SiteCategory class.
             _isStopRequested = false;
+            _culture = new NationCulture(_area);
             XmlDeclaration xmldecl = _CategoryNodeDoc.CreateXmlDeclaration("1.0", "UTF-8", null); ;
             _CategoryNodeDoc.AppendChild(xmldecl);
             // Speed sets the number of workers and the rest time, for example Tortoise is 1 worker
@@ -274,14 +276,37 @@ namespace Velnefen.Search
             get { return _header; }
         }
 
-        public virtual IEnumerable<SiteCategory> Division(Provider provider, Action<double> report)
+        public virtual SiteCategories Division(Provider provider, Action<double> report)
         {
             return null;
         }
 
-        public virtual IEnumerable<SiteCategory> Division(string keywords, Action<double> report)
+        public virtual SiteCategories Division(string keywords, Action<double> report)
         {
             return null;
+        }
+
+        /// <summary>
+        /// Division(string) に渡す検索ページの URL。既定は ""。
+        /// </summary>
+        public virtual string GetSearchingUrl(string keywords)
+        {
+            return string.Empty;
+        }
+
+        /// <summary>
+        /// 一覧ページの URL を、取得できる大きさに分けて返す。既定は空。
+        /// </summary>
+        public virtual IEnumerable<string> GetScappableUrls(string url)
+        {
+            return new List<string>();
+        }
+
+        /// <summary>
+        /// 取得した商品の報告。既定では何もしない。
+        /// </summary>
+        public virtual void AnalysitcsReport(Record record)
+        {
         }
 
         public virtual List<Record> TopX(List<string> keywords, int X)
@@ -404,8 +429,7 @@ namespace Velnefen.Search
         }
 
         /// <summary>
-        /// The setter also rebuilds Culture. Culture stays null until Area is assigned, because the
-        /// field initializer skips the setter.
+        /// The setter also rebuilds Culture (the constructor builds it for the default area).
         /// </summary>
         public virtual Nation Area
         {
@@ -415,6 +439,14 @@ namespace Velnefen.Search
                 _area = value;
                 _culture = new NationCulture(_area);
             }
+        }
+
+        /// <summary>
+        /// Host name of Site ("" when Site is not a URL)
+        /// </summary>
+        public string Host
+        {
+            get { return isUrl(Site) ? new Uri(Site).Host : string.Empty; }
         }
 
         public NationCulture Culture
@@ -586,6 +618,53 @@ namespace Velnefen.Search
             catch { }
             
             return result;
+        }
+
+        /// <summary>
+        /// path が空でなければ、その中に name で書き出す。
+        /// </summary>
+        public void CategoryExportXml(string name, string path)
+        {
+            CategoryExportXml(string.IsNullOrEmpty(path) ? name : Path.Combine(path, name));
+        }
+
+        /// <summary>
+        /// カテゴリ名から商品数 "(1,234)" を取り除き、数を返す（無いときは ""）。
+        /// </summary>
+        protected string GetCategoryCount(ref string category, string pattern = @"\([0-9,\.]*\)")
+        {
+            int count = 0;
+            try
+            {
+                category = HtmlDoc.Decode(category);
+                Regex r = new Regex(pattern);
+                Match m = r.Match(category);
+                if (m.Success)
+                {
+                    category = category.Replace(m.Value, "");
+                    // Both comma and dot are removed to handle either thousands separator. For
+                    // example, "(1.234)" becomes 1234.
+                    int.TryParse(m.Value.Replace("(", "").Replace(")", "").Replace(",", "").Replace(".", ""), out count);
+                }
+            }
+            catch (System.Exception) { }
+            if (count <= 0) return "";
+            return count.ToString();
+        }
+
+        private static Random _waitRandom = new Random();
+
+        /// <summary>
+        /// 0 から max 秒までの間、ランダムに待つ（ページを続けて読むときのため）。
+        /// </summary>
+        protected void WaitRandomMax(int max)
+        {
+            int millisec;
+            lock (_waitRandom)
+            {
+                millisec = _waitRandom.Next(max * 1000 + 1);
+            }
+            Thread.Sleep(millisec);
         }
 
         public void CategoryExportXml(string name)

@@ -1,4 +1,4 @@
-namespace Velnefen.Search
+namespace MiroLix.Search
 {
    /// <summary>
    /// Explicit values 0 to 8 rise with member order, so renumbering changes any stored level.

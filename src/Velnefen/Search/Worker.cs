@@ -7,7 +7,7 @@ using System.Threading;
 using System.Timers;
 #endregion
 
-namespace Velnefen.Search
+namespace MiroLix.Search
 {
     /// <summary>
     /// Collects queued items, splits them into batches sized by the engine's condition limit and
