@@ -50,7 +50,7 @@ namespace MiroLix.Devices {
 		~USBWatcher() { Dispose(); }
 		
 		private void Attaching(object sender, EventArrivedEventArgs e) {
-			if(watcher.IndexOf(sender as ManagementEventWatcher) == 0) return;
+			if(watcher.IndexOf(sender as ManagementEventWatcher) != 0) return;
 			
 			foreach(var p in (e.NewEvent["TargetInstance"] as ManagementBaseObject).Properties) {
 				Console.WriteLine(p.Name+" = "+p.Value);
@@ -60,7 +60,7 @@ namespace MiroLix.Devices {
 		}
 
 		private void Detaching(object sender, EventArrivedEventArgs e) {
-			if(watcher.IndexOf(sender as ManagementEventWatcher) == 1) return;
+			if(watcher.IndexOf(sender as ManagementEventWatcher) != 1) return;
 			
 			foreach(var p in (e.NewEvent["TargetInstance"] as ManagementBaseObject).Properties) {
 				Console.WriteLine(p.Name+" = "+p.Value);
@@ -69,7 +69,7 @@ namespace MiroLix.Devices {
 		}
 		
 		private void Changed(object sender, EventArrivedEventArgs e) {
-			if(watcher.IndexOf(sender as ManagementEventWatcher) == 2) return;
+			if(watcher.IndexOf(sender as ManagementEventWatcher) != 2) return;
 			
 			foreach(var p in (e.NewEvent["TargetInstance"] as ManagementBaseObject).Properties) {
 				Console.WriteLine(p.Name+" = "+p.Value);

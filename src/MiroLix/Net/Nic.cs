@@ -84,7 +84,7 @@ namespace MiroLix.Net {
 		public Nic this[ string name ] {
 			get {
 				var tmp = NetworkInterface.GetAllNetworkInterfaces()
-					.Where( n => n.Name == name ).First();
+					.Where( n => n.Name == name ).FirstOrDefault();
 				if ( tmp == null ) {
 					return null;
 				}

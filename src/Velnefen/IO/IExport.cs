@@ -1,4 +1,4 @@
-namespace Velnefen.IO
+namespace MiroLix.IO
 {    
     public interface IExport
     {

@@ -1,7 +1,7 @@
 using System.Text;
 using System.Runtime.InteropServices;
 
-namespace Velnefen.IO
+namespace MiroLix.IO
 {    
     internal static class NativeMethods
     {

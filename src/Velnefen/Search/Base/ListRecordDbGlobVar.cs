@@ -1,6 +1,6 @@
 using System.Data;
 
-namespace Velnefen.Search.Base
+namespace MiroLix.Search.Base
 {
     /// <summary>
     /// Paging state shared by the whole process. Nothing here keeps the fields consistent with each

@@ -5,7 +5,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
-namespace Velnefen.Search.Base
+namespace MiroLix.Search.Base
 {
     public class MDB
     {
@@ -69,7 +69,8 @@ namespace Velnefen.Search.Base
         private static void FinalReleaseComObject(object obj)
         {
             // Repeats until the runtime wrapper's reference count reaches zero.
-            while (Marshal.ReleaseComObject(obj) > 0)
+            // A non-COM object is left alone (ReleaseComObject would throw ArgumentException).
+            while (Marshal.IsComObject(obj) && Marshal.ReleaseComObject(obj) > 0)
             {
             }
         }
