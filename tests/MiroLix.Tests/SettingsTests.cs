@@ -49,13 +49,15 @@ namespace MiroLix.Tests
             typeof(SettingCsvFormat).GetMethod("templateListView_AfterLabelEdit", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
                 .Invoke(csv, new object[] { list, new LabelEditEventArgs(0, "Mine") });
             var again = new SettingCsvFormat();
+            again.CreateControl();
             Assert.Equal("Mine", again.TemplateName(key));
             Assert.Equal(new[] { "URL", "ASIN" }, again.OutputColumns);
+            Find<Button>(again, "btnSave").PerformClick();
+            Assert.Single(again.Templates);
 
             // Removed: back to no template and the ["ASIN"] fallback.
             list.Items[0].Selected = true;
-            typeof(SettingCsvFormat).GetMethod("removeToolStripMenuItem_Click", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .Invoke(csv, new object[] { null, null });
+            list.ContextMenuStrip.Items["removeToolStripMenuItem"].PerformClick();
             Assert.Empty(csv.Templates);
             Assert.False(csv.haveCorrectedsetting);
             Assert.Equal(new[] { "ASIN" }, csv.OutputColumns);

@@ -303,6 +303,8 @@ namespace ext.calvovio
             // indexes are resolved through the template's own AllColumns.
             ITemplate template = templateList[templateListView.Items.IndexOf(templateListView.SelectedItems[0])];
             columnSelectorForm1.OutputColumns = template.OutputColumns.Select(i => template.AllColumns[i]).ToArray();
+            // Saves from the selector update the shown template, also before loading.
+            columnSelectorForm1.Key = template.Key;
 
             if (isLoaded)
             {
