@@ -3,7 +3,8 @@ using System.Windows.Forms;
 namespace MiroLix.IO
 {
     /// <summary>
-    /// File dialogs.
+    /// File dialogs. Code in MiroLix.IO, or importing it beside System.IO, writes System.IO.File in
+    /// full for the framework's class.
     /// </summary>
     public static class File
     {

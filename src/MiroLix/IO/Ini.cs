@@ -18,13 +18,13 @@ namespace MiroLix.IO
         /// <param name="writable">呼び出し元との互換のため（読み込みのみ）</param>
         public Ini(string path, bool writable = false)
         {
-            if (!File.Exists(path))
+            if (!System.IO.File.Exists(path))
             {
                 return;
             }
 
             Dictionary<string, string> section = null;
-            foreach (string raw in File.ReadAllLines(path, Encoding.Default))
+            foreach (string raw in System.IO.File.ReadAllLines(path, Encoding.Default))
             {
                 string line = raw.Trim();
                 if (line.Length == 0 || line.StartsWith(";") || line.StartsWith("#"))

@@ -49,10 +49,10 @@ namespace MiroLix.Search
             String dbg = _setting["Debug", "Log"];
             // Only a log file that already exists is used. It becomes the trace log and is
             // deleted, so each run starts with a fresh log.
-            if (File.Exists(dbg))
+            if (System.IO.File.Exists(dbg))
             {
                 dtl.LogFileName = dbg;
-                File.Delete(dtl.LogFileName);
+                System.IO.File.Delete(dtl.LogFileName);
             }
 
             if (ShowProgressBarInTaskBar)
