@@ -1037,7 +1037,7 @@ namespace MiroLix.Search.Amazon
         {
             bool result = false;
 
-            string temp1 = string.Format(this._ProviderUrlRoot, AmazonMWS.AmazonMWS.MaretPlaceID[Area], provider.Name, provider.Name);
+            string temp1 = string.Format(this._ProviderUrlRoot, MaretPlaceID[Area], provider.Name, provider.Name);
             productsList = null;
             Debug.WriteLine(string.Format("Provider Check:{0}", temp1));
             try
@@ -1732,6 +1732,21 @@ namespace MiroLix.Search.Amazon
         {
             {Nation.Japan, 1.0}, {Nation.UnitedStates, 0.1}, {Nation.Brazil, 0.2}, {Nation.Canada, 0.1}, {Nation.France, 0.1}, {Nation.China, 0.5}, {Nation.Germany, 0.1}, {Nation.Italy, 0.1}, {Nation.Spain, 0.1}, {Nation.UnitedKingdom, 0.1}, {Nation.India, 2.0}
         };
+
+        /// <summary> 各国のマーケットプレイスIDの格納先 </summary>
+        public static IDictionary<Nation, string> MaretPlaceID = 
+            new Dictionary<Nation, string>(){
+                {Nation.UnitedStates, "ATVPDKIKX0DER"},
+                {Nation.Canada, "A2EUQ1WTGCTBG2"},
+                {Nation.Germany, "A1PA6795UKMFR9"},
+                {Nation.Spain, "A1RKKUPIHCS9HS"},
+                {Nation.France, "A13V1IB3VIYZZH"},
+                {Nation.India, "A21TJRUUN4KGV"},
+                {Nation.Italy, "APJ6JRA9NG5V4"},
+                {Nation.UnitedKingdom, "A1F83G8C2ARO7P"},
+                {Nation.Japan, "A1VC38T7YXB528"},
+                {Nation.China, "AAHKV2X7AFYLW"}
+            };
 
         static readonly IDictionary<Nation, string> _sSite = new Dictionary<Nation, string>()
         {

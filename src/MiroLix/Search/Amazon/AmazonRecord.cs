@@ -12,7 +12,6 @@ namespace MiroLix.Search.Amazon
 {
     using MiroLix.Net;
     using MiroLix.Diagnostics;
-    using MiroLix.Text;
     using MiroLix.Search;
     using MiroLix.Search.HtmlParser;
 
@@ -1917,7 +1916,7 @@ namespace MiroLix.Search.Amazon
 
                 // If no matching div exists, foundNodes may be null, and the foreach then throws
                 // into the catch below. That skips the next-page step for this page.
-                IList foundNodes = node.SelectNodes(".//div[@class = \"a-section a-spacing-double-large\"]");
+                var foundNodes = node.SelectNodes(".//div[@class = \"a-section a-spacing-double-large\"]");
 
                 foreach (HtmlNode searchResult in foundNodes)
                 {

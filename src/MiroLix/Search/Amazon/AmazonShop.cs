@@ -3,10 +3,8 @@ using System.Text.RegularExpressions;
 using System.Collections.Generic;
 using MiroLix.Diagnostics;
 using MiroLix.Net;
-using MiroLix.Search.Histories;
 using MiroLix.Search.HtmlParser;
 using System.Linq;
-using MiroLix.Search.Configurations;
 
 namespace MiroLix.Search.Amazon
 {

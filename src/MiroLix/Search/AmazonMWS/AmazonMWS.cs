@@ -227,21 +227,6 @@ namespace MiroLix.Search.AmazonMWS
                 {"", 0}
             };
 
-        /// <summary> 各国のマーケットプレイスIDの格納先 </summary>
-        public static IDictionary<Nation, string> MaretPlaceID = 
-            new Dictionary<Nation, string>(){
-                {Nation.UnitedStates, "ATVPDKIKX0DER"},
-                {Nation.Canada, "A2EUQ1WTGCTBG2"},
-                {Nation.Germany, "A1PA6795UKMFR9"},
-                {Nation.Spain, "A1RKKUPIHCS9HS"},
-                {Nation.France, "A13V1IB3VIYZZH"},
-                {Nation.India, "A21TJRUUN4KGV"},
-                {Nation.Italy, "APJ6JRA9NG5V4"},
-                {Nation.UnitedKingdom, "A1F83G8C2ARO7P"},
-                {Nation.Japan, "A1VC38T7YXB528"},
-                {Nation.China, "AAHKV2X7AFYLW"}
-            };
-
         #endregion 定数
 
 		#endregion インスタンス変数

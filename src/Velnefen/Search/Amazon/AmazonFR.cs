@@ -1,10 +1,9 @@
-using Velnefen.Net;
-using Velnefen.Search;
-using Velnefen.Search.CSV;
-using Velnefen.Search.HtmlParser;
-using Velnefen.Search.AmazonMWS;
+using MiroLix.Net;
+using MiroLix.Search;
+using MiroLix.Search.HtmlParser;
+using MiroLix.Search.AmazonMWS;
 
-namespace Velnefen.Search.Amazon
+namespace MiroLix.Search.Amazon
 {
 	/// <summary>
 	/// France storefront; all behaviour comes from the base class tables.

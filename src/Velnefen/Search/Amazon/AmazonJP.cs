@@ -1,9 +1,8 @@
-using Velnefen.Net;
-using Velnefen.Search;
-using Velnefen.Search.CSV;
-using Velnefen.Search.HtmlParser;
+using MiroLix.Net;
+using MiroLix.Search;
+using MiroLix.Search.HtmlParser;
 
-namespace Velnefen.Search.Amazon
+namespace MiroLix.Search.Amazon
 {
     /// <summary>
     /// Japan storefront; it is also the fallback site for unknown nations.

@@ -1,4 +1,4 @@
-namespace Velnefen.Search.Amazon
+namespace MiroLix.Search.Amazon
 {
     /// <summary>
     /// United States storefront; its encoding is the fallback for unknown nations.

@@ -1,7 +1,5 @@
-namespace Velnefen.Search.AmazonMWS
+namespace MiroLix.Search.AmazonMWS
 {
-    using Velnefen.Search.AmazonMWS.Products;
-    using Velnefen.Search.AmazonMWS.Products.Model;
     using System.Runtime.CompilerServices;
 
     /// <summary>

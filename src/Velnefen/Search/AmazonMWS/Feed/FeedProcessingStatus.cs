@@ -1,4 +1,4 @@
-namespace Velnefen.Search.AmazonMWS.Feed
+namespace MiroLix.Search.AmazonMWS.Feed
 {
     /// <summary>
     /// Leading and trailing underscores are part of the names, so ToString and Enum.Parse use the

@@ -1,4 +1,4 @@
-namespace Velnefen.Search.AmazonMWS.Feed.Attributes
+namespace MiroLix.Search.AmazonMWS.Feed.Attributes
 {
     /// <summary>
     /// The same member names take different values here: RequestType.DEFAULT is 2, but

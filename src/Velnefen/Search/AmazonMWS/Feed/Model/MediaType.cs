@@ -1,4 +1,4 @@
-namespace Velnefen.Search.AmazonMWS.Feed.Model
+namespace MiroLix.Search.AmazonMWS.Feed.Model
 {
     using System.ComponentModel;
 

@@ -1,6 +1,5 @@
-namespace Velnefen.Search.AmazonMWS.Products.Model
+namespace MiroLix.Search.AmazonMWS.Products.Model
 {
-    using Velnefen.Search.AmazonMWS.Products;
     using System.Runtime.CompilerServices;
     using System.Xml.Serialization;
 
