@@ -71,6 +71,8 @@ namespace MiroLix.Net
             RobotcheckerWaitTimeInterval = new TimeSpan(0, 0xf, 0);
             oneWaitTimeInterval = 0x1388;
             passwordChars = "0123456789abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ";
+            // One shared container from the start; DownloadHtml adds each page's cookies to it.
+            WebBrowserCookies = new CookieContainer();
         }
 
         public HtmlDoc(int userAgent = -1) : base(userAgent)

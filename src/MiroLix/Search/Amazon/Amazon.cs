@@ -25,9 +25,10 @@ namespace MiroLix.Search.Amazon
     {
         /// <summary>
         /// Every record passed to AnalysitcsReport is upserted into this table, with the title as
-        /// the column updated on an existing row.
+        /// the column updated on an existing row. Created once, on first use inside the report task
+        /// (the ConnectorView is a control, which cannot be made without a display).
         /// </summary>
-        static Table _default = new Table(new ConnectorView("db.example", "3306", "<DB_USER>", "<DB_PASSWORD>"), "example_temp", "amazon_products");
+        static Lazy<Table> _default = new Lazy<Table>(() => new Table(new ConnectorView("db.example", "3306", "<DB_USER>", "<DB_PASSWORD>"), "example_temp", "amazon_products"));
 
         /// <summary>
         /// Retry limit shared by DoScrapSub's page loop and GetPageResultNum's re-read loop.
@@ -172,13 +173,20 @@ namespace MiroLix.Search.Amazon
         {
             ThreadsPoolEx.EnqueTask((stateInfo) =>
             {
-                // ID must hold an ASIN entry, or the indexer fails inside the pooled task rather
-                // than in the caller.
+                // Any failure here (no ASIN entry in ID, no database, no network) is only logged:
+                // an exception escaping a pooled task ends the process.
+                try
+                {
                 var temp = new { up_id = (stateInfo as Record).ID[Code.ASIN], url = (stateInfo as Record).Uri, title = (stateInfo as Record).Name };
 
                 var sjson = DJson.Serialize(temp, System.Text.Encoding.UTF8);
-                _default.Insert(new Dictionary<string, object>() { { "ASIN", temp.up_id }, { "URL", temp.url }, { "title", temp.title } }, new Dictionary<string, object> { { "title", temp.title } });
-                new HtmlDoc(new CookieContainer()).PostJson("https://product-registry.example/product/anonymous_add/", sjson);
+                _default.Value.Insert(new Dictionary<string, object>() { { "ASIN", temp.up_id }, { "URL", temp.url }, { "title", temp.title } }, new Dictionary<string, object> { { "title", temp.title } });
+                new HtmlDoc().PostJson("https://product-registry.example/product/anonymous_add/", sjson);
+                }
+                catch (Exception e)
+                {
+                    Debug.WriteLine(e.ToString());
+                }
             }, record);
         }
 
@@ -1045,8 +1053,7 @@ namespace MiroLix.Search.Amazon
                 int _cnt = 0;
                 int resultNum = 0;
                 string _url = temp1;
-                // Request spacing is multiplied by 10 for this check and divided back afterwards.
-                // An exception in between skips the division.
+                // Request spacing is multiplied by 10 for this check and divided back in finally.
                 UserAgent.Interval *= 10;
                 // Up to 10 attempts to get the other layout URL. If none differs, temp1 stays the
                 // plain storefront URL.
@@ -1073,12 +1080,15 @@ namespace MiroLix.Search.Amazon
                     productsList = new Uri(new Uri(Site), temp1);
                     result = true;
                 }
-                UserAgent.Interval /= 10;
 
             }
             catch (Exception e)
             {
                 Debug.WriteLine(e.ToString());
+            }
+            finally
+            {
+                UserAgent.Interval /= 10;
             }
             return result;
         }
@@ -1100,10 +1110,12 @@ namespace MiroLix.Search.Amazon
             string url = string.Empty;
             string subject = string.Empty;
 
-            // cond.Keys must not be null here, unlike in Do.
-            foreach (string key in cond.Keys)
+            if (cond.Keys != null)
             {
-                subject += key; subject += "+";
+                foreach (string key in cond.Keys)
+                {
+                    subject += key; subject += "+";
+                }
             }
             subject = subject.Trim(new char[] { '+' });
 
@@ -1121,7 +1133,7 @@ namespace MiroLix.Search.Amazon
                     url = _Query + cond.ASIN;
                     break;
             }
-            Task.Factory.StartNew(() => DoSearchQuick(url, cond.Limit));
+            Task.Factory.StartNew(() => { DoSearchQuick(url, cond.Limit); ProgressChanged(100.0); });
 
             return true;
         }
@@ -1240,7 +1252,7 @@ namespace MiroLix.Search.Amazon
 
             _Category.Add(_dir1.ToArray());
             // The XML export is controlled by the "amazon.com" section for every area.
-            if (Search._setting["amazon.com", "Xml"].Equals("True"))
+            if (Search._setting["amazon.com", "Xml"] == "True")
             { this.CategoryExportXml(Xml, Search._setting["amazon.com", "path"]); }
 
 

@@ -452,11 +452,9 @@ namespace MiroLix.Search.Amazon
                     {
                         string rank = rankItem.SelectSingleNode(".//span[@class =\"zg_hrsr_rank\"]").InnerText;
 
-                        // Because "[0-9,]*" can match empty, the first match may be zero-length
-                        // before any digit. The Length check then drops that rank. A comma-grouped
-                        // rank such as "1,234" reaches int.Parse, which with the current culture
-                        // may or may not accept group separators.
-                        Regex regx = new Regex("[0-9,]*");
+                        // The first run of digits, so "#1,234" gives 1234 (the commas are dropped
+                        // before int.Parse).
+                        Regex regx = new Regex("[0-9,]+");
 
                         Match m = regx.Match(rank);
 
@@ -469,7 +467,7 @@ namespace MiroLix.Search.Amazon
                             // Add throws on a duplicate category path, and the catch then abandons
                             // the remaining ranks. That includes calling this twice on the same
                             // record.
-                            _salesRank.Add(categories, int.Parse(m.Value));
+                            _salesRank.Add(categories, int.Parse(m.Value.Replace(",", "")));
                         }
                     }
                 }
