@@ -8,6 +8,8 @@
 //   - a URL ending in '*' matches every URL that starts with the rest.
 //   - the content type defaults from the file's extension (.html text/html, .xml text/xml,
 //     .js text/javascript, .json application/json, .jpg/.png/.gif image/*).
+//   - a content type "redirect:LOCATION" answers 302 Found with that Location (relative or
+//     absolute, sent as given); the file column is then unused (write "-").
 // A URL it lacks gets 404 and a line in Missing (and on the console).
 using System;
 using System.Collections.Generic;
@@ -155,6 +157,12 @@ namespace Stubs
                 status = "404 Not Found";
                 type = "text/plain";
                 content = Encoding.ASCII.GetBytes("not found");
+            }
+            else if (page.Length > 2 && page[2].StartsWith("redirect:"))
+            {
+                status = "302 Found\r\nLocation: " + page[2].Substring("redirect:".Length);
+                type = "text/plain";
+                content = new byte[0];
             }
             else
             {

@@ -219,7 +219,7 @@ namespace MiroLix.Net {
 						// Redirect
 						while ( resTmp.StatusCode == HttpStatusCode.Found || resTmp.StatusCode == HttpStatusCode.MovedPermanently ) {
 							resTmp.Close();
-							req = this.GetNewRequest( resTmp.Headers[ "Location" ] );
+							req = this.GetNewRequest( new Uri( resTmp.ResponseUri, resTmp.Headers[ "Location" ] ).AbsoluteUri );
 							if ( req == null ) {
 								break;
 							}
@@ -307,7 +307,7 @@ namespace MiroLix.Net {
 				while (( req.AllowAutoRedirect && resTmp.StatusCode == HttpStatusCode.Found ) || resTmp.StatusCode == HttpStatusCode.MovedPermanently)
 		        {
 			        resTmp.Close();
-			        req = this.GetNewRequest(resTmp.Headers["Location"]);
+			        req = this.GetNewRequest(new Uri(resTmp.ResponseUri, resTmp.Headers["Location"]).AbsoluteUri);
 			        if (req == null)
 			        {
 				        break;

@@ -71,9 +71,9 @@ namespace MiroLix.Net
 					result = @"Mozilla/5.0 (Windows NT 6.1; WOW64) AppleWebKit/537.31 (KHTML, like Gecko) Chrome/26.0.1410.64 Safari/537.31";
 				}
 				else {
-					Console.WriteLine( String.Format( "{0:D4}   {1}", index, agent[ index ].Trim( new char[] { '"' } ) ) );
+					Console.WriteLine( String.Format( "{0:D4}   {1}", index, index < agent.Length ? agent[ index ].Trim( new char[] { '"' } ) : "test" ) );
 
-					if ( index > agent.Length ) {
+					if ( index >= agent.Length ) {
 						result = "test";
 					}
 					else {

@@ -1,0 +1,130 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Resources;
+using MiroLix.IO;
+using MiroLix.Net;
+using Xunit;
+
+namespace MiroLix.Tests
+{
+    /// <summary>Page fetching through HtmlDoc against the site stand-in (Data/HtmlDoc/urls.txt).</summary>
+    public class HtmlDocTests : IDisposable
+    {
+        private readonly Stubs.SiteServer _site;
+
+        public HtmlDocTests()
+        {
+            _site = new Stubs.SiteServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "HtmlDoc")).Start();
+            WebRequest.DefaultWebProxy = _site.Proxy;
+            HtmlDoc.RetryCntMax = 0;
+            UserAgent.Interval = 10;
+        }
+
+        public void Dispose()
+        {
+            _site.Dispose();
+        }
+
+        private int Hits(string url)
+        {
+            return _site.Requests.Count(r => r == "GET " + url);
+        }
+
+        [Fact]
+        public void GetParsesAPageAndRefetchesInTheDeclaredCharset()
+        {
+            var doc = new HtmlDoc(-1).Get("http://site.test/page.html", "UTF-8", "");
+            Assert.Equal("Page", doc.GetElementbyId("t").InnerText);
+            Assert.Equal(1, Hits("http://site.test/page.html"));
+
+            doc = new HtmlDoc(-1).Get("http://site.test/sjis.html", "UTF-8", "");
+            Assert.Equal("日本語", doc.GetElementbyId("t").InnerText);
+            Assert.Equal(2, Hits("http://site.test/sjis.html"));
+        }
+
+        [Fact]
+        public void Post4HtmlSendsTheFormBody()
+        {
+            string url = "http://site.test/form";
+            var doc = new HtmlDoc(-1).Post4Html(ref url, "", "q=1", "UTF-8");
+            Assert.Equal("Page", doc.GetElementbyId("t").InnerText);
+            Assert.Equal("http://site.test/form", url);
+        }
+
+        [Fact]
+        public void GetJSonAndGetXmlReadOnlyTheirContentType()
+        {
+            var htmldoc = new HtmlDoc(-1);
+            Assert.Equal("{\"items\":[1,2]}", htmldoc.GetJSon("http://site.test/items", "UTF-8").Trim());
+            Assert.Equal("", htmldoc.GetJSon("http://site.test/page.html", "UTF-8"));
+            Assert.Equal("1", htmldoc.GetXml("http://site.test/feed", "UTF-8").SelectSingleNode("/feed/item").InnerText);
+            Assert.Null(htmldoc.GetXml("http://site.test/items", "UTF-8"));
+        }
+
+        [Fact]
+        public void GetImageWritesTheFile()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "htmldoc-logo.gif");
+            Assert.True(new HtmlDoc(-1).GetImage("http://site.test/logo.gif", path, 0));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "HtmlDoc", "logo.gif")), File.ReadAllBytes(path));
+            File.Delete(path);
+        }
+
+        [Fact]
+        public void ARelativeRedirectIsFollowed()
+        {
+            var htmldoc = new HtmlDoc(-1);
+            Assert.Equal("Page", htmldoc.Get("http://site.test/a/old", "UTF-8", "").GetElementbyId("t").InnerText);
+            using (var response = htmldoc.Get4Response("http://site.test/a/old"))
+            {
+                Assert.Equal("http://site.test/page.html", response.ResponseUri.AbsoluteUri);
+            }
+        }
+
+        [Fact]
+        public void AnUnservedUrlFailsFast()
+        {
+            var watch = Stopwatch.StartNew();
+            var htmldoc = new HtmlDoc(-1);
+            Assert.Null(htmldoc.Get("http://site.test/none", "UTF-8", "").DocumentNode.SelectSingleNode("//body"));
+            Assert.Null(htmldoc.GetXml("http://site.test/none", "UTF-8"));
+            Assert.False(htmldoc.GetImage("http://site.test/none", Path.Combine(Path.GetTempPath(), "htmldoc-none.gif"), 0));
+            Assert.Contains("GET http://site.test/none", _site.Missing);
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10));
+        }
+
+        [Fact]
+        public void UserAgentRandomGivesAnEntryOfTheList()
+        {
+            string[] agents = new ResourceManager("MiroLix.Net.Properties.Resources", typeof(UserAgent).Assembly)
+                .GetString("UserAgent").Split(new[] { '|', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(a => a.Trim('"')).ToArray();
+            Assert.Contains(UserAgent.Random(), agents);
+            UserAgent.FixedAgent = true;
+            try
+            {
+                Assert.Equal(agents[agents.Length - 1], UserAgent.Random(agents.Length - 1));
+                Assert.Equal("test", UserAgent.Random(agents.Length));
+            }
+            finally
+            {
+                UserAgent.FixedAgent = false;
+            }
+        }
+
+        [Fact]
+        public void IniReadsAValueAndGivesEmptyForAMissingKey()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "htmldoc-setting.ini");
+            File.WriteAllText(path, "[HttpRequest]\nMax = 8\n");
+            var ini = new Ini(path);
+            Assert.Equal("8", ini["HttpRequest", "Max"]);
+            Assert.Equal("", ini["HttpRequest", "Min"]);
+            Assert.Equal("", new Ini(path + ".none")["nic", "default"]);
+            File.Delete(path);
+        }
+    }
+}
