@@ -96,7 +96,8 @@ namespace MiroLix.Search {
 		/// 新情報受領事象
 		/// </summary>
 		public void TimerTask(Object StateObj) {
-			if (this.Count() > 0) {
+			// Add may run on other threads (engines add in parallel): both take this lock.
+			lock (this) if (this.Count() > 0) {
 				int count = 0;
 				// Keys are copied because setting a value through the indexer would break a live
 				// enumeration of the dictionary.
@@ -178,10 +179,12 @@ namespace MiroLix.Search {
 		public void Add(Record rec) {
 			// Re-adding the same instance removes it first, so base.Add does not throw. Its flag
 			// resets to false, so it is delivered again.
+			lock (this) {
 			if (Contains(rec, Code.ASIN))
 				Remove(rec);
 			base.Add(rec, false);
 			if (!_staticList.Contains(this)) NewRecordIsGot(rec);
+			}
 		}
 
 		public void AddRange(IEnumerable<Record> list) {
