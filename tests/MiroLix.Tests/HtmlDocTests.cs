@@ -69,8 +69,8 @@ namespace MiroLix.Tests
         {
             string path = Path.Combine(Path.GetTempPath(), "htmldoc-logo.gif");
             Assert.True(new HtmlDoc(-1).GetImage("http://site.test/logo.gif", path, 0));
-            Assert.Equal(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "HtmlDoc", "logo.gif")), File.ReadAllBytes(path));
-            File.Delete(path);
+            Assert.Equal(System.IO.File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "HtmlDoc", "logo.gif")), System.IO.File.ReadAllBytes(path));
+            System.IO.File.Delete(path);
         }
 
         [Fact]
@@ -119,12 +119,12 @@ namespace MiroLix.Tests
         public void IniReadsAValueAndGivesEmptyForAMissingKey()
         {
             string path = Path.Combine(Path.GetTempPath(), "htmldoc-setting.ini");
-            File.WriteAllText(path, "[HttpRequest]\nMax = 8\n");
+            System.IO.File.WriteAllText(path, "[HttpRequest]\nMax = 8\n");
             var ini = new Ini(path);
             Assert.Equal("8", ini["HttpRequest", "Max"]);
             Assert.Equal("", ini["HttpRequest", "Min"]);
             Assert.Equal("", new Ini(path + ".none")["nic", "default"]);
-            File.Delete(path);
+            System.IO.File.Delete(path);
         }
     }
 }
