@@ -97,11 +97,11 @@ namespace MiroLix.Search
 				foreach (SiteCategory category in brand.SubCategory)
 				{
 					Category.Items.Add(category["name"]);
-					n = (n > category["name"].Length) ? n : category["name"].Length;
+					n = Math.Max(n, TextRenderer.MeasureText(category["name"], Category.Font).Width);
 				}
 				// No category is preselected, so Category.SelectedIndex stays -1 until the user
 				// chooses one.
-				Category.DropDownWidth = n;
+				Category.DropDownWidth = Math.Max(n, Category.Width);
 
 			}
 		}
@@ -184,7 +184,7 @@ namespace MiroLix.Search
 
 		void Status_PropertyChanged(object sender, PropertyChangedEventArgs e)
 		{
-			int value = ((SearchStatus)sender).Value;
+			var value = ((SearchStatus)sender).Value;
 		}
 
 		/// <summary>
@@ -249,7 +249,7 @@ namespace MiroLix.Search
 				int index = 0;
 				// At most 8 categories run at once; the same options also limit the URL loop
 				// inside each.
-				ParallelOptions parallelOptions = new ParallelOptions { MaxDegreeOfParallelism = Math.Min(brand.SubCategory.Count, 8) };
+				ParallelOptions parallelOptions = new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, Math.Min(brand.SubCategory.Count, 8)) };
 				Parallel.ForEach(brand.SubCategory, parallelOptions, (category, loopState) =>
 				{
 					List<string> url_list = new List<string>();

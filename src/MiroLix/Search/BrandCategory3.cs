@@ -199,9 +199,9 @@ namespace MiroLix.Search
 				foreach (var pair in branch.SubCategory)
 				{
 					Category2.Items.Add(pair["name"]);
-					max = max < pair["name"].Length ? pair["name"].Length : max;
+					max = Math.Max(max, TextRenderer.MeasureText(pair["name"], Category2.Font).Width);
 				}
-				Category2.DropDownWidth = max;
+				Category2.DropDownWidth = Math.Max(max, Category2.Width);
 			}
 
 			if (data1 != null)
@@ -349,7 +349,7 @@ namespace MiroLix.Search
             {
                 System.Threading.Tasks.Parallel.ForEach(
                     pair.SubCategory,
-                    new ParallelOptions { MaxDegreeOfParallelism = Math.Min(pair.SubCategory.Count, 8) },
+                    new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, Math.Min(pair.SubCategory.Count, 8)) },
                     (category, loopState) =>
                     {
                         List<string> pages = new List<string>();

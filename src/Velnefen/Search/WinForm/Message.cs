@@ -1,6 +1,6 @@
-using Velnefen.IO;
+using MiroLix.IO;
 
-namespace Velnefen.Search.WinForm
+namespace MiroLix.WinForm
 {
     /// <summary>
     /// Keywords is first, so it is default(SearchMode).
@@ -9,7 +9,8 @@ namespace Velnefen.Search.WinForm
     {
         Keywords,
         Seller,
-        MerchantId
+        MerchantId,
+        Url
     }
     public enum ConfirmSelectedChoice
     {
@@ -18,8 +19,10 @@ namespace Velnefen.Search.WinForm
         SelectedAll,
     }
 
+#if VELNEFEN_SHOULDSHOWMSG // MiroLix.Events.ShouldShowMsg(SecureXml, out string) is the one ServerContact calls
     /// <summary>
     /// Returns whether the message in the given SecureXml should be shown.
     /// </summary>
     public delegate bool ShouldShowMsg(SecureXml html);
+#endif
 }
