@@ -8,8 +8,39 @@ using MiroLix.Search;
 using MiroLix.Search.Amazon;
 using Xunit;
 
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    sealed class ModuleInitializerAttribute : Attribute { }
+}
+
 namespace MiroLix.Tests
 {
+    static class AmazonSetting
+    {
+        /// <summary>
+        /// Amazon reads ./setting.ini once, in its type initializer: run that here, before any test,
+        /// from a folder whose setting.ini says [Amazon] Depth=3.
+        /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Init()
+        {
+            string cwd = Directory.GetCurrentDirectory();
+            string folder = Path.Combine(Path.GetTempPath(), "amazon-setting-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "setting.ini"), "[Amazon]\nDepth=3\n");
+            try
+            {
+                Directory.SetCurrentDirectory(folder);
+                System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Amazon).TypeHandle);
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(cwd);
+            }
+        }
+    }
+
     /// <summary>
     /// The Amazon scraper against the site stand-in (handmade pages in Data/Amazon, urls.txt).
     /// </summary>
@@ -135,6 +166,121 @@ namespace MiroLix.Tests
             Assert.Equal(Nation.UnitedKingdom, Amazon.JudgeArea(new Uri("http://www.amazon.co.uk/dp/B00ABCDEF1")));
             Assert.Equal(Nation.UnitedStates, Amazon.JudgeArea(new Uri("http://www.amazon.com/dp/B00ABCDEF1")));
             Assert.Equal(Nation.Japan, Amazon.JudgeArea(new Uri("http://example.org/dp/B00ABCDEF1")));
+        }
+
+        static SiteCategory Category(string url, string feature = "")
+        {
+            var category = new SiteCategory(new System.Xml.XmlDocument(), "L1");
+            category["name"] = "Office";
+            category["url"] = url;
+            category["count"] = "3";
+            if (feature.Length > 0) category["feature"] = feature;
+            return category;
+        }
+
+        static List<string> Collect(Amazon amazon)
+        {
+            var asins = new List<string>();
+            amazon.OnProgressChanged += (s, a) =>
+            {
+                var e = (SearchEventArgs)a;
+                if (e.Product != null) lock (asins) asins.Add(e.Product.ID[Code.ASIN]);
+            };
+            return asins;
+        }
+
+        [Fact]
+        public void LoadCategoryWalksDownToTheIniDepth()
+        {
+            using (var site = Site())
+            {
+                var amazon = new AmazonUS();
+                Assert.Equal(3, Amazon.MaxDepth);
+                Assert.True(amazon.LoadCategory());
+
+                var office = Assert.Single(amazon.MainCategories);
+                Assert.Equal("Office Products", office["name"]);
+                Assert.Equal(new[] { "Pens:12", "Ink:3" }, office.SubCategory.Select(c => c["name"] + ":" + c["count"]));
+                Assert.Equal("Gel Pens", Assert.Single(office.SubCategory[0].SubCategory)["name"]);
+                Assert.Empty(Unserved(site));
+            }
+        }
+
+        [Fact]
+        public void LoadFeaturedCategoryReadsTheBestsellerTree()
+        {
+            using (var site = Site())
+            {
+                var amazon = new AmazonUS();
+                amazon.LoadFeaturedCategory(new Condition());
+
+                var office = Assert.Single(amazon.FeaturedCategories);
+                var pens = Assert.Single(office.SubCategory);
+                Assert.Equal(new[] { "Pens", "true" }, new[] { pens["name"], pens["feature"] });
+                Assert.Equal("Gel Pens", Assert.Single(pens.SubCategory)["name"]);
+                Assert.Empty(Unserved(site));
+            }
+        }
+
+        [Fact]
+        public void ScrapAsinOnACategoryDeliversEveryPage()
+        {
+            using (var site = Site())
+            {
+                var amazon = new AmazonUS();
+                var asins = Collect(amazon);
+                Assert.Empty(amazon.ScrapAsin(Category("http://www.amazon.com/s/ref=nr_n?rh=n:1")));
+                Assert.Equal(new[] { "B000000001", "B000000002", "B000000003" }, asins.OrderBy(a => a));
+                Assert.Empty(Unserved(site));
+            }
+        }
+
+        [Fact]
+        public void ScrapOnABestsellerListDeliversEveryPage()
+        {
+            using (var site = Site())
+            {
+                var amazon = new AmazonUS();
+                var asins = Collect(amazon);
+                amazon.Scrap(Category("http://www.amazon.com/gp/bestsellers/office", "true"));
+                Assert.Equal(new[] { "B000000001", "B000000003" }, asins.OrderBy(a => a));
+                Assert.Empty(Unserved(site));
+            }
+        }
+
+        [Fact]
+        public void DivisionSplitsAStorefront()
+        {
+            using (var site = Site())
+            {
+                var bySeller = new AmazonUS().Division(new Provider { Name = "A1PEN" }, d => { });
+                var department = Assert.Single(bySeller);
+                Assert.Equal(new[] { "Pens:12", "Ink:3" }, department.SubCategory.Select(c => c["name"] + ":" + c["count"]));
+
+                var byUrl = new AmazonUS().Division("http://www.amazon.com/shops/A1PEN", d => { });
+                var office = Assert.Single(byUrl);
+                Assert.Equal("Office Products", office["name"]);
+                Assert.Equal(new[] { "Pens:12", "Ink:3" }, office.SubCategory.Select(c => c["name"] + ":" + c["count"]));
+                Assert.Empty(Unserved(site));
+            }
+        }
+
+        [Fact]
+        public void WishListRelatedKeysAndJanCode()
+        {
+            using (var site = Site())
+            {
+                var amazon = new AmazonJP();
+                Assert.Equal(new[] { "B000000001", "B000000002" }, amazon.ScrapeWishList("http://www.amazon.co.jp/registry/wishlist/WL1").ToArray());
+                Assert.Equal(new[] { "pen case", "pen refill" }, amazon.SEO_RelatedKeys("pen"));
+
+                var jan = new AsinCode("B000000001");
+                Assert.True(jan.JanExist);
+                Assert.Equal("4901234567890", jan.JanCode);
+                Assert.Equal("RED PEN", jan.Desc);
+                Assert.False(new AsinCode("B0001").JanExist);
+                Assert.Empty(Unserved(site));
+            }
         }
     }
 }

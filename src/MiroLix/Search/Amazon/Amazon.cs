@@ -1580,6 +1580,12 @@ namespace MiroLix.Search.Amazon
                 }
                 else
                 {
+                    // Bestseller pages are queued here; category leaves were queued while listing.
+                    if (category["feature"].Equals("true"))
+                    {
+                        foreach (SiteCategory item in list)
+                        { _pool.Enqueue(new Task(delegate { DoScrapFeaturedList(item, briefOnly); })); }
+                    }
                     _pool.Wait();
                 }
             }

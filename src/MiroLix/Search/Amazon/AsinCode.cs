@@ -77,7 +77,8 @@ namespace MiroLix.Search.Amazon
         {
             string result = string.Empty;
 
-            HtmlNode node_th_jan = HtmlDoc.GetInner(body, "meta", "name", "description");
+            // The meta tags sit in head, below the html node passed in.
+            HtmlNode node_th_jan = HtmlDoc.GetInner(body, ".//meta", "name", "description");
             Debug.WriteLine(node_th_jan != null ? node_th_jan.OuterHtml : string.Empty);
             if (node_th_jan != null)
             {

@@ -1,0 +1,1 @@
+completion = ["pen",["pen case","pen refill"],[{}],[]];String();
