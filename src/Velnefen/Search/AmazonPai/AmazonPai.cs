@@ -5,11 +5,11 @@ using System.Windows.Forms;
 using System.Drawing.Imaging;
 using System.Security.Cryptography;
 using System.Web;
-using Velnefen.Search.Amazon;
+using MiroLix.Search.Amazon;
 
-namespace Velnefen.Search.AmazonPai
+namespace MiroLix.Search.AmazonPai
 {
-    public class AmazonPai : Velnefen.Search.Amazon.Amazon
+    public class AmazonPai : MiroLix.Search.Amazon.Amazon
     {
         private const string _version = "2011-08-01";
         /// <summary>
@@ -219,21 +219,21 @@ namespace Velnefen.Search.AmazonPai
 
                 // A product code takes priority over keywords. When both are empty, no request is
                 // sent and an empty list is returned.
-                if (cond.ASin.Length > 0)
+                if (!string.IsNullOrEmpty(cond.ASIN))
                 {
                     IDictionary<string, string> r1 = new Dictionary<string, string>();
                     r1["Service"] = "AWSECommerceService";
                     r1["Version"] = _version;
                     r1["Operation"] = "ItemSearch";
                     r1["SearchIndex"] = "All";
-                    r1["Keywords"] = cond.ASin;
+                    r1["Keywords"] = cond.ASIN;
                     r1["AssociateTag"] = ACCOUNT_ID;
                     r1["ResponseGroup"] = "ItemAttributes,Images,Offers,VariationOffers,SalesRank";
 
                     String request = helper.Sign(r1);
-                    this.LoadResult(request, cond.Limit, cond.ASin, ref result);
+                    this.LoadResult(request, cond.Limit, cond.ASIN, ref result);
                 }
-                else if (cond.Keys.Count > 0)
+                else if (cond.Keys?.Count > 0)
                 {
                     String kws = String.Empty;
                     foreach (string i in cond.Keys)
@@ -330,6 +330,51 @@ namespace Velnefen.Search.AmazonPai
             // The result is empty on a service error, zero matches, a missing rank or a parse
             // failure.
             return ret;
+        }
+
+        /// <summary>
+        /// Looks the ASIN up (ItemLookup) asking only for offers of the given merchant ("Amazon"
+        /// for Amazon itself). Returns one record per returned item that carries at least one
+        /// such offer, so an empty list means the merchant does not offer it (or the lookup
+        /// failed; LastErrorMsg then holds a service error).
+        /// </summary>
+        public List<Record> SearchItem(string asin, Provider merchant)
+        {
+            List<Record> result = new List<Record>();
+
+            try
+            {
+                SignedRequestHelper helper = new SignedRequestHelper(this.Area, this.AWS_ACCESS_KEY_ID, this.AWS_SECRET_KEY);
+                IDictionary<string, string> r1 = new Dictionary<string, string>();
+                r1["Service"] = "AWSECommerceService";
+                r1["Version"] = _version;
+                r1["Operation"] = "ItemLookup";
+                r1["IdType"] = "ASIN";
+                r1["ItemId"] = asin;
+                r1["MerchantId"] = merchant.ID;
+                r1["AssociateTag"] = ACCOUNT_ID;
+                r1["ResponseGroup"] = "ItemAttributes,Offers";
+
+                XmlDocument xml = this.htmldoc.GetXml(helper.Sign(r1), "UTF-8");
+                if (xml == null || ResponseIfError(xml))
+                {
+                    return result;
+                }
+
+                foreach (XmlNode node in xml.GetElementsByTagName("Item"))
+                {
+                    if (node["Offers"] != null && node["Offers"]["Offer"] != null)
+                    {
+                        AmazonPaiRecord reco = new AmazonPaiRecord(this, node["DetailPageURL"].InnerText, base.Area);
+                        if (reco.GetBrief(node)) result.Add(reco);
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+
+            return result;
         }
 
         private XmlDocument FethItem(string url)
