@@ -21,6 +21,12 @@ namespace AmazonScraper
         private static List<string[]> pa = new List<string[]>();
 
         /// <summary>
+        /// One generator for all calls (new ones made at the same moment repeat the same picks);
+        /// Random is not thread-safe, so it is used under its lock.
+        /// </summary>
+        private static readonly Random rnd = new Random();
+
+        /// <summary>
         /// コンストラクタ
         /// </summary>
         static ProductAdvertising()
@@ -45,7 +51,14 @@ namespace AmazonScraper
                 new string[]{ "YOUR_ASSOCIATE_TAG", "YOUR_ACCESS_KEY", "YOUR_SECRET_KEY" },
                 new string[]{ "YOUR_ASSOCIATE_TAG", "YOUR_ACCESS_KEY", "YOUR_SECRET_KEY" },
             };
-            pa.AddRange(addList);
+            // The built-in entries are checked the same way as the pa.csv rows below.
+            foreach (var temp in addList)
+            {
+                if (new AmazonPai(Nation.Japan, temp[1], temp[2], temp[0], null).Isvalid())
+                {
+                    pa.Add(temp);
+                }
+            }
 
             // Each row is read as associate tag, access key, secret key in that order, the same
             // layout as the built-in entries. The file is decoded as Shift_JIS.
@@ -55,8 +68,7 @@ namespace AmazonScraper
                 // as 1, 2, 0.
                 AmazonPai pai = new AmazonPai(Nation.Japan, temp[1], temp[2], temp[0], null);
 
-                // Only rows that pass this check join the pool. Built-in entries are never
-                // checked.
+                // Only rows that pass this check join the pool.
                 if (pai.Isvalid())
                 {
                     pa.Add(temp);
@@ -69,10 +81,17 @@ namespace AmazonScraper
         /// </summary>
         public string SalesRank(string asin)
         {
-            Random rnd = new Random();
-            // The upper bound is exclusive, so 17 built-in entries plus 3 valid rows give picks 0
-            // to 19.
-            int pick = rnd.Next(0, pa.Count);
+            // The upper bound is exclusive, so 3 valid entries give picks 0 to 2. With no valid
+            // entry there is nothing to ask.
+            if (pa.Count == 0)
+            {
+                return string.Empty;
+            }
+            int pick;
+            lock (rnd)
+            {
+                pick = rnd.Next(0, pa.Count);
+            }
             string[] pair = pa[pick];
             AmazonPai pai = new AmazonPai(Nation.Japan, pair[1], pair[2], pair[0], null);
             // This pause runs outside the lock, so every call waits at least 500 ms.
