@@ -6,7 +6,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Threading;
 
-namespace Velnefen.Search.Amazon
+namespace MiroLix.Search.Amazon
 {
     internal class MailBox
     {
