@@ -25,7 +25,7 @@ namespace MiroLix.Tests
             }
             finally
             {
-                File.Delete(file);
+                System.IO.File.Delete(file);
             }
         }
 
