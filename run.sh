@@ -1,0 +1,19 @@
+#!/usr/bin/env bash
+# Builds and starts AmazonScraper under Mono (xvfb-run -a when there is no display), with the site
+# stand-in serving the handmade pages in stubs/SitePages through http_proxy, so the program runs
+# without the internet. Set SITE=live to use the real network instead.
+set -euo pipefail
+cd "$(dirname "$0")"
+dotnet build AmazonScraper.sln -c Debug -nologo -v q >/dev/null
+export MONO_IOMAP=all
+bin=src/AmazonScraper/bin/Debug/net48
+if [ "${SITE:-standin}" != live ]; then
+  port=${SITE_PORT:-18080}
+  mono stubs/bin/Debug/net48/stubs.exe stubs/SitePages "$port" 86400 &
+  site=$!
+  trap 'kill $site 2>/dev/null' EXIT
+  export http_proxy=http://127.0.0.1:$port
+fi
+x=""; [ -z "${DISPLAY:-}" ] && x="xvfb-run -a"
+cd "$bin"
+$x mono AmazonScraper.exe "$@"
