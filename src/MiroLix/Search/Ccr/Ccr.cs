@@ -74,7 +74,7 @@ namespace MiroLix.Search.Ccr
     /// <returns>trueなら成功</returns>
     public override bool LoadCategory()
     {
-      HtmlParser.HtmlDocument hdoc = htmldoc.Get(Site, "UTF-8", "");
+      HtmlDocument hdoc = htmldoc.Get(Site, "UTF-8", "");
 
 
       List<SiteCategory> categoryList = new List<SiteCategory>();

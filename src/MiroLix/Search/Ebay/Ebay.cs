@@ -1087,7 +1087,7 @@ namespace MiroLix.Search.Ebay
             var New = cond.Contains(@"new");
             try
             {
-                HtmlDoc browser = new HtmlDoc(timeout: -1);
+                HtmlDoc browser = new HtmlDoc(-1);
                 HtmlDocument doc = browser.Get(url);
                 if ((doc == null) || (doc.DocumentNode == null)) throw new Exception();
                 // The condition panel is found by the English heading text "Condition" on the

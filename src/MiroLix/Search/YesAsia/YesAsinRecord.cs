@@ -38,7 +38,7 @@ namespace MiroLix.Search.YesAsia
       bool _b_ret_ = false;
       string query = _link;
 
-      HtmlParser.HtmlDocument hdoc = htmldoc.Get(query, "UTF-8", "");
+      HtmlDocument hdoc = htmldoc.Get(query, "UTF-8", "");
 
       try
       {

@@ -5,10 +5,8 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Web;
 using System.Xml;
-using MiroLix.Common;
 using MiroLix.Net;
 using MiroLix.Search.HtmlParser;
-using MiroLix.Search.Warehouse;
 
 namespace MiroLix.Search._5Music
 {

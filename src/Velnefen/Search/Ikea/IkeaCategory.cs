@@ -1,7 +1,7 @@
-using Velnefen.Net;
-using Velnefen.Search.HtmlParser;
+using MiroLix.Net;
+using MiroLix.Search.HtmlParser;
 
-namespace Velnefen.Search.Ikea
+namespace MiroLix.Search.Ikea
 {
     class IkeaCategory: Search
     {

@@ -6,10 +6,10 @@ using System.Drawing;
 using System.Linq;
 using System.Collections.Generic;
 
-using Velnefen.Net;
-using Velnefen.Search.HtmlParser;
+using MiroLix.Net;
+using MiroLix.Search.HtmlParser;
 
-namespace Velnefen.Search.Ikea {
+namespace MiroLix.Search.Ikea {
     /// <summary>
     /// IKEAの商品1件を表すレコード。
     /// </summary>

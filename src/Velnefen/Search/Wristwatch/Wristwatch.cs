@@ -5,12 +5,12 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml;
 
-using Velnefen.Search.HtmlParser;
+using MiroLix.Search.HtmlParser;
 using System.Diagnostics;
 using System.Threading.Tasks;
 #endregion
 
-namespace Velnefen.Search.Wristwatch
+namespace MiroLix.Search.Wristwatch
 {
     /// <summary>
     /// Scraper for the watch site: builds a two-level brand and sub-category tree and reads product
