@@ -359,7 +359,7 @@ namespace MiroLix.Search.Ccr
       // twice in the result.
       if (category.SubCategory.Count > 0)
       {
-        foreach (SiteCategory child in category)
+        foreach (SiteCategory child in category.SubCategory)
         {
           System.Diagnostics.Trace.WriteLine(child["url"], child["name"]);
           info_list.AddRange(Scrap(child));

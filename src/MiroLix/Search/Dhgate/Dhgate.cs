@@ -113,7 +113,7 @@ namespace MiroLix.Search.Dhgate
 			// stored and any XML export has run.
 			if (Cateogies.Count == 0) { return false; }
 
-			return base.LoadCategory();
+			return true;
 		}
 
 		/// <summary>
@@ -508,7 +508,7 @@ namespace MiroLix.Search.Dhgate
 
 								foreach (HtmlNode _node in _nodes)
 								{
-									using (DhgateRecord record = new DhgateRecord(_node, this))
+									DhgateRecord record = new DhgateRecord(_node, this);
 									{
 										// A record is kept only when the brief parse and the
 										// detail fetch both succeed.
@@ -577,7 +577,7 @@ namespace MiroLix.Search.Dhgate
 			}
 			#endregion
 
-			return base.Scrap(category);
+			return _list;
 		}
 		#endregion
 	}

@@ -155,11 +155,11 @@ namespace MiroLix.Search.Ebay
         }
 
         /// <summary>
-        /// Only the categories are copied from the other search. Area, Site and Xml keep the US
-        /// defaults, and the query and category URLs stay empty.
+        /// Only the categories are copied from the other search. Area, Site and the URLs follow its
+        /// area (the US site when eBay has none there).
         /// </summary>
         public Ebay(Search search)
-            : this()
+            : this(search.Area)
         {
             //categorylist
             var list = new List<SiteCategory>();
@@ -558,7 +558,7 @@ namespace MiroLix.Search.Ebay
                                              item =>
                                              {
                                                  if (IsStopRequested) return;
-                                                 using (var record = new EbayRecord(this))
+                                                 var record = new EbayRecord(this);
                                                  {
 
                                                      if (record.GetBrief(item))
@@ -1198,7 +1198,7 @@ namespace MiroLix.Search.Ebay
             else if (this.Area == Nation.Italy)
                 hasmd = md.InnerText.Contains("0 risultati");
             else if (this.Area == Nation.Spain)
-                hasmd = md.InnerText.Contains("");
+                hasmd = md.InnerText.Contains("0 resultados");
             return hasmd;
         }
     }

@@ -206,8 +206,8 @@ namespace MiroLix.Search._5Music
         }
         /// <summary>
         /// Looks up CDs by barcode through the site search form. sclass=5 selects barcode search.
-        /// Every hit is loaded and reported through ProgressChanged, but only the last one is
-        /// returned. If there is no hit or the request fails, the returned list holds null.
+        /// Every hit is loaded, reported through ProgressChanged and returned. If there is no hit
+        /// or the request fails, the returned list is empty.
         /// </summary>
         private List<Record> DoJan(Condition cond)
         {
@@ -215,6 +215,7 @@ namespace MiroLix.Search._5Music
             // The x/y fields mimic an image submit button click that the search form sends.
             string value = string.Format("sb=&sclass=5&stxt={0}&x=27&y=6", cond.Keys[0]);
             _5MusicRecord _record = null;
+            List<Record> _list = new List<Record>();
             try
             {
                 var document = htmldoc.Post4Html(ref url1, Site, value, "UTF-8");
@@ -231,6 +232,7 @@ namespace MiroLix.Search._5Music
                         {
                             _record.RefreshDetails();
                             ProgressChanged(0, _record);
+                            _list.Add(_record);
                         }
                     }
                 }
@@ -246,6 +248,7 @@ namespace MiroLix.Search._5Music
                             {
                                 _record.RefreshDetails();
                                 ProgressChanged(0, _record);
+                                _list.Add(_record);
                             }
                         }
                     }
@@ -254,7 +257,7 @@ namespace MiroLix.Search._5Music
             catch (Exception)
             {
             }
-            return new List<Record> { _record };
+            return _list;
         }
         /// <summary>
         /// CondKeys conditions search by catalogue number. Every other status is treated as a

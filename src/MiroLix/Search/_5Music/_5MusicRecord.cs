@@ -68,7 +68,7 @@ namespace MiroLix.Search._5Music
 
         public override bool GetExtendedInfo(out IDictionary<string, string> reference)
         {
-            _info["JAN"] = ID[Code.EAN];
+            if (ID[Code.EAN].Length > 0) _info["JAN"] = ID[Code.EAN];
             return base.GetExtendedInfo(out reference);
         }
 
