@@ -35,9 +35,15 @@ namespace MiroLix.Search.HtmlParser
 
         /// <summary>
         /// 後ろに続く name 要素（兄弟）を、別の要素が来るまで返す。
+        /// 後ろに兄弟要素が無ければ、有る祖先から数える（HtmlAgilityPack は次の &lt;dd&gt; の前で
+        /// &lt;dd&gt; を閉じるので、&lt;dd class="current"&gt; の中の &lt;b&gt; には兄弟が無い）。
         /// </summary>
         public static IEnumerable<HtmlNode> NextSiblingsWithName(this HtmlNode node, string name)
         {
+            while (node.ParentNode != null && !HasNextElement(node))
+            {
+                node = node.ParentNode;
+            }
             for (HtmlNode next = node.NextSibling; next != null; next = next.NextSibling)
             {
                 if (next.NodeType != HtmlNodeType.Element)
@@ -50,6 +56,18 @@ namespace MiroLix.Search.HtmlParser
                 }
                 yield return next;
             }
+        }
+
+        private static bool HasNextElement(HtmlNode node)
+        {
+            for (HtmlNode next = node.NextSibling; next != null; next = next.NextSibling)
+            {
+                if (next.NodeType == HtmlNodeType.Element)
+                {
+                    return true;
+                }
+            }
+            return false;
         }
 
         extension(HtmlNode node)
