@@ -180,7 +180,7 @@ namespace MiroLix.Search.YesAsia
         if (_info.ContainsKey(MiroLix.Net.HtmlDoc.Decode(node_title.InnerText)))
         {
           // 改行コードの変換
-          _info[MiroLix.Net.HtmlDoc.Decode(node_title.InnerText)] = MiroLix.Net.HtmlDoc.Decode(node_content.InnerText).Replace("\n", @"<Brazil>");
+          _info[MiroLix.Net.HtmlDoc.Decode(node_title.InnerText)] = MiroLix.Net.HtmlDoc.Decode(node_content.InnerText).Replace("\n", "<br>");
         }
       }
     }
