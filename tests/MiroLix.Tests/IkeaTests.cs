@@ -63,5 +63,18 @@ namespace MiroLix.Tests
                 Assert.Empty(site.Missing);
             }
         }
+
+        [Fact]
+        public void ProductPageWithoutAnItemNumberStillGivesTheProduct()
+        {
+            using (var site = Site())
+            using (var record = new IkeaRecord("http://www.ikea.com/jp/ja/catalog/products/00114540/"))
+            {
+                Assert.True(record.isValid);
+                Assert.Equal("POÄNG\n()\n", record.Name);
+                Assert.Equal("¥12,990", record.Price);
+                Assert.Empty(site.Missing);
+            }
+        }
     }
 }

@@ -1089,6 +1089,9 @@ namespace MiroLix.Net
         {
             HtmlNode node;
             _inner = null;
+            // A missing parent carries null down (the callers chain GetInner), and HtmlAgilityPack
+            // gives null, not an empty list, when nothing matches.
+            if (parent == null || parent.SelectNodes(inner) == null) return null;
             int count = parent.SelectNodes(inner).Count;
             for (int i = 0; i < count; i++)
             {
