@@ -1,13 +1,16 @@
 namespace MiroLix.Net
 {
-	/// <summary>
-	/// string の拡張メソッド
-	/// </summary>
-	public static class StringExtensions
-	{
-		/// <summary>
-		/// HTML エンコードされた文字列を元に戻す (HtmlDoc.Decode)
-		/// </summary>
-		public static string Decode(this string s) => HtmlDoc.Decode(s);
-	}
+    /// <summary>
+    /// String extensions for scraped text (CcrRecord calls s.Decode()).
+    /// </summary>
+    public static class StringExtensions
+    {
+        /// <summary>
+        /// Same as HtmlDoc.Decode: HTML entities decoded and the result trimmed.
+        /// </summary>
+        public static string Decode(this string html)
+        {
+            return HtmlDoc.Decode(html);
+        }
+    }
 }

@@ -12,7 +12,6 @@ namespace MiroLix.Search.Amazon
 {
     using MiroLix.Net;
     using MiroLix.Diagnostics;
-    using MiroLix.Text;
     using MiroLix.Search;
     using MiroLix.Search.HtmlParser;
 
@@ -453,11 +452,9 @@ namespace MiroLix.Search.Amazon
                     {
                         string rank = rankItem.SelectSingleNode(".//span[@class =\"zg_hrsr_rank\"]").InnerText;
 
-                        // Because "[0-9,]*" can match empty, the first match may be zero-length
-                        // before any digit. The Length check then drops that rank. A comma-grouped
-                        // rank such as "1,234" reaches int.Parse, which with the current culture
-                        // may or may not accept group separators.
-                        Regex regx = new Regex("[0-9,]*");
+                        // The first run of digits, so "#1,234" gives 1234 (the commas are dropped
+                        // before int.Parse).
+                        Regex regx = new Regex("[0-9,]+");
 
                         Match m = regx.Match(rank);
 
@@ -470,7 +467,7 @@ namespace MiroLix.Search.Amazon
                             // Add throws on a duplicate category path, and the catch then abandons
                             // the remaining ranks. That includes calling this twice on the same
                             // record.
-                            _salesRank.Add(categories, int.Parse(m.Value));
+                            _salesRank.Add(categories, int.Parse(m.Value.Replace(",", "")));
                         }
                     }
                 }
@@ -1917,7 +1914,7 @@ namespace MiroLix.Search.Amazon
 
                 // If no matching div exists, foundNodes may be null, and the foreach then throws
                 // into the catch below. That skips the next-page step for this page.
-                IList foundNodes = node.SelectNodes(".//div[@class = \"a-section a-spacing-double-large\"]");
+                var foundNodes = node.SelectNodes(".//div[@class = \"a-section a-spacing-double-large\"]");
 
                 foreach (HtmlNode searchResult in foundNodes)
                 {
