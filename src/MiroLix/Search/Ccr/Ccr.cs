@@ -74,7 +74,7 @@ namespace MiroLix.Search.Ccr
     /// <returns>trueなら成功</returns>
     public override bool LoadCategory()
     {
-      HtmlParser.HtmlDocument hdoc = htmldoc.Get(Site, "UTF-8", "");
+      HtmlDocument hdoc = htmldoc.Get(Site, "UTF-8", "");
 
 
       List<SiteCategory> categoryList = new List<SiteCategory>();
@@ -359,7 +359,7 @@ namespace MiroLix.Search.Ccr
       // twice in the result.
       if (category.SubCategory.Count > 0)
       {
-        foreach (SiteCategory child in category)
+        foreach (SiteCategory child in category.SubCategory)
         {
           System.Diagnostics.Trace.WriteLine(child["url"], child["name"]);
           info_list.AddRange(Scrap(child));
