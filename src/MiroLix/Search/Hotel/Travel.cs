@@ -111,7 +111,7 @@ namespace MiroLix.Search.Hotel
                 string url = (child["url"].Contains("?")) ? string.Format("{0}&page={1}", child["url"], page + 1) : string.Format("{0}?page={1}", child["url"], page + 1);
                 try
                 {
-                    HtmlParser.HtmlDocument doc = htmldoc.Get(url);
+                    HtmlDocument doc = htmldoc.Get(url);
                     if (doc == null || doc.DocumentNode == null)
                         throw new Exception();
                     HtmlNode body = doc.DocumentNode.SelectSingleNode("//html[1]//body[1]");
@@ -160,7 +160,7 @@ namespace MiroLix.Search.Hotel
             List<SiteCategory> _list = new List<SiteCategory>();
             try
             {
-                HtmlParser.HtmlDocument doc = htmldoc.Get("http://4travel.jp/dm_area_top.html");
+                HtmlDocument doc = htmldoc.Get("http://4travel.jp/dm_area_top.html");
                 if (doc == null || doc.DocumentNode == null)
                     throw new Exception();
                 HtmlNode body = doc.DocumentNode.SelectSingleNode("//html[1]//body[1]");
@@ -207,7 +207,7 @@ namespace MiroLix.Search.Hotel
             var _list = new SiteCategories();
             try
             {
-                HtmlParser.HtmlDocument doc = htmldoc.Get(url);
+                HtmlDocument doc = htmldoc.Get(url);
                 if (doc == null || doc.DocumentNode == null)
                     throw new Exception();
                 HtmlNode body = doc.DocumentNode.SelectSingleNode("//html[1]//body[1]");
@@ -248,7 +248,7 @@ namespace MiroLix.Search.Hotel
             var _list = new SiteCategories();
             try
             {
-                HtmlParser.HtmlDocument doc = htmldoc.Get(site["url"]);
+                HtmlDocument doc = htmldoc.Get(site["url"]);
                 if (doc == null || doc.DocumentNode == null)
                     throw new Exception();
                 HtmlNode body = doc.DocumentNode.SelectSingleNode("//html[1]//body[1]");
@@ -293,7 +293,7 @@ namespace MiroLix.Search.Hotel
             List<SiteCategory> list = new List<SiteCategory>();
             try
             {
-                HtmlParser.HtmlDocument doc = htmldoc.Get(site["url"]);
+                HtmlDocument doc = htmldoc.Get(site["url"]);
                 if (doc == null || doc.DocumentNode == null)
                     throw new Exception();
                 HtmlNode body = doc.DocumentNode.SelectSingleNode("//html[1]//body[1]");
@@ -318,7 +318,7 @@ namespace MiroLix.Search.Hotel
             List<SiteCategory> _list = new List<SiteCategory>();
             try
             {
-                HtmlParser.HtmlDocument doc = htmldoc.Get("http://4travel.jp/os_area_top.html");
+                HtmlDocument doc = htmldoc.Get("http://4travel.jp/os_area_top.html");
                 if (doc == null || doc.DocumentNode == null)
                     throw new Exception();
                 HtmlNode body = doc.DocumentNode.SelectSingleNode("//html[1]//body[1]");
@@ -356,7 +356,7 @@ namespace MiroLix.Search.Hotel
             List<SiteCategory> _list = new List<SiteCategory>();
             try
             {
-                HtmlParser.HtmlDocument doc = htmldoc.Get(site["url"]);
+                HtmlDocument doc = htmldoc.Get(site["url"]);
                 if (doc == null || doc.DocumentNode == null)
                     throw new Exception();
                 HtmlNode body = doc.DocumentNode.SelectSingleNode("//html[1]//body[1]");
@@ -395,7 +395,7 @@ namespace MiroLix.Search.Hotel
             cntPerPage = 0;
             try
             {
-                HtmlParser.HtmlDocument doc = htmldoc.Get(page["url"]);
+                HtmlDocument doc = htmldoc.Get(page["url"]);
                 if (doc == null || doc.DocumentNode == null)
                     throw new Exception();
                 HtmlNode body = doc.DocumentNode.SelectSingleNode("//html[1]//body[1]");
@@ -585,7 +585,7 @@ namespace MiroLix.Search.Hotel
                         // Without a map image, the linked map page is fetched. Its address block
                         // is also parsed, which can overwrite the address and access set from the
                         // main page.
-                        HtmlParser.HtmlDocument doc = htmldoc.Get(Engine.Site + nodes3.Attributes["href"].Value);
+                        HtmlDocument doc = htmldoc.Get(Engine.Site + nodes3.Attributes["href"].Value);
                         if (doc == null || doc.DocumentNode == null)
                             throw new Exception();
                         HtmlNode body2 = doc.DocumentNode.SelectSingleNode("//html[1]//body[1]");
@@ -611,7 +611,7 @@ namespace MiroLix.Search.Hotel
             bool flg = false;
             try
             {
-                HtmlParser.HtmlDocument doc = htmldoc.Get(_link);
+                HtmlDocument doc = htmldoc.Get(_link);
                 if (doc == null || doc.DocumentNode == null)
                     throw new Exception();
                 HtmlNode body = doc.DocumentNode.SelectSingleNode("//html[1]//body[1]");
