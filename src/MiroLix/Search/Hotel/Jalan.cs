@@ -518,9 +518,9 @@ namespace MiroLix.Search.Hotel
                     {
                         foreach (HtmlNode node in list)
                         {
-                            // Each record is disposed when its block ends, even after it has been
-                            // added to the list and reported.
-                            using (JalanRecord product = new JalanRecord(this, _area))
+                            // Not disposed: Dispose clears the extended info the returned records
+                            // still export.
+                            JalanRecord product = new JalanRecord(this, _area);
                             {
                                 if (!product.GetBrief(node))
                                 {

@@ -75,6 +75,7 @@ namespace MiroLix.Search.Hotel
                 case JalanArea.HongKong:
                 case JalanArea.BeiJing:
                 case JalanArea.ShangHai:
+                case JalanArea.DaLian:
                 case JalanArea.Guam:
                 case JalanArea.Saipan:
                 case JalanArea.Hawaii:
@@ -207,8 +208,14 @@ namespace MiroLix.Search.Hotel
 
         public override bool GetExtendedInfo(out IDictionary<string, string> reference)
         {
-            _info["Name"] = _name;
-            _info["URL"] = _link;
+            // Only the header's columns (the keys _info was seeded with) are filled, so the row
+            // keeps the header's width and order.
+            foreach (string key in _infomation.Keys.Where(k => _info.ContainsKey(k)))
+            {
+                _info[key] = _infomation[key];
+            }
+            if (_info.ContainsKey("Name")) _info["Name"] = _name;
+            if (_info.ContainsKey("URL")) _info["URL"] = _link;
 
             reference = _info;
             return base.GetExtendedInfo(out reference);
@@ -234,9 +241,9 @@ namespace MiroLix.Search.Hotel
                         throw new Exception();
                     }
                     // Degree strings with four dot-separated parts are taken as they appear in the
-                    // map page script.
+                    // map page script, read from the raw HTML (InnerText leaves script text out).
                     Regex regex = new Regex("lon = String\\(degreeToMilsec\\(\\\"[0-9]*\\.[0-9]*\\.[0-9]*\\.[0-9]*\\\"\\)\\)");
-                    Match m = regex.Match(doc.DocumentNode.InnerText);
+                    Match m = regex.Match(doc.DocumentNode.InnerHtml);
 
                     if (m.Success)
                     {
@@ -244,7 +251,7 @@ namespace MiroLix.Search.Hotel
                     }
 
                     regex = new Regex("lat = String\\(degreeToMilsec\\(\\\"[0-9]*\\.[0-9]*\\.[0-9]*\\.[0-9]*\\\"\\)\\)");
-                    m = regex.Match(doc.DocumentNode.InnerText);
+                    m = regex.Match(doc.DocumentNode.InnerHtml);
 
                     if (m.Success)
                     {
@@ -256,7 +263,7 @@ namespace MiroLix.Search.Hotel
                     if (_lat.Equals(string.Empty) || _lon.Equals(string.Empty))
                     {
                         regex = new Regex("iniPx = [0-9\\.\\-]*");
-                        m = regex.Match(doc.DocumentNode.InnerText);
+                        m = regex.Match(doc.DocumentNode.InnerHtml);
 
                         if (m.Success)
                         {
@@ -264,7 +271,7 @@ namespace MiroLix.Search.Hotel
                         }
 
                         regex = new Regex("iniPy = [0-9\\.\\-]*");
-                        m = regex.Match(doc.DocumentNode.InnerText);
+                        m = regex.Match(doc.DocumentNode.InnerHtml);
 
                         if (m.Success)
                         {

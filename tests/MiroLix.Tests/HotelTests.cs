@@ -1,0 +1,86 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Xml;
+using MiroLix.Net;
+using MiroLix.Search;
+using MiroLix.Search.Hotel;
+using Xunit;
+
+namespace MiroLix.Tests
+{
+    public class HotelTests
+    {
+        private static Stubs.SiteServer Site(string area)
+        {
+            var site = new Stubs.SiteServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", area)).Start();
+            WebRequest.DefaultWebProxy = site.Proxy;
+            HtmlDoc.RetryCntMax = 0;
+            return site;
+        }
+
+        /// <summary>The tree as "level name url" lines, depth first.</summary>
+        private static List<string> Tree(IEnumerable<XmlNode> nodes)
+        {
+            var lines = new List<string>();
+            foreach (XmlElement e in nodes)
+            {
+                lines.Add((e.Name + " " + e.GetAttribute("name") + " " + e.GetAttribute("url")).Trim());
+                lines.AddRange(Tree(e.ChildNodes.Cast<XmlNode>()));
+            }
+            return lines;
+        }
+
+        private const string JalanArea = "http://www.jalan.net/uw/uwp1400/uww1400.do?dateUndecided=1&lrgCd=010200&distCd=01";
+
+        [Fact]
+        public void JalanLoadsDomesticAndOverseasAreas()
+        {
+            using (var site = Site("Jalan"))
+            {
+                var jalan = new Jalan();
+                Assert.True(jalan.LoadCategory());
+                Assert.Equal(new[]
+                {
+                    "L0 日本",
+                    "L1 北海道 http://www.jalan.net/hokkaido/",
+                    "L2 札幌",
+                    "L3 大通 http://www.jalan.net/uw/uwp1400/uww1400.do?dateUndecided=1&lrgCd=010200&distCd=01",
+                    "L2 函館 http://www.jalan.net/uw/uwp1400/uww1400.do?dateUndecided=1&lrgCd=010300&distCd=01",
+                    "L0 海外",
+                    "L1 韓国 http://www.jalan.net/kaigai/korea/",
+                    "L2 ソウル http://www.jalan.net/kaigai/korea/seoul/",
+                }, Tree(jalan.MainCategories));
+                Assert.Empty(site.Missing);
+            }
+        }
+
+        [Fact]
+        public void JalanScrapsAnAreaThroughItsPagingPostAndExportsTheHeader()
+        {
+            using (var site = Site("Jalan"))
+            {
+                var category = new SiteCategory(new XmlDocument(), "L3");
+                category["url"] = JalanArea;
+                var jalan = new Jalan(category);
+                var rows = jalan.Scrap(category).OrderBy(r => r.Name).Select(r =>
+                {
+                    IDictionary<string, string> row;
+                    Assert.True(r.GetExtendedInfo(out row));
+                    Assert.Equal(jalan.RecordColumn, row.Keys.ToList());
+                    return row;
+                }).ToList();
+
+                Assert.Equal(2, rows.Count);
+                Assert.Equal(new[] { "北海道", "札幌", "大通", "300001", "ホテルA", "大通駅徒歩1分", "43.3.41.123", "141.21.11.456", "http://www.jalan.net/yad300001/" },
+                    new[] { "県名", "大エリア", "小エリア", "宿番号", "宿名", "アクセス", "緯度", "経度", "じゃらんURL" }.Select(k => rows[0][k]));
+                Assert.Equal(new[] { "札幌", "", "300002", "ホテルB", "http://www.jalan.net/yad300002/" },
+                    new[] { "大エリア", "小エリア", "宿番号", "宿名", "じゃらんURL" }.Select(k => rows[1][k]));
+                Assert.Contains(site.Requests, r => r.StartsWith("POST " + JalanArea + "&idx=2&"));
+                Assert.Empty(site.Missing);
+            }
+        }
+    }
+}
