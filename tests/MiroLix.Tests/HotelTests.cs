@@ -82,5 +82,51 @@ namespace MiroLix.Tests
                 Assert.Empty(site.Missing);
             }
         }
+        [Fact]
+        public void AgodaLoadsCountryCityAndTheAreasOfTheCitysPost()
+        {
+            using (var site = Site("Agoda"))
+            {
+                var agoda = new Agoda();
+                Assert.True(agoda.LoadCategory());
+                Assert.Equal(new[]
+                {
+                    "L0 Thailand",
+                    "L1 Bangkok http://www.agoda.com/city/bangkok-th.html",
+                    "L2 Silom, Bangkok http://www.agoda.com/city/bangkok-th.html",
+                    "L2 Sukhumvit, Bangkok http://www.agoda.com/city/bangkok-th.html",
+                }, Tree(agoda.MainCategories));
+                Assert.Equal("12", SiteCategory.Get(agoda.MainCategories, "Sukhumvit, Bangkok")["count"]);
+                Assert.Contains("POST http://www.agoda.com/city/bangkok-th.html", site.Requests);
+                Assert.Empty(site.Missing);
+            }
+        }
+
+        [Fact]
+        public void AgodaScrapsAnAreasHotelsAndExportsThem()
+        {
+            using (var site = Site("Agoda"))
+            {
+                var agoda = new Agoda();
+                var area = new SiteCategory(new XmlDocument(), "L2");
+                area["name"] = "Sukhumvit, Bangkok";
+                area["url"] = "http://www.agoda.com/city/bangkok-th.html";
+                var hotel = Assert.Single(agoda.Scrap(area));
+
+                IDictionary<string, string> row;
+                Assert.True(hotel.GetExtendedInfo(out row));
+                Assert.Equal(agoda.RecordColumn, row.Keys.ToList());
+                var expected = new Dictionary<string, string>
+                {
+                    { "continent", "Asia" }, { "country", "Thailand" }, { "area_1", "Bangkok" }, { "Name", "Hotel A" },
+                    { "NameThailand", "โรงแรมเอ" }, { "star_rank", "4.5" }, { "address", "1 Sukhumvit Rd" },
+                    { "longitude", "longitude=100.55" }, { "latitude", "latitude=13.74" },
+                    { "photo1_url", "http://img.agoda.net/a1.jpg" }, { "photo1_description", "Lobby" },
+                    { "ร้านอาหาร", "True" }, { "คาสิโน", "False" }, { "URL", "http://www.agoda.co.th/hotel/a.html" },
+                };
+                Assert.Equal(expected, expected.ToDictionary(kv => kv.Key, kv => row[kv.Key]));
+                Assert.Empty(site.Missing);
+            }
+        }
     }
 }

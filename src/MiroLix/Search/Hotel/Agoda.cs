@@ -393,7 +393,9 @@ namespace MiroLix.Search.Hotel
                             new ParallelOptions { MaxDegreeOfParallelism = MaxDegreeOfParallelism },
                             node =>
                             {
-                                using (AgodaRecord rec = new AgodaRecord(this))
+                                // Not disposed: Dispose clears the photos and extended info the
+                                // returned records still export.
+                                AgodaRecord rec = new AgodaRecord(this);
                                 {
                                     // Details are fetched and the record is reported only when the
                                     // brief part parses.
@@ -434,9 +436,12 @@ namespace MiroLix.Search.Hotel
             {
 
 				HtmlDocument htmlDoc = new HtmlDocument ();
-				// The result page is parsed from HTML already held in the category's "document"
-				// entry; nothing is fetched here.
-				htmlDoc.LoadHtml (page ["document"]);
+				// The result page is parsed from HTML held in the category's "document" entry, or
+				// fetched from its url when there is none (the areas LoadCategory makes carry url only).
+				if (page ["document"].Equals (string.Empty))
+					htmlDoc = htmldoc.Get (url, "UTF-8", "");
+				else
+					htmlDoc.LoadHtml (page ["document"]);
 
                 if (htmlDoc == null || htmlDoc.DocumentNode == null)
                     throw new Exception();
