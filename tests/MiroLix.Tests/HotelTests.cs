@@ -128,5 +128,23 @@ namespace MiroLix.Tests
                 Assert.Empty(site.Missing);
             }
         }
+        [Fact]
+        public void HotelCreateMakesAJalanForTheCategorysAreaAndItsRecordsFillThatHeader()
+        {
+            using (var site = Site("Jalan"))
+            {
+                var category = new SiteCategory(new XmlDocument(), "L2");
+                category["url"] = "http://www.jalan.net/kaigai/china/dalian/";
+                var jalan = Assert.IsType<Jalan>(Hotel.Create("MiroLix.Search.Hotel.Jalan", category));
+                Assert.Equal("国名", jalan.RecordColumn[0]);
+
+                IDictionary<string, string> row;
+                Assert.True(Assert.Single(jalan.Scrap(category)).GetExtendedInfo(out row));
+                Assert.Equal(jalan.RecordColumn, row.Keys.ToList());
+                Assert.Equal(new[] { "中国", "大連", "中山区", "900001", "大連ホテル", "4", "http://www.jalan.net/kaigai/china/dalian/yad900001/" },
+                    new[] { "国名", "大エリア", "小エリア", "宿番号", "宿名", "ホテルランク", "じゃらんURL" }.Select(k => row[k]));
+                Assert.Empty(site.Missing);
+            }
+        }
     }
 }
