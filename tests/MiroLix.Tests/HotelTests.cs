@@ -146,5 +146,62 @@ namespace MiroLix.Tests
                 Assert.Empty(site.Missing);
             }
         }
+        [Fact]
+        public void TravelLoadsDomesticAndOverseasAreasWithTheirKinds()
+        {
+            using (var site = Site("Travel"))
+            {
+                var travel = new Travel();
+                Assert.True(travel.LoadCategory());
+                Assert.Equal(new[]
+                {
+                    "L0 日本",
+                    "L1 北海道 http://4travel.jp/domestic/area/hokkaido/",
+                    "L2 ホテル http://4travel.jp/domestic/area/hokkaido/hotel/",
+                    "L3 札幌 http://4travel.jp/domestic/area/hokkaido/sapporo/hotel/",
+                    "L2 観光 http://4travel.jp/domestic/area/hokkaido/kankospot/",
+                    "L2 グルメ・レストラン http://4travel.jp/domestic/area/hokkaido/restaurant/",
+                    "L0 海外",
+                    "L1 韓国 http://4travel.jp/overseas/area/asia/korea/",
+                    "L2 観光 http://4travel.jp/overseas/area/asia/korea/kankospot/",
+                }, Tree(travel.MainCategories));
+                var kinds = travel.MainCategories.SelectMany(c => c.SelectNodes("L1/L2").Cast<XmlElement>())
+                    .Select(e => e.GetAttribute("type") + ":" + e.GetAttribute("nation"));
+                Assert.Equal(new[] { "hotel:jp", "kankospot:jp", "restaurant:jp", "kankospot:" }, kinds);
+                Assert.Empty(site.Missing);
+            }
+        }
+
+        [Fact]
+        public void TravelScrapsEveryPageOfAHotelList()
+        {
+            using (var site = Site("Travel"))
+            {
+                var category = new SiteCategory(new XmlDocument(), "L3");
+                category["url"] = "http://4travel.jp/domestic/area/hokkaido/sapporo/hotel/";
+                category["type"] = "hotel";
+                category["nation"] = "jp";
+                var travel = new Travel(category);
+                var rows = travel.Scrap(category).OrderBy(r => r.Name).Select(r =>
+                {
+                    IDictionary<string, string> row;
+                    Assert.True(r.GetExtendedInfo(out row));
+                    Assert.Equal(travel.RecordColumn, row.Keys.ToList());
+                    return row;
+                }).ToList();
+
+                Assert.Equal(new[] { "ホテルA", "ホテルB", "ホテルC" }, rows.Select(r => r["name"]));
+                var a = new Dictionary<string, string>
+                {
+                    { "continent", "アジア" }, { "country", "日本" }, { "area_1", "北海道" }, { "area_2", "札幌" },
+                    { "name_en", "Hotel A" }, { "tag1", "ホテル" }, { "photo1", "http://img.4travel.jp/a1.jpg" },
+                    { "address", "札幌市中央区1-1" }, { "access", "札幌駅から徒歩5分" }, { "latitude", "43.06" },
+                    { "longitude", "141.35" }, { "home_page", "http://hotel-a.example/" }, { "URL", "http://4travel.jp/domestic/hotel/10001/" },
+                };
+                Assert.Equal(a, a.ToDictionary(kv => kv.Key, kv => rows[0][kv.Key]));
+                Assert.Equal("札幌市北区2-2", rows[1]["address"]);
+                Assert.Empty(site.Missing);
+            }
+        }
     }
 }

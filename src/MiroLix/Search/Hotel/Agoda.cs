@@ -168,7 +168,7 @@ namespace MiroLix.Search.Hotel
                                         {
                                             cat.AppendChild(subcat);
                                         }
-                                        vg.AppendChild(cat);
+                                        lock (vg) vg.AppendChild(cat);
                                     }
                                 }
                                 );

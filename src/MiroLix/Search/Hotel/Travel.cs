@@ -133,15 +133,16 @@ namespace MiroLix.Search.Hotel
                             // Only categories marked "jp" by the country loader produce Japanese
                             // records. For those records the continent and country are filled in
                             // as fixed values rather than read from the breadcrumb.
-                            using (TravelRecord record = new TravelRecord(this, category["nation"].Equals("jp") ? true : false))
+                            TravelRecord record = new TravelRecord(this, category["nation"].Equals("jp") ? true : false);
                             {
                                 // Detail fetching runs only when the listing item yielded a brief.
-                                // The record is disposed when the using block ends, after it has
-                                // been added and reported.
+                                // The record is not disposed: Dispose clears the fields the
+                                // returned records still export.
                                 if (record.GetBrief(li))
                                 {
                                     record.RefreshDetails();
-                                    reList.Add(record);
+                                    // Pages run in parallel, so adds to the shared list are locked.
+                                    lock (reList) reList.Add(record);
                                     ProgressChanged(new SearchEventArgs() { Product = record });
                                 }
                             }
@@ -186,7 +187,7 @@ namespace MiroLix.Search.Hotel
                             // category.
                             foreach (SiteCategory scat in _LoadCategoryCountry(area))
                                 area.AppendChild(scat);
-                            _list.Add(area);
+                            lock (_list) _list.Add(area);
                         }
                     });
                 }
@@ -342,7 +343,7 @@ namespace MiroLix.Search.Hotel
                             // The continent is stored on each area so it stays known after the
                             // holder node is dropped.
                             scat["continent"] = country["name"];
-                            _list.Add(scat);
+                            lock (_list) _list.Add(scat);
                         }
                     });
                 }
@@ -374,7 +375,7 @@ namespace MiroLix.Search.Hotel
                         area["url"] = Site + li.Attributes["href"].Value;
                         foreach (SiteCategory scat in _LoadCategoryCountry(area))
                             area.AppendChild(scat);
-                        _list.Add(area);
+                        lock (_list) _list.Add(area);
                     });
                 }
             }
