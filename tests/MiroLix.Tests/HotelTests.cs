@@ -203,5 +203,26 @@ namespace MiroLix.Tests
                 Assert.Empty(site.Missing);
             }
         }
+        [Fact]
+        public void ExpediaLoadsJapaneseAndOverseasRegions()
+        {
+            using (var site = Site("Expedia"))
+            {
+                var expedia = new Expedia();
+                Assert.True(expedia.LoadCategory());
+                Assert.Equal(new[]
+                {
+                    "L0 日本",
+                    "L1 関東",
+                    "L2 東京 http://ryokan.expedia.co.jp/avail/13",
+                    "L2 横浜 http://ryokan.expedia.co.jp/avail/14",
+                    "L0 海外",
+                    "L1 アジア",
+                    "L2 韓国",
+                    "L3 ソウル http://www.expedia.co.jp/Hotel-Search?destination=SEL",
+                }, Tree(expedia.MainCategories));
+                Assert.Empty(site.Missing);
+            }
+        }
     }
 }
