@@ -224,5 +224,25 @@ namespace MiroLix.Tests
                 Assert.Empty(site.Missing);
             }
         }
+        [Fact]
+        public void TripadvisorLoadsLocationsAndTurnsAPageWithoutAreasIntoALeaf()
+        {
+            using (var site = Site("Tripadvisor"))
+            {
+                var tripadvisor = new Tripadvisor();
+                Assert.True(tripadvisor.LoadCategory());
+                Assert.Equal(new[]
+                {
+                    "L0 観光スポット http://www.tripadvisor.jp/AllLocations-g1-c1-Attractions-World.html",
+                    "L1 韓国 http://www.tripadvisor.jp/AllLocations-g294196-c1-Attractions-South_Korea.html",
+                    "L2 ソウル http://www.tripadvisor.jp/Attractions-g294197-Activities-Seoul.html",
+                    "L2 釜山 http://www.tripadvisor.jp/Attractions-g297884-Activities-Busan.html",
+                    "L1 シンガポール http://www.tripadvisor.jp/Attractions-g294265-Activities-Singapore.html",
+                }.OrderBy(l => l, StringComparer.Ordinal), Tree(tripadvisor.MainCategories).OrderBy(l => l, StringComparer.Ordinal));
+                Assert.Equal("韓国", SiteCategory.Get(tripadvisor.MainCategories, "釜山")["parent"]);
+                Assert.Equal("42", SiteCategory.Get(tripadvisor.MainCategories, "シンガポール")["count"]);
+                Assert.Empty(site.Missing);
+            }
+        }
     }
 }

@@ -122,7 +122,8 @@ namespace MiroLix.Search.Hotel
                                             base.ProgressChanged(total);
                                     }))
                                         _secondCategory.AppendChild(_thirdCategory);
-                                    _firstCategory.AppendChild(_secondCategory);
+                                    lock (_firstCategory)
+                                        _firstCategory.AppendChild(_secondCategory);
 
                                 });
                             // Parallel workers finish in any order, so the list is locked here and
@@ -335,7 +336,9 @@ namespace MiroLix.Search.Hotel
                     Parallel.ForEach(_body.SelectNodes(".//*[starts-with(@class,\"listing\")]"), new ParallelOptions {MaxDegreeOfParallelism = MaxDegreeOfParallelism},
                         _listing =>
                         {
-                            using (var result = new TripadvisorRecord(this))
+                            // Not disposed: Dispose clears the fields the returned records
+                            // still export.
+                            var result = new TripadvisorRecord(this);
                             {
                                 // Only listings that yield a brief are fetched in detail and
                                 // added; the rest are dropped silently.
