@@ -73,11 +73,12 @@ namespace MiroLix.Tests
                     return row;
                 }).ToList();
 
-                Assert.Equal(2, rows.Count);
+                Assert.Equal(3, rows.Count);
                 Assert.Equal(new[] { "北海道", "札幌", "大通", "300001", "ホテルA", "大通駅徒歩1分", "43.3.41.123", "141.21.11.456", "http://www.jalan.net/yad300001/" },
                     new[] { "県名", "大エリア", "小エリア", "宿番号", "宿名", "アクセス", "緯度", "経度", "じゃらんURL" }.Select(k => rows[0][k]));
                 Assert.Equal(new[] { "札幌", "", "300002", "ホテルB", "http://www.jalan.net/yad300002/" },
                     new[] { "大エリア", "小エリア", "宿番号", "宿名", "じゃらんURL" }.Select(k => rows[1][k]));
+                Assert.Equal(new[] { "300004", "", "" }, new[] { "宿番号", "緯度", "経度" }.Select(k => rows[2][k]));
                 Assert.Contains(site.Requests, r => r.StartsWith("POST " + JalanArea + "&idx=2&"));
                 Assert.Empty(site.Missing);
             }
@@ -111,11 +112,14 @@ namespace MiroLix.Tests
                 var area = new SiteCategory(new XmlDocument(), "L2");
                 area["name"] = "Sukhumvit, Bangkok";
                 area["url"] = "http://www.agoda.com/city/bangkok-th.html";
-                var hotel = Assert.Single(agoda.Scrap(area));
-
-                IDictionary<string, string> row;
-                Assert.True(hotel.GetExtendedInfo(out row));
-                Assert.Equal(agoda.RecordColumn, row.Keys.ToList());
+                var rows = agoda.Scrap(area).OrderBy(r => r.Name).Select(r =>
+                {
+                    IDictionary<string, string> info;
+                    Assert.True(r.GetExtendedInfo(out info));
+                    Assert.Equal(agoda.RecordColumn, info.Keys.ToList());
+                    return info;
+                }).ToList();
+                var row = rows[0];
                 var expected = new Dictionary<string, string>
                 {
                     { "continent", "Asia" }, { "country", "Thailand" }, { "area_1", "Bangkok" }, { "Name", "Hotel A" },
@@ -125,7 +129,9 @@ namespace MiroLix.Tests
                     { "ร้านอาหาร", "True" }, { "คาสิโน", "False" }, { "URL", "http://www.agoda.co.th/hotel/a.html" },
                 };
                 Assert.Equal(expected, expected.ToDictionary(kv => kv.Key, kv => row[kv.Key]));
-                Assert.Empty(site.Missing);
+                // Hotel B's page is missing: its row still comes out, with the list's name only.
+                Assert.Equal(new[] { "Hotel B", "", "http://www.agoda.co.th/hotel/b.html" }, new[] { "Name", "NameThailand", "URL" }.Select(k => rows[1][k]));
+                Assert.Equal(new[] { "GET http://www.agoda.co.th/hotel/b.html" }, site.Missing);
             }
         }
         [Fact]

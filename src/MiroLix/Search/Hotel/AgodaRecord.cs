@@ -404,9 +404,8 @@ namespace MiroLix.Search.Hotel
         {
             _info["URL"] = _link;
             _info["Name"] = _name;
-            // Needs RefreshDetails to have stored a name for CurrentArea. A missing key throws
-            // KeyNotFoundException.
-            _info["Name" + CurrentArea] = _nameDic[CurrentArea];
+            // Empty when RefreshDetails stored no name for CurrentArea (page not read).
+            _info["Name" + CurrentArea] = _nameDic.ContainsKey(CurrentArea) ? _nameDic[CurrentArea] : "";
  
             _info["continent"] = _continent;
             _info["country"] = _country;

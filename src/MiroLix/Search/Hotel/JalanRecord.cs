@@ -227,9 +227,9 @@ namespace MiroLix.Search.Hotel
 
             try
             {
-                // The path starts at the document root, so it finds the first MAP image in the
-                // whole page, not only inside this node.
-                HtmlNode img = node.SelectSingleNode("//img[@alt =\"MAP\"]");
+                // The MAP image inside this hotel's block only; a hotel without one keeps no
+                // coordinates.
+                HtmlNode img = node.SelectSingleNode(".//img[@alt =\"MAP\"]");
                 if (img != null)
                 {
                     HtmlNode hn = img.ParentNode;
