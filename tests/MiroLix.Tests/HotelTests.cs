@@ -126,6 +126,7 @@ namespace MiroLix.Tests
                     { "NameThailand", "โรงแรมเอ" }, { "star_rank", "4.5" }, { "address", "1 Sukhumvit Rd" },
                     { "longitude", "longitude=100.55" }, { "latitude", "latitude=13.74" },
                     { "photo1_url", "http://img.agoda.net/a1.jpg" }, { "photo1_description", "Lobby" },
+                    { "photo2_url", "http://img.agoda.net/a2.jpg" }, { "photo2_description", "" },
                     { "ร้านอาหาร", "True" }, { "คาสิโน", "False" }, { "URL", "http://www.agoda.co.th/hotel/a.html" },
                 };
                 Assert.Equal(expected, expected.ToDictionary(kv => kv.Key, kv => row[kv.Key]));

@@ -27,7 +27,7 @@ namespace MiroLix.Search.Hotel
         private String _lon = String.Empty; 
         private String _lat = String.Empty;
         /// <summary>
-        /// Photo captions. One is added per photo only when a title or a strong caption is found.
+        /// Photo captions, one per photo: the title, else the strong caption, else empty.
         /// </summary>
         private List<String> _imageDesc = new List<String>();
 
@@ -160,10 +160,8 @@ namespace MiroLix.Search.Hotel
                             else
                             {
                                  HtmlNode strong = image.SelectSingleNode(".//strong");
-                                if (strong != null)
-                                {
-                                    _imageDesc.Add(HtmlDoc.Decode(strong.InnerText));
-                                }
+                                // An empty caption keeps the captions in step with the photos.
+                                _imageDesc.Add(strong != null ? HtmlDoc.Decode(strong.InnerText) : "");
                             }
                         }
                     }
