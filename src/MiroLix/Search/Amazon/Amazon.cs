@@ -1547,8 +1547,8 @@ namespace MiroLix.Search.Amazon
 
         /// <summary>
         /// Collects leaves first, then either scrapes them in parallel (sync) or waits for the jobs
-        /// already queued on the pool (async). In async mode the returned list stays empty, and
-        /// records arrive through ProgressChanged.
+        /// on the pool (async: category leaves are queued while listing, bestseller pages here).
+        /// In async mode the returned list stays empty, and records arrive through ProgressChanged.
         /// </summary>
         List<Record> ScrapSub(SiteCategory category, bool briefOnly, bool async = true)
         {
@@ -1580,7 +1580,6 @@ namespace MiroLix.Search.Amazon
                 }
                 else
                 {
-                    // Bestseller pages are queued here; category leaves were queued while listing.
                     if (category["feature"].Equals("true"))
                     {
                         foreach (SiteCategory item in list)
