@@ -21,10 +21,10 @@ namespace MiroLix.Tests
         {
             return Environment.GetEnvironmentVariable("MIROLIX_DB_" + name) ?? fallback;
         }
-        static readonly string Host = Env("HOST", "127.0.0.1"), Port = Env("PORT", "3306"),
+        internal static readonly string Host = Env("HOST", "127.0.0.1"), Port = Env("PORT", "3306"),
             User = Env("USER", "mirolix"), Password = Env("PASSWORD", "mirolix"), Database = Env("NAME", "mirolix_test");
 
-        static DataTable Sql(string sql)
+        internal static DataTable Sql(string sql)
         {
             var builder = new MySqlConnectionStringBuilder { Server = Host, Port = uint.Parse(Port), UserID = User, Password = Password, Database = Database };
             using (var connection = new MySqlConnection(builder.ConnectionString))
@@ -35,7 +35,7 @@ namespace MiroLix.Tests
             }
         }
 
-        static ConnectorView Connect(Control parent, string port, string database)
+        internal static ConnectorView Connect(Control parent, string port, string database)
         {
             var view = (ConnectorView)parent.Controls.Find("connectorView1", true)[0];
             ((TextBox)view.Controls.Find("txtHost", true)[0]).Text = Host;
@@ -44,7 +44,8 @@ namespace MiroLix.Tests
             ((TextBox)view.Controls.Find("txtPassword", true)[0]).Text = Password;
             ((TextBox)view.Controls.Find("txtDatabase", true)[0]).Text = database;
             parent.CreateControl();
-            ((Button)view.Controls.Find("btnConnect", true)[0]).PerformClick();
+            // OnClick, not PerformClick: the panel may sit in a window that is not shown.
+            typeof(Button).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(view.Controls.Find("btnConnect", true)[0], new object[] { EventArgs.Empty });
             return view;
         }
 
