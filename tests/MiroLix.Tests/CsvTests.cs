@@ -18,7 +18,7 @@ namespace MiroLix.Tests
                 foreach (var row in rows)
                     csv.Add(row, null, false);
 
-                var back = new CSV(file, new[] { "\t", "," }, "Shift_JIS");
+                var back = new CSV(file, new[] { "\t", "," }, "UTF-8");
                 Assert.Equal(rows, back.ToArray());
                 Assert.Equal(2, back.ColCount);
                 Assert.Empty(new CSV(file + ".none", ",", "Shift_JIS"));

@@ -21,7 +21,8 @@ namespace MiroLix.IO
     /// <summary>
     /// CSV の行（string[]）を保持する。
     /// 読み込み：new CSV(path, 区切り, エンコード)。ファイルが無いときは行なし（例外なし）。
-    /// 書き出し：new CSV(列数, 行数, path, true) は Add のたびに 1 行をファイルへ追記する。
+    /// 書き出し：new CSV(列数, 行数, path, true) は Add のたびに 1 行をファイルへ追記する（既定 UTF-8、BOM なし）。
+    /// 複数スレッドから Add してよい。
     /// flush(エンコード) は保持している全行でファイルを書き直す。
     /// </summary>
     public class CSV : IEnumerable<string[]>
@@ -32,7 +33,7 @@ namespace MiroLix.IO
         private readonly string _separator = ",";
         private readonly bool _writeThrough;
         private int _cols;
-        private Encoding _encoding = Encoding.GetEncoding("Shift_JIS");
+        private Encoding _encoding = new UTF8Encoding(false);
 
         /// <summary>
         /// ファイルを読み込む
@@ -135,7 +136,7 @@ namespace MiroLix.IO
             }
             for (int i = 0; i < rows; i++)
             {
-                Add(Enumerable.Repeat(string.Empty, cols).ToArray());
+                Add(new string[0]);
             }
         }
 
@@ -179,11 +180,15 @@ namespace MiroLix.IO
         /// <summary>
         /// 行を足す。書き出し先があり writeThrough なら、その行をファイルへ追記する。
         /// </summary>
-        /// <param name="row">行</param>
+        /// <param name="row">行（列数より短い行は空欄で埋める。null の値は空欄）</param>
         /// <param name="encoding">追記のエンコード（null なら CSV のエンコード）</param>
         /// <param name="quoteAll">true ならすべての値を「"」で囲んで書く</param>
         public void Add(string[] row, Encoding encoding = null, bool quoteAll = false)
         {
+            if (row.Length < _cols)
+            {
+                row = row.Concat(Enumerable.Repeat(string.Empty, _cols - row.Length)).ToArray();
+            }
             lock (_lock)
             {
                 _rows.Add(row);

@@ -20,5 +20,16 @@ namespace MiroLix.IO
                 return dialog.ShowDialog() == DialogResult.OK ? dialog.FileName : string.Empty;
             }
         }
+
+        /// <summary>
+        /// Asks for a file to save to; gives its path, or "" when cancelled.
+        /// </summary>
+        public static string SetSave()
+        {
+            using (SaveFileDialog dialog = new SaveFileDialog())
+            {
+                return dialog.ShowDialog() == DialogResult.OK ? dialog.FileName : string.Empty;
+            }
+        }
     }
 }

@@ -14,19 +14,19 @@ using System.IO;
 using System.Xml;
 using System.Security.AccessControl;
 
-using Velnefen.Search.AmazonPai;
-using Velnefen.Search.Amazon;
-using Velnefen.Jobs;
-using Velnefen.IO;
+using MiroLix.Search.AmazonPai;
+using MiroLix.Search.Amazon;
+using MiroLix.Jobs;
+using MiroLix.IO;
 
-namespace Velnefen.Search.Amazon
+namespace MiroLix.Search.Amazon
 {
-    using AmazonPai = Velnefen.Search.AmazonPai.AmazonPai;
+    using AmazonPai = MiroLix.Search.AmazonPai.AmazonPai;
 
     public class ProductAdv : UserControl
     {
         private static string Version = "1.0.0";
-        private static string TempPath = Path.GetTempPath() + @"ProductAdvertising\";
+        private static string TempPath = Path.Combine(Path.GetTempPath(), "ProductAdvertising");
         private const string _mySecKey = "ENCRYPTION_KEY_PLACEHOLDER";
         private int _MaxAccountNumber = 20;
         /// <summary>
@@ -51,7 +51,7 @@ namespace Velnefen.Search.Amazon
 
             // When the accounts file in the working directory cannot be written, the accounts file
             // moves to a folder under the temp path, which is created if needed.
-            FileSystemAccessRule rule = Velnefen.IO.AccessPermission.GetCurrentAccessRule(_paapiFile);
+            FileSystemAccessRule rule = MiroLix.IO.AccessPermission.GetCurrentAccessRule(_paapiFile);
             if (!rule.FileSystemRights.HasFlag(FileSystemRights.WriteData))
             {
                 if (!Directory.Exists(TempPath))
@@ -59,7 +59,7 @@ namespace Velnefen.Search.Amazon
                     Directory.CreateDirectory(TempPath);
                 }
 
-                _paapiFile = TempPath + @"accounts.bin";
+                _paapiFile = Path.Combine(TempPath, "accounts.bin");
             }
         }
 
@@ -102,7 +102,7 @@ namespace Velnefen.Search.Amazon
             _addPaApiForm.ShowDialog();
         }
 
-        string _paapiFile = System.IO.Directory.GetCurrentDirectory() + @"\accounts.bin";
+        string _paapiFile = Path.Combine(System.IO.Directory.GetCurrentDirectory(), "accounts.bin");
 
         List<byte[]> _accountInfos = new List<byte[]>();
         /// <summary>
@@ -174,6 +174,8 @@ namespace Velnefen.Search.Amazon
             Application.DoEvents();
             listAmazonAccount.Items.Clear();
 
+            // Removing inside the loop would shift the indexes the other iterations read.
+            List<byte[]> invalid = new List<byte[]>();
             Parallel.For(0, Math.Min(_accountInfos.Count, _MaxAccountNumber),
             delegate(int i)
             {
@@ -186,7 +188,7 @@ namespace Velnefen.Search.Amazon
                         access.Length == 0 || secretaccess.Length == 0 ||
                         !_dic.ContainsKey(area))
                     {
-                        _accountInfos.Remove(_accountInfos[i]);
+                        lock (invalid) invalid.Add(_accountInfos[i]);
                         return;
                     }
 
@@ -199,13 +201,14 @@ namespace Velnefen.Search.Amazon
                     }
                     else
                     {
-                        _accountInfos.Remove(_accountInfos[i]);
+                        lock (invalid) invalid.Add(_accountInfos[i]);
                     }
                 }
                 catch
                 {
                 }
             });
+            _accountInfos.RemoveAll(invalid.Contains);
 
             if (orgCount != _accountInfos.Count)
             {
@@ -338,7 +341,7 @@ namespace Velnefen.Search.Amazon
                 xd.XmlResolver = null;
                 // The key, salt, hash name, iteration count, IV and key size must match the ones
                 // CreateNewAccountInfo uses, or no stored record can be read back.
-                string document = Velnefen.Security.Encryption.AESEncryption.Decrypt(buffer, _mySecKey, "SALT_PLACEHOLDER", "SHA1", 2, "IV_PLACEHOLDER_17", 256);
+                string document = MiroLix.Security.Encryption.AESEncryption.Decrypt(buffer, _mySecKey, "SALT_PLACEHOLDER", "SHA1", 2, "IV_PLACEHOLDER_17", 256);
 
                 xd.Load(new MemoryStream(Encoding.UTF8.GetBytes(document)));
 
@@ -401,13 +404,13 @@ namespace Velnefen.Search.Amazon
 
             xw.Close();
 
-            byte[] e = Velnefen.Security.Encryption.AESEncryption.Encrypt(Encoding.UTF8.GetString(document.ToArray()), _mySecKey, "SALT_PLACEHOLDER", "SHA1", 2, "IV_PLACEHOLDER_17", 256);
+            byte[] e = MiroLix.Security.Encryption.AESEncryption.Encrypt(Encoding.UTF8.GetString(document.ToArray()), _mySecKey, "SALT_PLACEHOLDER", "SHA1", 2, "IV_PLACEHOLDER_17", 256);
 
             return e;
         }
         private void btnInput_Click(object sender, EventArgs e)
         {
-            string file = Velnefen.IO.File.SetOpen(@"input.csv", "CSVファイル(*.CSV)|*.csv|INIファイル(*.ini)|*.ini|すべてのファイル(*.*)|*.*");
+            string file = MiroLix.IO.File.SetOpen(@"input.csv", "CSVファイル(*.CSV)|*.csv|INIファイル(*.ini)|*.ini|すべてのファイル(*.*)|*.*");
 
             if(file.Length > 0)
                 lblInputFile.Text = file;
@@ -417,7 +420,7 @@ namespace Velnefen.Search.Amazon
 
         private void btnOutput_Click(object sender, EventArgs e)
         {
-            string file = Velnefen.IO.File.SetSave();
+            string file = MiroLix.IO.File.SetSave();
 
             if(file.Length > 0)
                 lblOutputFile.Text = file;
@@ -591,7 +594,7 @@ namespace Velnefen.Search.Amazon
 
                 if (r.ID.Values.Contains(input[0]))
                 {
-                    output.Add(input, r);
+                    lock (output) output.Add(input, r);
                     bResult = true;
                 }
             }
@@ -638,14 +641,14 @@ namespace Velnefen.Search.Amazon
 
                         Condition condition = new Condition()
                         {
-                            ASin = input.Row(_row)[0],
+                            ASIN = input.Row(_row)[0],
                         };
 
                         List<Record> result = search.Do(condition);
 
                         if (!(result.Count > 0 && ChkAsin(input.Row(_row), ref output, result)))
                         {
-                            failList.Add(input.Row(_row));
+                            lock (failList) failList.Add(input.Row(_row));
                         }
                         else
                         {
@@ -654,7 +657,7 @@ namespace Velnefen.Search.Amazon
                     }
                     catch (Exception e)
                     {
-                        failList.Add(input.Row(_row));
+                        lock (failList) failList.Add(input.Row(_row));
                     }
                 });
 
@@ -681,14 +684,14 @@ namespace Velnefen.Search.Amazon
 
                                 Condition condition = new Condition()
                                 {
-                                    ASin = item[0],
+                                    ASIN = item[0],
                                 };
 
                                 List<Record> result = search.Do(condition);
 
                                 if (!(result.Count > 0 && ChkAsin(item, ref output, result)))
                                 {
-                                    failList2.Add(item);
+                                    lock (failList2) failList2.Add(item);
                                 }
                                 else
                                 {
@@ -697,7 +700,7 @@ namespace Velnefen.Search.Amazon
                             }
                             catch (Exception e)
                             {
-                                failList2.Add(item);
+                                lock (failList2) failList2.Add(item);
                             }
                         });
                     }
@@ -759,9 +762,9 @@ namespace Velnefen.Search.Amazon
                             reponse(1.0 * o);
                     });
 
-                    _failListArray.Add(tmpList);
+                    lock (_failListArray) _failListArray.Add(tmpList);
 
-                    _ResultArray.Add(_search.Area, tmp);
+                    lock (_ResultArray) _ResultArray.Add(_search.Area, tmp);
                 });
 
                 // Union works on array references, so a row is a single key only when every nation
@@ -911,7 +914,7 @@ namespace Velnefen.Search.Amazon
                 return;
             }
 
-            Velnefen.IO.CSV test = new Velnefen.IO.CSV(_argument.input, new string[] { "\t", "," }, "Shift_JIS");
+            MiroLix.IO.CSV test = new MiroLix.IO.CSV(_argument.input, new string[] { "\t", "," }, "Shift_JIS");
 
             if (test.ColCount != 1)
             {
