@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Text;
+using System.Windows.Forms;
+using MiroLix.Net;
+using MiroLix.Search.Amazon;
+using Xunit;
+
+namespace MiroLix.Tests
+{
+    public class ProductAdvTests
+    {
+        const string Key = "AKIDTEST", Secret = "test-secret", Tag = "tag-22";
+
+        static T Find<T>(Control parent, string name) where T : Control
+        {
+            return (T)parent.Controls.Find(name, true)[0];
+        }
+
+        [Fact]
+        public void AddAnAccountThenExtractThreeAsinsToCsv()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "ProductAdvTests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string cwd = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(dir);
+            var items = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "PaApi", "items.txt");
+            using (var server = new Stubs.PaApiServer(items, Key, Secret).Start())
+            using (var host = new Form())
+            using (var timer = new Timer { Interval = 100 })
+            {
+                WebRequest.DefaultWebProxy = server.Proxy;
+                HtmlDoc.RetryCntMax = 0;
+                System.IO.File.WriteAllLines("input.csv", new[] { "B000000001", "B000000002", "B000000003" });
+                string output = Path.Combine(dir, "output.csv");
+                try
+                {
+                    var adv = new ProductAdv { Dock = DockStyle.Fill, Enable2Export = true };
+                    host.Controls.Add(adv);
+                    var dialog = (AddPaApiForm)typeof(ProductAdv).GetField("_addPaApiForm", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(adv);
+                    string refused = null, done = null;
+                    int accounts = -1;
+                    DateTime until = DateTime.Now.AddSeconds(90);
+
+                    // Plays the user: fills the dialog (a wrong secret first, then the right one) and
+                    // closes the message boxes; the "Notice" box after the extract ends the run.
+                    timer.Tick += (s, e) =>
+                    {
+                        if (DateTime.Now > until || (done != null && Application.OpenForms.Count == 1)) host.Close();
+                        foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                        {
+                            if (f == dialog && f.Visible)
+                            {
+                                Find<TextBox>(dialog, "txtAccountId").Text = Tag;
+                                Find<TextBox>(dialog, "txtAccessKeyId").Text = Key;
+                                Find<TextBox>(dialog, "txtSecretAccessKey").Text = refused == null ? "wrong" : Secret;
+                                Find<Button>(dialog, "btnOk").PerformClick();
+                                if (refused == null) refused = dialog.Visible + " " + dialog.GotValidId + " " + Find<Label>(dialog, "lblStatus").Text;
+                            }
+                            else if (f != host && f != dialog && f.Visible)
+                            {
+                                f.Close();
+                                if (f.Text == "Notice") done = f.Text;
+                            }
+                        }
+                    };
+                    host.Shown += (s, e) => host.BeginInvoke((Action)(() =>
+                    {
+                        timer.Start();
+                        Find<Button>(adv, "btnAdd").PerformClick();
+                        accounts = Find<ListView>(adv, "listAmazonAccount").Items.Count;
+                        Find<Label>(adv, "lblInputFile").Text = Path.Combine(dir, "input.csv");
+                        Find<Label>(adv, "lblOutputFile").Text = output;
+                        typeof(ProductAdv).GetMethod("enableExtractButton", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(adv, null);
+                        Find<Button>(adv, "btnExtract").PerformClick();
+                    }));
+                    Application.Run(host);
+
+                    Assert.Equal("True False The Product Advertising API refused this account.", refused);
+                    Assert.Equal(1, accounts);
+                    Assert.True(new FileInfo(Path.Combine(dir, "accounts.bin")).Length > 4);
+                    Assert.Equal("Notice", done);
+                    var rows = System.IO.File.ReadAllLines(output, Encoding.GetEncoding("Shift_JIS"));
+                    Assert.StartsWith("Inputted Code,ASIN,Title,LowestNewPrice(Japan)", rows[0]);
+                    Assert.Equal(new[]
+                    {
+                        "B000000001,B000000001,Red Shoe,1999.00(JPY),,12,1999.00(USD),,12,1999.00(GBP),,12,1999.00(EUR),,12," +
+                        "http://www.amazon.co.jp/dp/B000000001,http://www.amazon.com/dp/B000000001,http://www.amazon.co.uk/dp/B000000001,http://www.amazon.de/dp/B000000001",
+                        "B000000002,B000000002,Blue Shoe,",
+                        "B000000003,B000000003,Green Hat,",
+                    }, rows.Skip(1).OrderBy(r => r).Select((r, i) => i == 0 ? r : r.Substring(0, r.IndexOf(',', 22) + 1)));
+                }
+                finally
+                {
+                    Directory.SetCurrentDirectory(cwd);
+                    Directory.Delete(dir, true);
+                }
+            }
+        }
+    }
+}
