@@ -111,7 +111,7 @@ namespace MiroLix.Search.Hotel
                 string url = (child["url"].Contains("?")) ? string.Format("{0}&page={1}", child["url"], page + 1) : string.Format("{0}?page={1}", child["url"], page + 1);
                 try
                 {
-                    HtmlParser.HtmlDocument doc = htmldoc.Get(url);
+                    HtmlDocument doc = htmldoc.Get(url);
                     if (doc == null || doc.DocumentNode == null)
                         throw new Exception();
                     HtmlNode body = doc.DocumentNode.SelectSingleNode("//html[1]//body[1]");
@@ -133,15 +133,16 @@ namespace MiroLix.Search.Hotel
                             // Only categories marked "jp" by the country loader produce Japanese
                             // records. For those records the continent and country are filled in
                             // as fixed values rather than read from the breadcrumb.
-                            using (TravelRecord record = new TravelRecord(this, category["nation"].Equals("jp") ? true : false))
+                            TravelRecord record = new TravelRecord(this, category["nation"].Equals("jp") ? true : false);
                             {
                                 // Detail fetching runs only when the listing item yielded a brief.
-                                // The record is disposed when the using block ends, after it has
-                                // been added and reported.
+                                // The record is not disposed: Dispose clears the fields the
+                                // returned records still export.
                                 if (record.GetBrief(li))
                                 {
                                     record.RefreshDetails();
-                                    reList.Add(record);
+                                    // Pages run in parallel, so adds to the shared list are locked.
+                                    lock (reList) reList.Add(record);
                                     ProgressChanged(new SearchEventArgs() { Product = record });
                                 }
                             }
@@ -160,7 +161,7 @@ namespace MiroLix.Search.Hotel
             List<SiteCategory> _list = new List<SiteCategory>();
             try
             {
-                HtmlParser.HtmlDocument doc = htmldoc.Get("http://4travel.jp/dm_area_top.html");
+                HtmlDocument doc = htmldoc.Get("http://4travel.jp/dm_area_top.html");
                 if (doc == null || doc.DocumentNode == null)
                     throw new Exception();
                 HtmlNode body = doc.DocumentNode.SelectSingleNode("//html[1]//body[1]");
@@ -186,7 +187,7 @@ namespace MiroLix.Search.Hotel
                             // category.
                             foreach (SiteCategory scat in _LoadCategoryCountry(area))
                                 area.AppendChild(scat);
-                            _list.Add(area);
+                            lock (_list) _list.Add(area);
                         }
                     });
                 }
@@ -207,7 +208,7 @@ namespace MiroLix.Search.Hotel
             var _list = new SiteCategories();
             try
             {
-                HtmlParser.HtmlDocument doc = htmldoc.Get(url);
+                HtmlDocument doc = htmldoc.Get(url);
                 if (doc == null || doc.DocumentNode == null)
                     throw new Exception();
                 HtmlNode body = doc.DocumentNode.SelectSingleNode("//html[1]//body[1]");
@@ -248,7 +249,7 @@ namespace MiroLix.Search.Hotel
             var _list = new SiteCategories();
             try
             {
-                HtmlParser.HtmlDocument doc = htmldoc.Get(site["url"]);
+                HtmlDocument doc = htmldoc.Get(site["url"]);
                 if (doc == null || doc.DocumentNode == null)
                     throw new Exception();
                 HtmlNode body = doc.DocumentNode.SelectSingleNode("//html[1]//body[1]");
@@ -293,7 +294,7 @@ namespace MiroLix.Search.Hotel
             List<SiteCategory> list = new List<SiteCategory>();
             try
             {
-                HtmlParser.HtmlDocument doc = htmldoc.Get(site["url"]);
+                HtmlDocument doc = htmldoc.Get(site["url"]);
                 if (doc == null || doc.DocumentNode == null)
                     throw new Exception();
                 HtmlNode body = doc.DocumentNode.SelectSingleNode("//html[1]//body[1]");
@@ -318,7 +319,7 @@ namespace MiroLix.Search.Hotel
             List<SiteCategory> _list = new List<SiteCategory>();
             try
             {
-                HtmlParser.HtmlDocument doc = htmldoc.Get("http://4travel.jp/os_area_top.html");
+                HtmlDocument doc = htmldoc.Get("http://4travel.jp/os_area_top.html");
                 if (doc == null || doc.DocumentNode == null)
                     throw new Exception();
                 HtmlNode body = doc.DocumentNode.SelectSingleNode("//html[1]//body[1]");
@@ -342,7 +343,7 @@ namespace MiroLix.Search.Hotel
                             // The continent is stored on each area so it stays known after the
                             // holder node is dropped.
                             scat["continent"] = country["name"];
-                            _list.Add(scat);
+                            lock (_list) _list.Add(scat);
                         }
                     });
                 }
@@ -356,7 +357,7 @@ namespace MiroLix.Search.Hotel
             List<SiteCategory> _list = new List<SiteCategory>();
             try
             {
-                HtmlParser.HtmlDocument doc = htmldoc.Get(site["url"]);
+                HtmlDocument doc = htmldoc.Get(site["url"]);
                 if (doc == null || doc.DocumentNode == null)
                     throw new Exception();
                 HtmlNode body = doc.DocumentNode.SelectSingleNode("//html[1]//body[1]");
@@ -374,7 +375,7 @@ namespace MiroLix.Search.Hotel
                         area["url"] = Site + li.Attributes["href"].Value;
                         foreach (SiteCategory scat in _LoadCategoryCountry(area))
                             area.AppendChild(scat);
-                        _list.Add(area);
+                        lock (_list) _list.Add(area);
                     });
                 }
             }
@@ -395,7 +396,7 @@ namespace MiroLix.Search.Hotel
             cntPerPage = 0;
             try
             {
-                HtmlParser.HtmlDocument doc = htmldoc.Get(page["url"]);
+                HtmlDocument doc = htmldoc.Get(page["url"]);
                 if (doc == null || doc.DocumentNode == null)
                     throw new Exception();
                 HtmlNode body = doc.DocumentNode.SelectSingleNode("//html[1]//body[1]");
@@ -585,7 +586,7 @@ namespace MiroLix.Search.Hotel
                         // Without a map image, the linked map page is fetched. Its address block
                         // is also parsed, which can overwrite the address and access set from the
                         // main page.
-                        HtmlParser.HtmlDocument doc = htmldoc.Get(Engine.Site + nodes3.Attributes["href"].Value);
+                        HtmlDocument doc = htmldoc.Get(Engine.Site + nodes3.Attributes["href"].Value);
                         if (doc == null || doc.DocumentNode == null)
                             throw new Exception();
                         HtmlNode body2 = doc.DocumentNode.SelectSingleNode("//html[1]//body[1]");
@@ -611,7 +612,7 @@ namespace MiroLix.Search.Hotel
             bool flg = false;
             try
             {
-                HtmlParser.HtmlDocument doc = htmldoc.Get(_link);
+                HtmlDocument doc = htmldoc.Get(_link);
                 if (doc == null || doc.DocumentNode == null)
                     throw new Exception();
                 HtmlNode body = doc.DocumentNode.SelectSingleNode("//html[1]//body[1]");
