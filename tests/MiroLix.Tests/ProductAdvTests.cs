@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using MiroLix.Net;
 using MiroLix.Search.Amazon;
@@ -31,7 +32,7 @@ namespace MiroLix.Tests
             var items = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "PaApi", "items.txt");
             using (var server = new Stubs.PaApiServer(items, Key, Secret).Start())
             using (var host = new Form())
-            using (var timer = new Timer { Interval = 100 })
+            using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
             {
                 WebRequest.DefaultWebProxy = server.Proxy;
                 HtmlDoc.RetryCntMax = 0;
@@ -43,6 +44,9 @@ namespace MiroLix.Tests
                     host.Controls.Add(adv);
                     var dialog = (AddPaApiForm)typeof(ProductAdv).GetField("_addPaApiForm", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(adv);
                     string refused = null, done = null;
+                    var seen = new List<string>();
+                    ThreadExceptionEventHandler onError = (s, e) => seen.Add(e.Exception.ToString());
+                    Application.ThreadException += onError;
                     int accounts = -1;
                     DateTime until = DateTime.Now.AddSeconds(90);
 
@@ -63,6 +67,7 @@ namespace MiroLix.Tests
                             }
                             else if (f != host && f != dialog && f.Visible)
                             {
+                                seen.Add(f.Text);
                                 f.Close();
                                 if (f.Text == "Notice") done = f.Text;
                             }
@@ -79,11 +84,12 @@ namespace MiroLix.Tests
                         Find<Button>(adv, "btnExtract").PerformClick();
                     }));
                     Application.Run(host);
+                    Application.ThreadException -= onError;
 
                     Assert.Equal("True False The Product Advertising API refused this account.", refused);
                     Assert.Equal(1, accounts);
                     Assert.True(new FileInfo(Path.Combine(dir, "accounts.bin")).Length > 4);
-                    Assert.Equal("Notice", done);
+                    Assert.True(done == "Notice", string.Join("; ", seen));
                     var rows = System.IO.File.ReadAllLines(output, Encoding.GetEncoding("Shift_JIS"));
                     Assert.StartsWith("Inputted Code,ASIN,Title,LowestNewPrice(Japan)", rows[0]);
                     Assert.Equal(new[]
