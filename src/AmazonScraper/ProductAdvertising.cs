@@ -64,6 +64,9 @@ namespace AmazonScraper
             // layout as the built-in entries. The file is decoded as Shift_JIS.
             foreach (var temp in new CSV("pa.csv", ",", "Shift_JIS"))
             {
+                // A row with fewer than three columns would stop the whole static constructor.
+                if (temp.Length < 3) continue;
+
                 // AmazonPai takes the access key, secret key, then tag, so the columns are passed
                 // as 1, 2, 0.
                 AmazonPai pai = new AmazonPai(Nation.Japan, temp[1], temp[2], temp[0], null);

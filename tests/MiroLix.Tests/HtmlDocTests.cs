@@ -102,6 +102,7 @@ namespace MiroLix.Tests
             string[] agents = new ResourceManager("MiroLix.Net.Properties.Resources", typeof(UserAgent).Assembly)
                 .GetString("UserAgent").Split(new[] { '|', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(a => a.Trim('"')).ToArray();
+            UserAgent.FixedAgent = false; // Agoda's constructor sets it for the whole process
             Assert.Contains(UserAgent.Random(), agents);
             UserAgent.FixedAgent = true;
             try

@@ -131,9 +131,9 @@ namespace MiroLix.Tests
         {
             using (Start())
             {
-                // Only the row with the stand-in's secret is valid; the built-in placeholders and the
-                // wrong secret must stay out of the pool, or some picks would give "".
-                File.WriteAllLines("pa.csv", new[] { Tag + "," + Key + "," + Secret, Tag + "," + Key + ",wrong" });
+                // Only the row with the stand-in's secret is valid; the built-in placeholders, the
+                // wrong secret and the short row must stay out of the pool, or some picks would give "".
+                File.WriteAllLines("pa.csv", new[] { Tag + "," + Key + "," + Secret, Tag + "," + Key + ",wrong", Tag + "," + Key });
                 try
                 {
                     var pa = new AmazonScraper.ProductAdvertising();
