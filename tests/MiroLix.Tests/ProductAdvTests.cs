@@ -48,7 +48,9 @@ namespace MiroLix.Tests
                     ThreadExceptionEventHandler onError = (s, e) => seen.Add(e.Exception.ToString());
                     Application.ThreadException += onError;
                     int accounts = -1;
-                    DateTime until = DateTime.Now.AddSeconds(90);
+                    // Generous: HtmlDoc throttles all its requests process-wide (30 s waits above 64 at once), and
+                    // requests other tests leave running count too.
+                    DateTime until = DateTime.Now.AddSeconds(240);
 
                     // Plays the user: fills the dialog (a wrong secret first, then the right one) and
                     // closes the message boxes; the "Notice" box after the extract ends the run.
