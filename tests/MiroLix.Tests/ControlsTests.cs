@@ -44,9 +44,43 @@ namespace MiroLix.Tests
             while (!done() && DateTime.Now < end)
             {
                 Application.DoEvents();
+                (SynchronizationContext.Current as PumpedContext)?.Run();
                 Thread.Sleep(20);
             }
             return done();
+        }
+
+        /// <summary>
+        /// BackgroundWorker reports through the context current when it starts. Mono's
+        /// WindowsFormsSynchronizationContext posts to the thread that first made one (an earlier
+        /// test's, perhaps), so the tests take, while it lives, a context whose posts Pump runs on
+        /// this thread.
+        /// </summary>
+        sealed class PumpedContext : SynchronizationContext, IDisposable
+        {
+            readonly System.Collections.Concurrent.ConcurrentQueue<Action> _posted = new System.Collections.Concurrent.ConcurrentQueue<Action>();
+            readonly SynchronizationContext _previous = Current;
+
+            public PumpedContext()
+            {
+                SetSynchronizationContext(this);
+            }
+
+            public void Dispose()
+            {
+                SetSynchronizationContext(_previous);
+            }
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                _posted.Enqueue(() => d(state));
+            }
+
+            public void Run()
+            {
+                Action action;
+                while (_posted.TryDequeue(out action)) action();
+            }
         }
 
         static T Find<T>(Control parent, string name) where T : Control
@@ -73,9 +107,12 @@ namespace MiroLix.Tests
             {
                 form.Controls.Add(bar);
                 form.Show();
-                Find<TextBox>(bar, "txtKeywords").Text = text;
-                Find<Button>(bar, "btnSearch").PerformClick();
-                Assert.True(Pump(() => done));
+                using (new PumpedContext())
+                {
+                    Find<TextBox>(bar, "txtKeywords").Text = text;
+                    Find<Button>(bar, "btnSearch").PerformClick();
+                    Assert.True(Pump(() => done));
+                }
             }
             return result;
         }
@@ -151,8 +188,11 @@ namespace MiroLix.Tests
                     var control = new BrandCategory2 { MySearch = new AmazonUS(), Data = Departments() };
                     bool done = false;
                     control.OnFetchAllCompleted += (s, e) => done = true;
-                    control.FetchAll();
-                    Assert.True(Pump(() => done));
+                    using (new PumpedContext())
+                    {
+                        control.FetchAll();
+                        Assert.True(Pump(() => done));
+                    }
                 }
 
                 // Books has no subcategories: its file holds the header only.
