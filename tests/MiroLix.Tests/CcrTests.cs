@@ -11,13 +11,7 @@ namespace MiroLix.Tests
 {
     public class CcrTests
     {
-        static Stubs.SiteServer Site()
-        {
-            var site = new Stubs.SiteServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "Ccr")).Start();
-            WebRequest.DefaultWebProxy = site.Proxy;
-            HtmlDoc.RetryCntMax = 0;
-            return site;
-        }
+        static Stubs.SiteServer Site() => Sites.Start("Ccr");
 
         [Fact]
         public void ScrapOfACopiedCategoryReadsItsChildrenThroughJsonp()

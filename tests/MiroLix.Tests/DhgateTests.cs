@@ -10,13 +10,7 @@ namespace MiroLix.Tests
 {
     public class DhgateTests
     {
-        static Stubs.SiteServer Site()
-        {
-            var site = new Stubs.SiteServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "Dhgate")).Start();
-            WebRequest.DefaultWebProxy = site.Proxy;
-            HtmlDoc.RetryCntMax = 0;
-            return site;
-        }
+        static Stubs.SiteServer Site() => Sites.Start("Dhgate");
 
         [Fact]
         public void LoadCategoryBuildsTheTreeWithCounts()

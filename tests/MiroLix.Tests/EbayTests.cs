@@ -12,13 +12,7 @@ namespace MiroLix.Tests
 {
     public class EbayTests
     {
-        static Stubs.SiteServer Site()
-        {
-            var site = new Stubs.SiteServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "Ebay")).Start();
-            WebRequest.DefaultWebProxy = site.Proxy;
-            HtmlDoc.RetryCntMax = 0;
-            return site;
-        }
+        static Stubs.SiteServer Site() => Sites.Start("Ebay");
 
         [Fact]
         public void LoadCategoryBuildsTheTreeFromTheAllCategoriesPage()

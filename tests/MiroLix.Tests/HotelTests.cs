@@ -13,13 +13,7 @@ namespace MiroLix.Tests
 {
     public class HotelTests
     {
-        private static Stubs.SiteServer Site(string area)
-        {
-            var site = new Stubs.SiteServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", area)).Start();
-            WebRequest.DefaultWebProxy = site.Proxy;
-            HtmlDoc.RetryCntMax = 0;
-            return site;
-        }
+        private static Stubs.SiteServer Site(string area) => Sites.Start(area);
 
         /// <summary>The tree as "level name url" lines, depth first.</summary>
         private static List<string> Tree(IEnumerable<XmlNode> nodes)

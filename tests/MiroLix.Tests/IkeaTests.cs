@@ -11,13 +11,7 @@ namespace MiroLix.Tests
 {
     public class IkeaTests
     {
-        static Stubs.SiteServer Site()
-        {
-            var site = new Stubs.SiteServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "Ikea")).Start();
-            WebRequest.DefaultWebProxy = site.Proxy;
-            HtmlDoc.RetryCntMax = 0;
-            return site;
-        }
+        static Stubs.SiteServer Site() => Sites.Start("Ikea");
 
         [Fact]
         public void SearchGivesTheProductsOfTheResultTable()

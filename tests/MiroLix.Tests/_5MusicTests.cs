@@ -12,13 +12,7 @@ namespace MiroLix.Tests
 {
     public class _5MusicTests
     {
-        static Stubs.SiteServer Site()
-        {
-            var site = new Stubs.SiteServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "5Music")).Start();
-            WebRequest.DefaultWebProxy = site.Proxy;
-            HtmlDoc.RetryCntMax = 0;
-            return site;
-        }
+        static Stubs.SiteServer Site() => Sites.Start("5Music");
 
         static IDictionary<string, string> Row(MiroLix.Search.Record record)
         {

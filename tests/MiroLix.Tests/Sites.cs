@@ -1,0 +1,21 @@
+using System;
+using System.IO;
+using System.Net;
+using MiroLix.Net;
+
+namespace MiroLix.Tests
+{
+    /// <summary>
+    /// The site stand-in on the pages of Data/&lt;area&gt;, with HtmlDoc routed through it and no retries.
+    /// </summary>
+    static class Sites
+    {
+        internal static Stubs.SiteServer Start(string area)
+        {
+            var site = new Stubs.SiteServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", area)).Start();
+            WebRequest.DefaultWebProxy = site.Proxy;
+            HtmlDoc.RetryCntMax = 0;
+            return site;
+        }
+    }
+}
