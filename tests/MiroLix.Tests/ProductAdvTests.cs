@@ -22,6 +22,31 @@ namespace MiroLix.Tests
             return (T)parent.Controls.Find(name, true)[0];
         }
 
+        /// <summary>
+        /// Posts to the form's own thread. Mono's WindowsFormsSynchronizationContext posts to the
+        /// thread that first made one, which may be an earlier test's (the program has one UI thread).
+        /// </summary>
+        sealed class FormContext : SynchronizationContext
+        {
+            readonly Form _form;
+
+            public FormContext(Form form)
+            {
+                _form = form;
+                IntPtr handle = _form.Handle;
+            }
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                _form.BeginInvoke(d, state);
+            }
+
+            public override void Send(SendOrPostCallback d, object state)
+            {
+                _form.Invoke(d, state);
+            }
+        }
+
         [Fact]
         public void AddAnAccountThenExtractThreeAsinsToCsv()
         {
@@ -38,9 +63,14 @@ namespace MiroLix.Tests
                 HtmlDoc.RetryCntMax = 0;
                 System.IO.File.WriteAllLines("input.csv", new[] { "B000000001", "B000000002", "B000000003" });
                 string output = Path.Combine(dir, "output.csv");
+                var previous = SynchronizationContext.Current;
                 try
                 {
+                    // The screen posts through the context it keeps (m_sync), and BackgroundWorker through
+                    // the one current when it starts: both must reach this thread's message loop.
+                    var context = new FormContext(host);
                     var adv = new ProductAdv { Dock = DockStyle.Fill, Enable2Export = true };
+                    typeof(ProductAdv).GetField("m_sync", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(adv, context);
                     host.Controls.Add(adv);
                     var dialog = (AddPaApiForm)typeof(ProductAdv).GetField("_addPaApiForm", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(adv);
                     string refused = null, done = null;
@@ -48,9 +78,8 @@ namespace MiroLix.Tests
                     ThreadExceptionEventHandler onError = (s, e) => seen.Add(e.Exception.ToString());
                     Application.ThreadException += onError;
                     int accounts = -1;
-                    // Generous: HtmlDoc throttles all its requests process-wide (30 s waits above 64 at once), and
-                    // requests other tests leave running count too.
-                    DateTime until = DateTime.Now.AddSeconds(240);
+                    // The run takes a few seconds; this only bounds a broken one.
+                    DateTime until = DateTime.Now.AddSeconds(120);
 
                     // Plays the user: fills the dialog (a wrong secret first, then the right one) and
                     // closes the message boxes; the "Notice" box after the extract ends the run.
@@ -83,6 +112,7 @@ namespace MiroLix.Tests
                         Find<Label>(adv, "lblInputFile").Text = Path.Combine(dir, "input.csv");
                         Find<Label>(adv, "lblOutputFile").Text = output;
                         typeof(ProductAdv).GetMethod("enableExtractButton", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(adv, null);
+                        SynchronizationContext.SetSynchronizationContext(context);
                         Find<Button>(adv, "btnExtract").PerformClick();
                     }));
                     Application.Run(host);
@@ -104,6 +134,7 @@ namespace MiroLix.Tests
                 }
                 finally
                 {
+                    SynchronizationContext.SetSynchronizationContext(previous);
                     Directory.SetCurrentDirectory(cwd);
                     Directory.Delete(dir, true);
                 }
