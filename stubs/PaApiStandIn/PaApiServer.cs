@@ -1,5 +1,5 @@
 // Stand-in for the Amazon Product Advertising API (http://webservices.amazon.*/onca/xml), which
-// can't be reached here. A small HTTP server on 127.0.0.1 that answers proxy-style requests
+// can't be reached here. The site stand-in's server on 127.0.0.1 (SiteServer) with its own answers to proxy-style requests
 // ("GET http://webservices.amazon.co.jp/onca/xml?... HTTP/1.1"), so AmazonPai runs unchanged
 // through the default proxy (WebRequest.DefaultWebProxy).
 //
@@ -21,29 +21,22 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
-using System.Threading;
 using System.Xml.Linq;
 
 namespace Stubs
 {
-    public class PaApiServer : IDisposable
+    public class PaApiServer : SiteServer
     {
-        private readonly TcpListener _listener;
         private readonly List<string[]> _items = new List<string[]>();
         private readonly string _accessKeyId;
         private readonly string _secret;
-        private volatile bool _stopped;
-
-        /// <summary>Every request line, in order ("GET http://...").</summary>
-        public readonly List<string> Requests = new List<string>();
 
         /// <param name="itemsFile">the data file (see the top of this file)</param>
         /// <param name="accessKeyId">the one access key id it knows</param>
         /// <param name="secret">that key's secret, used to check signatures</param>
-        public PaApiServer(string itemsFile, string accessKeyId, string secret, int port = 0)
+        public PaApiServer(string itemsFile, string accessKeyId, string secret, int port = 0) : base(port)
         {
             foreach (string line in System.IO.File.ReadAllLines(itemsFile, Encoding.UTF8))
             {
@@ -54,111 +47,22 @@ namespace Stubs
             }
             _accessKeyId = accessKeyId;
             _secret = secret;
-            _listener = new TcpListener(IPAddress.Loopback, port);
         }
 
-        public int Port
+        /// <summary>Answers an API request; anything else gets 404.</summary>
+        protected override byte[] Respond(string method, string url, string body, out string status, out string type)
         {
-            get { return ((IPEndPoint)_listener.LocalEndpoint).Port; }
-        }
-
-        /// <summary>A proxy pointing at this server.</summary>
-        public WebProxy Proxy
-        {
-            get { return new WebProxy("127.0.0.1", Port); }
-        }
-
-        /// <summary>Starts serving; the server stops by itself after maxSeconds.</summary>
-        public PaApiServer Start(int maxSeconds = 600)
-        {
-            _listener.Start();
-            DateTime until = DateTime.Now.AddSeconds(maxSeconds);
-            new Thread(() =>
+            Uri uri;
+            if (method != "GET" || !Uri.TryCreate(url, UriKind.Absolute, out uri) ||
+                !uri.Host.StartsWith("webservices.amazon.") || uri.AbsolutePath != "/onca/xml")
             {
-                while (!_stopped && DateTime.Now < until)
-                {
-                    if (!_listener.Pending())
-                    {
-                        Thread.Sleep(20);
-                        continue;
-                    }
-                    TcpClient client;
-                    try
-                    {
-                        client = _listener.AcceptTcpClient();
-                    }
-                    catch (Exception)
-                    {
-                        break;
-                    }
-                    new Thread(() => Serve(client)) { IsBackground = true }.Start();
-                }
-                Dispose();
-            }) { IsBackground = true }.Start();
-            return this;
-        }
-
-        public void Dispose()
-        {
-            _stopped = true;
-            _listener.Stop();
-        }
-
-        /// <summary>Answers the requests of one connection (keep-alive) until it closes.</summary>
-        private void Serve(TcpClient client)
-        {
-            using (client)
-            {
-                try
-                {
-                    NetworkStream stream = client.GetStream();
-                    stream.ReadTimeout = 10000;
-                    string requestLine;
-                    while (!string.IsNullOrEmpty(requestLine = ReadLine(stream)))
-                    {
-                        bool close = false;
-                        string header;
-                        while (!string.IsNullOrEmpty(header = ReadLine(stream)))
-                        {
-                            if (header.StartsWith("Connection:", StringComparison.OrdinalIgnoreCase) ||
-                                header.StartsWith("Proxy-Connection:", StringComparison.OrdinalIgnoreCase))
-                            {
-                                close = header.EndsWith("close", StringComparison.OrdinalIgnoreCase);
-                            }
-                        }
-                        string[] parts = requestLine.Split(' ');
-                        string url = parts.Length > 1 ? parts[1] : string.Empty;
-                        lock (Requests) Requests.Add(parts[0] + " " + url);
-
-                        string status = "200 OK";
-                        string body;
-                        Uri uri;
-                        if (parts[0] != "GET" || !Uri.TryCreate(url, UriKind.Absolute, out uri) ||
-                            !uri.Host.StartsWith("webservices.amazon.") || uri.AbsolutePath != "/onca/xml")
-                        {
-                            status = "404 Not Found";
-                            body = "not found";
-                        }
-                        else
-                        {
-                            body = Answer(uri);
-                        }
-                        byte[] content = Encoding.UTF8.GetBytes(body);
-                        string head = "HTTP/1.1 " + status + "\r\nContent-Type: " +
-                                      (status.StartsWith("200") ? "text/xml; charset=UTF-8" : "text/plain") +
-                                      "\r\nContent-Length: " + content.Length +
-                                      "\r\nConnection: " + (close ? "close" : "keep-alive") + "\r\n\r\n";
-                        byte[] headBytes = Encoding.ASCII.GetBytes(head);
-                        stream.Write(headBytes, 0, headBytes.Length);
-                        stream.Write(content, 0, content.Length);
-                        stream.Flush();
-                        if (close) break;
-                    }
-                }
-                catch (Exception)
-                {
-                }
+                status = "404 Not Found";
+                type = "text/plain";
+                return Encoding.ASCII.GetBytes("not found");
             }
+            status = "200 OK";
+            type = "text/xml; charset=UTF-8";
+            return Encoding.UTF8.GetBytes(Answer(uri));
         }
 
         /// <summary>The XML answer to one API request.</summary>
@@ -286,18 +190,6 @@ namespace Stubs
                     sb.Append('%').Append(b.ToString("X2"));
             }
             return sb.ToString();
-        }
-
-        private static string ReadLine(NetworkStream stream)
-        {
-            var line = new List<byte>();
-            int b;
-            while ((b = stream.ReadByte()) >= 0 && b != '\n')
-            {
-                if (b != '\r') line.Add((byte)b);
-            }
-            if (b < 0 && line.Count == 0) return null;
-            return Encoding.ASCII.GetString(line.ToArray());
         }
     }
 }

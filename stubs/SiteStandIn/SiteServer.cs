@@ -10,7 +10,8 @@
 //     .js text/javascript, .json application/json, .jpg/.png/.gif image/*).
 //   - a content type "redirect:LOCATION" answers 302 Found with that Location (relative or
 //     absolute, sent as given); the file column is then unused (write "-").
-// A URL it lacks gets 404 and a line in Missing (and on the console).
+// A URL it lacks gets 404 and a line in Missing (and on the console). A subclass (PaApiServer)
+// answers through Respond instead of the folder.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -45,6 +46,12 @@ namespace Stubs
                     _pages.Add(line.Split('\t'));
                 }
             }
+            _listener = new TcpListener(IPAddress.Loopback, port);
+        }
+
+        /// <summary>A server with no pages: a subclass answers through Respond.</summary>
+        protected SiteServer(int port)
+        {
             _listener = new TcpListener(IPAddress.Loopback, port);
         }
 
@@ -146,10 +153,25 @@ namespace Stubs
             string method = parts[0];
             string url = parts.Length > 1 ? parts[1] : string.Empty;
             lock (Requests) Requests.Add(method + " " + url);
-            string[] page = Find(method, url, Encoding.UTF8.GetString(body));
-
-            byte[] content;
             string status, type;
+            byte[] content = Respond(method, url, Encoding.UTF8.GetString(body), out status, out type);
+            string head = "HTTP/1.1 " + status + "\r\nContent-Type: " + type + "\r\nContent-Length: " + content.Length
+                          + "\r\nConnection: " + (close ? "close" : "keep-alive") + "\r\n\r\n";
+            byte[] headBytes = Encoding.ASCII.GetBytes(head);
+            stream.Write(headBytes, 0, headBytes.Length);
+            if (method != "HEAD")
+            {
+                stream.Write(content, 0, content.Length);
+            }
+            stream.Flush();
+            return !close;
+        }
+
+        /// <summary>The content of the answer to one request, with its status line and type.</summary>
+        protected virtual byte[] Respond(string method, string url, string body, out string status, out string type)
+        {
+            string[] page = Find(method, url, body);
+            byte[] content;
             if (page == null)
             {
                 lock (Missing) Missing.Add(method + " " + url);
@@ -170,16 +192,7 @@ namespace Stubs
                 type = page.Length > 2 ? page[2] : TypeOf(page[1]);
                 content = System.IO.File.ReadAllBytes(Path.Combine(_folder, page[1]));
             }
-            string head = "HTTP/1.1 " + status + "\r\nContent-Type: " + type + "\r\nContent-Length: " + content.Length
-                          + "\r\nConnection: " + (close ? "close" : "keep-alive") + "\r\n\r\n";
-            byte[] headBytes = Encoding.ASCII.GetBytes(head);
-            stream.Write(headBytes, 0, headBytes.Length);
-            if (method != "HEAD")
-            {
-                stream.Write(content, 0, content.Length);
-            }
-            stream.Flush();
-            return !close;
+            return content;
         }
 
         private string[] Find(string method, string url, string body)

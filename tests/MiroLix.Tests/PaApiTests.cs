@@ -16,7 +16,7 @@ namespace MiroLix.Tests
     {
         const string Key = "AKIDTEST", Secret = "test-secret", Tag = "tag-22";
 
-        static Stubs.PaApiServer Start()
+        static Stubs.SiteServer Start()
         {
             var server = new Stubs.PaApiServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "PaApi", "items.txt"), Key, Secret).Start();
             WebRequest.DefaultWebProxy = server.Proxy;
