@@ -46,21 +46,13 @@ namespace MiroLix.Tests
     /// </summary>
     public class AmazonTests
     {
-        static readonly string Folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "Amazon");
-
         static AmazonTests()
         {
-            HtmlDoc.RetryCntMax = 0;
             HtmlDoc.RobotcheckerWaitTimeInterval = TimeSpan.FromSeconds(1);
             UserAgent.Interval = 10;
         }
 
-        static Stubs.SiteServer Site()
-        {
-            var site = new Stubs.SiteServer(Folder).Start();
-            WebRequest.DefaultWebProxy = site.Proxy;
-            return site;
-        }
+        static Stubs.SiteServer Site() => Sites.Start("Amazon");
 
         /// <summary>Pages asked for and not served, apart from the analytics post (https, refused).</summary>
         static IEnumerable<string> Unserved(Stubs.SiteServer site)

@@ -21,21 +21,13 @@ namespace MiroLix.Tests
     /// </summary>
     public class ControlsTests
     {
-        static readonly string Folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "Controls");
-
         static ControlsTests()
         {
-            HtmlDoc.RetryCntMax = 0;
             HtmlDoc.RobotcheckerWaitTimeInterval = TimeSpan.FromSeconds(1);
             UserAgent.Interval = 10;
         }
 
-        static Stubs.SiteServer Site()
-        {
-            var site = new Stubs.SiteServer(Folder).Start();
-            WebRequest.DefaultWebProxy = site.Proxy;
-            return site;
-        }
+        static Stubs.SiteServer Site() => Sites.Start("Controls");
 
         /// <summary>Pumps the message loop (BackgroundWorker and Invoke deliver through it) until done or 60 s.</summary>
         static bool Pump(Func<bool> done)
