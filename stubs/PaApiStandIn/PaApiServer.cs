@@ -14,7 +14,8 @@
 // word of it) and ItemLookup (ItemId: comma-separated ASINs, or EANs with IdType=EAN; MerchantId
 // keeps only that merchant's offers). ResponseGroup picks ItemAttributes, SalesRank and
 // Offers/OfferSummary. Everything is sent as text/xml with status 200, as the client reads the
-// Errors element from the document.
+// Errors element from the document. Other URLs are answered from a folder of pages, as SiteServer
+// does, when one is given.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -36,7 +37,8 @@ namespace Stubs
         /// <param name="itemsFile">the data file (see the top of this file)</param>
         /// <param name="accessKeyId">the one access key id it knows</param>
         /// <param name="secret">that key's secret, used to check signatures</param>
-        public PaApiServer(string itemsFile, string accessKeyId, string secret, int port = 0) : base(port)
+        /// <param name="folder">pages for every other URL (see SiteServer); null for none</param>
+        public PaApiServer(string itemsFile, string accessKeyId, string secret, int port = 0, string folder = null) : base(folder, port)
         {
             foreach (string line in System.IO.File.ReadAllLines(itemsFile, Encoding.UTF8))
             {
@@ -49,16 +51,14 @@ namespace Stubs
             _secret = secret;
         }
 
-        /// <summary>Answers an API request; anything else gets 404.</summary>
+        /// <summary>Answers an API request; anything else goes to the folder.</summary>
         protected override byte[] Respond(string method, string url, string body, out string status, out string type)
         {
             Uri uri;
             if (method != "GET" || !Uri.TryCreate(url, UriKind.Absolute, out uri) ||
                 !uri.Host.StartsWith("webservices.amazon.") || uri.AbsolutePath != "/onca/xml")
             {
-                status = "404 Not Found";
-                type = "text/plain";
-                return Encoding.ASCII.GetBytes("not found");
+                return base.Respond(method, url, body, out status, out type);
             }
             status = "200 OK";
             type = "text/xml; charset=UTF-8";

@@ -11,7 +11,7 @@
 //   - a content type "redirect:LOCATION" answers 302 Found with that Location (relative or
 //     absolute, sent as given); the file column is then unused (write "-").
 // A URL it lacks gets 404 and a line in Missing (and on the console). A subclass (PaApiServer)
-// answers through Respond instead of the folder.
+// answers its own URLs through Respond and hands the rest to the folder (none: 404).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -36,22 +36,17 @@ namespace Stubs
         /// <summary>Every request line served or refused, in order ("GET http://...").</summary>
         public readonly List<string> Requests = new List<string>();
 
+        /// <param name="folder">the pages and their urls.txt; null for none</param>
         public SiteServer(string folder, int port = 0)
         {
             _folder = folder;
-            foreach (string line in System.IO.File.ReadAllLines(Path.Combine(folder, "urls.txt")))
+            foreach (string line in folder == null ? new string[0] : System.IO.File.ReadAllLines(Path.Combine(folder, "urls.txt")))
             {
                 if (line.Trim().Length > 0 && !line.StartsWith("#"))
                 {
                     _pages.Add(line.Split('\t'));
                 }
             }
-            _listener = new TcpListener(IPAddress.Loopback, port);
-        }
-
-        /// <summary>A server with no pages: a subclass answers through Respond.</summary>
-        protected SiteServer(int port)
-        {
             _listener = new TcpListener(IPAddress.Loopback, port);
         }
 
@@ -230,11 +225,14 @@ namespace Stubs
         }
 
         /// <summary>
-        /// Runs the stand-in as a program: stubs.exe FOLDER PORT [SECONDS].
+        /// Runs the stand-in as a program: stubs.exe FOLDER PORT [SECONDS [ITEMS ACCESSKEY SECRET]];
+        /// with ITEMS it also answers the PA-API (PaApiServer) on the same port.
         /// </summary>
         public static void Main(string[] args)
         {
-            using (var server = new SiteServer(args[0], int.Parse(args[1])).Start(args.Length > 2 ? int.Parse(args[2]) : 3600))
+            int port = int.Parse(args[1]);
+            SiteServer site = args.Length > 5 ? new PaApiServer(args[3], args[4], args[5], port, args[0]) : new SiteServer(args[0], port);
+            using (var server = site.Start(args.Length > 2 ? int.Parse(args[2]) : 3600))
             {
                 Console.WriteLine("[SiteServer] serving " + args[0] + " on 127.0.0.1:" + server.Port);
                 while (!server._stopped) Thread.Sleep(500);

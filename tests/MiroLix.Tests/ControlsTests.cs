@@ -30,7 +30,7 @@ namespace MiroLix.Tests
         static Stubs.SiteServer Site() => Sites.Start("Controls");
 
         /// <summary>Pumps the message loop (BackgroundWorker and Invoke deliver through it) until done or 60 s.</summary>
-        static bool Pump(Func<bool> done)
+        internal static bool Pump(Func<bool> done)
         {
             var end = DateTime.Now.AddSeconds(60);
             while (!done() && DateTime.Now < end)
@@ -48,7 +48,7 @@ namespace MiroLix.Tests
         /// test's, perhaps), so the tests take, while it lives, a context whose posts Pump runs on
         /// this thread.
         /// </summary>
-        sealed class PumpedContext : SynchronizationContext, IDisposable
+        internal sealed class PumpedContext : SynchronizationContext, IDisposable
         {
             readonly System.Collections.Concurrent.ConcurrentQueue<Action> _posted = new System.Collections.Concurrent.ConcurrentQueue<Action>();
             readonly SynchronizationContext _previous = Current;
@@ -75,7 +75,7 @@ namespace MiroLix.Tests
             }
         }
 
-        static T Find<T>(Control parent, string name) where T : Control
+        internal static T Find<T>(Control parent, string name) where T : Control
         {
             return (T)parent.Controls.Find(name, true).Single();
         }
@@ -167,7 +167,7 @@ namespace MiroLix.Tests
         }
 
         [Fact]
-        public void BrandCategory2FetchAllWritesACsvPerBrand()
+        public void BrandCategory2FetchAllWritesACsvPerBrandWithProgressOverAllBrands()
         {
             string dir = Path.Combine(Path.GetTempPath(), "controls-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
@@ -177,7 +177,14 @@ namespace MiroLix.Tests
                 Environment.CurrentDirectory = dir;
                 using (var site = Site())
                 {
-                    var control = new BrandCategory2 { MySearch = new AmazonUS(), Data = Departments() };
+                    // A second brand with a category: progress counts the categories of all brands.
+                    var data = Departments();
+                    var stationery = new SiteCategory(data[1].OwnerDocument, "L0") { ["name"] = "Stationery", ["url"] = "http://www.amazon.com/s?rh=n3" };
+                    stationery.AppendChild(new SiteCategory(data[1].OwnerDocument, "L1") { ["name"] = "Pens", ["url"] = "http://www.amazon.com/s?rh=n11" });
+                    data.Add(stationery);
+                    var control = new BrandCategory2 { MySearch = new AmazonUS(), Data = data };
+                    var progress = new List<int>();
+                    control.OnProgressChanged += (s, p) => progress.Add(p);
                     bool done = false;
                     control.OnFetchAllCompleted += (s, e) => done = true;
                     using (new PumpedContext())
@@ -185,6 +192,7 @@ namespace MiroLix.Tests
                         control.FetchAll();
                         Assert.True(Pump(() => done));
                     }
+                    Assert.Equal(new[] { 0, 50, 100 }, progress);
                 }
 
                 // Books has no subcategories: its file holds the header only.

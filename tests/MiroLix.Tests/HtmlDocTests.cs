@@ -52,6 +52,9 @@ namespace MiroLix.Tests
             var doc = new HtmlDoc(-1).Post4Html(ref url, "", "q=1", "UTF-8");
             Assert.Equal("Page", doc.GetElementbyId("t").InnerText);
             Assert.Equal("http://site.test/form", url);
+
+            // A body the page is not served for gets 404: the empty document, as Get gives.
+            Assert.Null(new HtmlDoc(-1).Post4Html(ref url, "", "q=2", "UTF-8").DocumentNode.SelectSingleNode("//body"));
         }
 
         [Fact]

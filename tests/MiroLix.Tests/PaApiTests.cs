@@ -14,7 +14,7 @@ namespace MiroLix.Tests
 {
     public class PaApiTests
     {
-        const string Key = "AKIDTEST", Secret = "test-secret", Tag = "tag-22";
+        internal const string Key = "AKIDTEST", Secret = "test-secret", Tag = "tag-22";
 
         static Stubs.SiteServer Start()
         {

@@ -58,11 +58,14 @@ namespace AmazonScraper.MainForms
         {
             Text = "AmazonScraper";
             Width = 900;
-            Height = 700;
+            Height = 780;
 
             searchBar.Engine = engine;
             searchBar.AddMode(MiroLix.WinForm.SearchMode.Url);
-            searchBar.OnSearchDidCompleted += (s, e) => brandCategory.Data = (SiteCategories)((SearchEventArgs)e).UserData;
+            searchBar.OnSearchDidCompleted += (s, e) =>
+            {
+                if (((SearchEventArgs)e).UserData != null) brandCategory.Data = (SiteCategories)((SearchEventArgs)e).UserData;
+            };
             brandCategory.MySearch = engine;
             brandCategory.OnProgressChanged += (s, p) => progress.Value = Math.Max(0, Math.Min(100, p));
             brandCategory.OnFetchCompleted += (s, e) => ShowRecords(((SearchEventArgs)e).DataSet);
@@ -79,13 +82,21 @@ namespace AmazonScraper.MainForms
             });
             AddButton("Save to DB", (s, e) => SaveToDatabase());
             AddButton("Show DB", (s, e) => grid.DataSource = FetchDatabase(0));
-            AddButton("Register", (s, e) => new RegistrationForm(LicenceKey).ShowDialog(this));
+            AddButton("Register", (s, e) =>
+            {
+                new RegistrationForm(LicenceKey).ShowDialog(this);
+                MailSmtpSettingForm.HaveLicense = CheckLicence(null);
+            });
 
             var tabs = new TabControl { Dock = DockStyle.Fill };
             tabs.TabPages.Add(Page("Results", grid));
             tabs.TabPages.Add(Page("CSV", csvFormat));
             tabs.TabPages.Add(Page("Database", database));
             tabs.TabPages.Add(Page("Mail", autoMail));
+            tabs.Deselected += (s, e) =>
+            {
+                if (e.TabPage == autoMail.Parent) autoMail.Confirm();
+            };
 
             Controls.Add(tabs);
             Controls.Add(buttons);
@@ -150,10 +161,11 @@ namespace AmazonScraper.MainForms
         }
 
         /// <summary>
-        /// 選択中のカテゴリの商品を取得する（自動メールが有効なら開始と終了を知らせる）
+        /// 選択中のカテゴリの商品を取得する（カテゴリが無ければ何もしない。自動メールが有効なら開始と終了を知らせる）
         /// </summary>
         internal void Fetch()
         {
+            if (!brandCategory.isFixed) return;
             if (autoMail.isActive)
             {
                 autoMail.StartNotify("Fetch started: " + brandCategory.SelectedBrand + " / " + brandCategory.SelectedCategory);
@@ -197,7 +209,7 @@ namespace AmazonScraper.MainForms
         internal void FillSalesRank()
         {
             var table = grid.DataSource as DataTable;
-            if (table == null || !table.Columns.Contains("ASIN")) return;
+            if (table == null || !table.Columns.Contains("ASIN") || !table.Columns.Contains("Rank")) return;
             if (_pa == null) _pa = new ProductAdvertising();
             Parallel.ForEach(table.Rows.Cast<DataRow>().ToList(), new ParallelOptions { MaxDegreeOfParallelism = Program.MaxDegreeOfParallelism },
                 row =>

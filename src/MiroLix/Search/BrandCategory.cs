@@ -217,6 +217,7 @@ namespace MiroLix.Search
 				max += category.SubCategory.Count;
 
 			worker.ReportProgress(0);
+			int index = 0;
 			foreach (SiteCategory brand in categories)
 			{
 				// The column count 10 must match the ten header names added below; each brand gets
@@ -241,7 +242,6 @@ namespace MiroLix.Search
 					"商品価格"
 				}, null, false);
 
-				int index = 0;
 				// At most 8 categories run at once; the same options also limit the URL loop
 				// inside each.
 				ParallelOptions parallelOptions = new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, Math.Min(brand.SubCategory.Count, 8)) };

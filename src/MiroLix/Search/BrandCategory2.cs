@@ -217,6 +217,7 @@ namespace MiroLix.Search
 				max += category.SubCategory.Count;
 
 			worker.ReportProgress(0);
+			int index = 0;
 			///カテゴリごとにCSVファイルを作成して、そこにデータを吐き出す
 			foreach (SiteCategory brand in categories)
 			{
@@ -246,7 +247,6 @@ namespace MiroLix.Search
                 // go to this brand's file.
                 _search.OnProgressChanged += myEvent;
 
-				int index = 0;
 				// At most 8 categories run at once; the same options also limit the URL loop
 				// inside each.
 				ParallelOptions parallelOptions = new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, Math.Min(brand.SubCategory.Count, 8)) };

@@ -12,10 +12,11 @@ namespace MiroLix.Search.HtmlParser
     {
         /// <summary>
         /// 文字コードを指定して読み込む（文字列はすでに復号済みなので encoding は使わない）。
+        /// null は空の文書にする。
         /// </summary>
         public static void LoadHtml(this HtmlDocument document, string html, Encoding encoding)
         {
-            document.LoadHtml(html);
+            document.LoadHtml(html ?? string.Empty);
         }
 
         /// <summary>
