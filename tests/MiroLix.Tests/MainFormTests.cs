@@ -6,7 +6,6 @@ using System.Net;
 using System.Windows.Forms;
 using AmazonScraper.MainForms;
 using MiroLix.Net;
-using MiroLix.WinForm;
 using MiroLix.WinForm.Mail;
 using Xunit;
 
