@@ -44,7 +44,7 @@ namespace ADOX
 		adRightWithGrant = 0x1000,
 		adRightWrite = 0x4000,
 		adRightWriteDesign = 0x80000,
-		adRightWriteOwner = 80000
+		adRightWriteOwner = 0x80000
 	}
 
 	public enum ObjectTypeEnum
