@@ -29,6 +29,11 @@ namespace MiroLix.IO.Convertion
             // A first call with no buffer and zero length returns the size in bytes the list
             // needs. The second call fills a block of that size.
             int length = ImmGetConversionList(hKl, hImc, AText, IntPtr.Zero, 0, GCL_REVERSECONVERSION);
+            if (length < Marshal.SizeOf(cl))
+            {
+                ImmReleaseContext(wnd, hImc);
+                return string.Empty;
+            }
 
             // メモリ確保
             IntPtr candidateList = Marshal.AllocHGlobal(length);
