@@ -24,6 +24,7 @@ namespace MiroLix.Net
     public class HtmlDoc : HttpClientEx
     {
         private bool _expect100Continue;
+        [ThreadStatic]
         private static HtmlNode _inner;
         private IsRobotCheckPage _robotCheckPageFunc;
         private AntiRobotCheck _antiRobotCheckFunc;
@@ -261,6 +262,10 @@ namespace MiroLix.Net
             catch (WebException exception2)
             {
                 Debug.WriteLine(string.Format("[{0}]\n{1} {2}", url, exception2.Status, exception2.ToString()), false, 1, 0);
+                if (exception2.Response != null)
+                {
+                    exception2.Response.Close();
+                }
                 if (request != null)
                 {
                     Debug.WriteLine(request.Headers[HttpRequestHeader.UserAgent], "Debug", false, 1, 0);
@@ -305,7 +310,7 @@ namespace MiroLix.Net
                 }
                 // Response cookies are merged into the shared WebBrowserCookies only when
                 // RobotCheckPageFunc is set and the page was not a check page.
-                if (cookies != null)
+                if ((cookies != null) && (WebBrowserCookies != null))
                 {
                     WebBrowserCookies.Add(cookies);
                 }
@@ -529,6 +534,7 @@ namespace MiroLix.Net
                     catch (WebException exception)
                     {
                         statusCode = ((HttpWebResponse)exception.Response).StatusCode;
+                        exception.Response.Close();
                     }
                     if (statusCode != HttpStatusCode.ServiceUnavailable)
                     {
@@ -569,6 +575,10 @@ namespace MiroLix.Net
             }
             finally
             {
+                if (response != null)
+                {
+                    response.Close();
+                }
                 lock (lock_request_cnt)
                 {
                     request_cnt--;
@@ -671,7 +681,7 @@ namespace MiroLix.Net
             document = null;
             try
             {
-                string str = this.Post(ref url, referer, article, encoding, XMLHttpRequest);
+                string str = this.Post(ref url, referer, article, encoding, XMLHttpRequest) ?? string.Empty;
                 document = new HtmlDocument();
                 str = str.Replace("\t", "");
                 str = str.Replace("\r\n", "");
@@ -690,7 +700,7 @@ namespace MiroLix.Net
             document = null;
             try
             {
-                string str = this.Post(ref url, referer, article, encoding, XMLHttpRequest);
+                string str = this.Post(ref url, referer, article, encoding, XMLHttpRequest) ?? string.Empty;
                 document = new HtmlDocument();
                 str = str.Replace("\t", "");
                 str = str.Replace("\r\n", "");
