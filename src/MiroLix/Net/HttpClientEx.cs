@@ -37,8 +37,7 @@ namespace MiroLix.Net {
 		/// <param name="url"></param>
 		public HttpClientEx( string url )
 			: this( -1 ) {
-			// Sends one GET to url and disposes the response at once. _cookie is still null here,
-			// so cookies from this request are not kept in the container set afterwards.
+			// Sends one GET to url and disposes the response at once.
 			using ( HttpWebResponse rez = this.Get4Response( url ) ) {
 
 			}
@@ -50,8 +49,11 @@ namespace MiroLix.Net {
 		/// <param name="url"></param>
 		/// <param name="cc"></param>
 		public HttpClientEx( string url, CookieContainer cc )
-			: this( url ) {
+			: this( -1 ) {
 			_cookie = cc;
+			using ( HttpWebResponse rez = this.Get4Response( url ) ) {
+
+			}
 		}
 
 		/// <summary>
@@ -233,6 +235,7 @@ namespace MiroLix.Net {
 							throw;
 						}
 						status = errorResponse.StatusCode;
+						errorResponse.Close();
 					}
 					// Only 503 is retried, with a 1 s pause, for up to 100 tries. That makes about
 					// 100 s before giving up.
