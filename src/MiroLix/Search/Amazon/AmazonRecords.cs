@@ -78,12 +78,12 @@ namespace MiroLix.Search.Amazon
                 foreach (HtmlNode main in mainNodes.Where(d => d.Id != null && (d.Id.Equals("atfResults") || d.Id.Equals("btfResults") || d.Id.Equals("mainResults"))))
                 {
                     IEnumerable<HtmlNode> subset = main.SelectNodes(".//*").Where(d => d.Id != null && d.Id.StartsWith("result_"));
-                    // The flag and method names are crossed: details true runs the sequential pass
-                    // without detail lookup, false runs the parallel pass that fetches details.
+                    // details true runs the parallel pass that fetches details, false runs the
+                    // sequential pass without detail lookup.
                     if(details){
-                        DoScrapSubBrief(subset, category, stopAtNum);
-                    }else{
                         DoScrapSubDetail(subset, category, stopAtNum);
+                    }else{
+                        DoScrapSubBrief(subset, category, stopAtNum);
                     }
                 }
             }
@@ -136,7 +136,7 @@ namespace MiroLix.Search.Amazon
         {
             // At most four items are scraped at once; Count enumerates the subset a second time
             // before the loop starts.
-            Parallel.ForEach(subset, new ParallelOptions { MaxDegreeOfParallelism = Math.Min (subset.Count(), 4)}, (result, state) =>
+            Parallel.ForEach(subset, new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, Math.Min (subset.Count(), 4))}, (result, state) =>
             {
                 try
                 {
