@@ -43,6 +43,7 @@ namespace MiroLix.Search.Amazon
 
                 HtmlNodeCollection divNodes = node.SelectNodes(".//div");
 
+                if (divNodes != null)
                 foreach (HtmlNode  div in divNodes)
                 {
                     if(div.Attributes.Contains ("class")){
