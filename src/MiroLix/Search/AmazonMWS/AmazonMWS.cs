@@ -709,7 +709,7 @@ namespace MiroLix.Search.AmazonMWS
                 string[] work = new string[_conditionLimitedValue["GetMatchingProduct"]];
                 keys.CopyTo(i, work, 0, Math.Min(10, keys.Count - i));
 
-                var resultValue = GetMatchingProductForASIN(work.ToList<string>());
+                var resultValue = GetMatchingProductForASIN(work.Where(t=>{ return t != null; }).ToList<string>());
 
                 // Null means the batch failed or stayed throttled after all retries. Its codes
                 // stay false, so Do sends no detail requests for them.
@@ -774,7 +774,7 @@ namespace MiroLix.Search.AmazonMWS
                 string[] work = new string[_conditionLimitedValue["GetCompetitivePricing"]];
                 asin.CopyTo(i, work, 0, Math.Min(10, asin.Count - i));
                 
-                var resultValue = GetCompetitivePricingForASIN(work.ToList<string>());
+                var resultValue = GetCompetitivePricingForASIN(work.Where(t=>{ return t != null; }).ToList<string>());
                 if(resultValue != null)
                 {
                     foreach(var rr in resultValue){
@@ -803,7 +803,7 @@ namespace MiroLix.Search.AmazonMWS
                 string[] work = new string[_conditionLimitedValue["GetMyPrice"]];
                 asin.CopyTo(i, work, 0, Math.Min(10, asin.Count - i));
                 
-                var resultValue = GetMyPriceForASIN(work.ToList<string>());
+                var resultValue = GetMyPriceForASIN(work.Where(t=>{ return t != null; }).ToList<string>());
                 if(resultValue != null)
                 {
                     foreach(var rr in resultValue){
@@ -859,7 +859,7 @@ namespace MiroLix.Search.AmazonMWS
                 result.AddRange(DoGetMatchingProduct(ref ReqList));
 
             /* リクエスト詳細 */
-            var targetItems = ReqList.Where(t=>{ return t.Value; }).Select(t=>{ return t.Key; }).ToList();
+            var targetItems = ReqList.Where(t=>{ return t.Value || !supportedReq.Contains("GetMatchingProduct"); }).Select(t=>{ return t.Key; }).ToList();
             // No code matched, so the detail requests are skipped.
             if(targetItems.Count() == 0)
                 return result;
