@@ -23,7 +23,7 @@ namespace MiroLix.Search.AmazonMWS.Feed
             {"OrderAcknowledgementFeed", "_POST_ORDER_ACKNOWLEDGEMENT_DATA_"},
             {"OrderFulfillmentFeed", "_POST_ORDER_FULFILLMENT_DATA_"},
             {"FBAShipmentInjectionFulfillmentFeed", "_POST_FULFILLMENT_ORDER_REQUEST_DATA_"},
-            {"FBAShipmentInjectionCancellationFeed", "_POST_FULFILLMENT_ORDER_CANCELLATION_REQUEST_DATA"},
+            {"FBAShipmentInjectionCancellationFeed", "_POST_FULFILLMENT_ORDER_CANCELLATION_REQUEST_DATA_"},
             {"OrderAdjustmentFeed", "_POST_PAYMENT_ADJUSTMENT_DATA_"},
             {"InvoiceConfirmationFeed", "_POST_INVOICE_CONFIRMATION_DATA_"},
             {"ACES3.0DataFeed", "_POST_STD_ACES_DATA_"},
