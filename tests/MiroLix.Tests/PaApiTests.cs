@@ -67,6 +67,8 @@ namespace MiroLix.Tests
                 var pai = new AmazonPai(Nation.UnitedStates, Key, Secret, Tag);
                 var list = pai.Do(new Condition { Keys = new List<string> { "shoe" }, Limit = 10 });
                 Assert.Equal(new[] { "B000000001", "B000000002" }, list.Select(r => r.ID[Code.ASIN]));
+                // Each item keeps its own title, not the first item's.
+                Assert.Equal(new[] { "Red Shoe", "Blue Shoe" }, list.Select(r => r.Name));
                 Assert.Equal("2500.00(USD)", list[1].Price);
                 // Two keys are joined by '+' into one Keywords value.
                 Assert.Equal("B000000002", Assert.Single(pai.Do(new Condition { Keys = new List<string> { "blue", "shoe" }, Limit = 10 })).ID[Code.ASIN]);

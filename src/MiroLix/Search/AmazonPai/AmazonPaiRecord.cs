@@ -264,10 +264,9 @@ namespace MiroLix.Search.AmazonPai
                 // A missing ItemAttributes passes null; the first indexer access throws and the
                 // local catch leaves every field unset.
                 GetItemAttributes(node["ItemAttributes"]);
-                // Runs after GetItemAttributes on purpose, so model number, MPN, model, title,
-                // brand and publisher from the first Item in the whole response replace this
-                // item's values.
-                SaveFirstItem(node.OwnerDocument.GetElementsByTagName("Item")[0]);
+                // Runs after GetItemAttributes, so model number, MPN, model, title,
+                // brand and publisher are read again from this item's own attributes.
+                SaveFirstItem(node);
                 #endregion
                 #region SalesRank
                 if (node["SalesRank"] != null)
