@@ -23,9 +23,8 @@ namespace MiroLix.Search
 
 		public new void Add(Object item)
 		{
-			if (base.Contains(item)) { return; }
 			_mutex.WaitOne();
-			base.Add(item);
+			if (!base.Contains(item)) { base.Add(item); }
 			_mutex.ReleaseMutex();
 		}
 
