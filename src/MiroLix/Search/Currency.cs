@@ -25,7 +25,7 @@ namespace MiroLix.Search
 			{ Nation.India, @"," },
 			{ Nation.Argentina, @"," },
 			{ Nation.Australia, @"," },
-			{ Nation.Austria, @"," },
+			{ Nation.Austria, @"." },
 			{ Nation.Belgium, @"," },
 			{ Nation.Brazil, @"," },
 			{ Nation.China, @"," },
