@@ -111,9 +111,7 @@ namespace MiroLix.Search.CustomizedForm
 		/// <returns>プラグイン</returns>
 		private IModule GetModule( RegKey key ) {
 			IModule modules;
-			// The out value can be non-null even when validation fails, since CheckModule does not
-			// clear it on failure.
-			CheckModule( key[ "Path", Microsoft.Win32.RegistryValueKind.String ] as string, out modules );
+			if( !CheckModule( key[ "Path", Microsoft.Win32.RegistryValueKind.String ] as string, out modules ) ) return null;
 			return modules;
 		}
 	}
