@@ -81,13 +81,16 @@ namespace MiroLix.Search.Dhgate
 										{
 											sub_category.AppendChild(wk);
 										}
-										category.AppendChild(sub_category);
+										lock (_myLock)
+										{
+											category.AppendChild(sub_category);
 
-										// Each sub-category adds an equal share of 100 percent.
-										// Example: with 4 left entries and 5 subs, every sub adds
-										// 100/4/5 = 5.
-										total += ((100.0 / (double)_lefts.Count) / (double)_rightSub.Count);
-										ProgressChanged(total);
+											// Each sub-category adds an equal share of 100 percent.
+											// Example: with 4 left entries and 5 subs, every sub adds
+											// 100/4/5 = 5.
+											total += ((100.0 / (double)_lefts.Count) / (double)_rightSub.Count);
+											ProgressChanged(total);
+										}
 									});
 							}
 							Cateogies.Add(category);
@@ -282,7 +285,7 @@ namespace MiroLix.Search.Dhgate
 							{
 								l0Cat.AppendChild(subCategory);
 							}
-							cats.Add(l0Cat);
+							lock (_myLock) { cats.Add(l0Cat); }
 						}
 					});
 			}
@@ -346,10 +349,10 @@ namespace MiroLix.Search.Dhgate
 					}
 					else//分ける
 					{
-						// The two halves skip 1 either side of the midpoint. Example: 0–10000
-						// becomes 0–4999 and 5001–10000.
-						cats.AddRange(MakePriceSubCategory(orgin, high, ((high + low) / 2) - 1, title));
-						cats.AddRange(MakePriceSubCategory(orgin, ((high + low) / 2) + 1, low, title));
+						// The two halves meet at the midpoint. Example: 0–10000
+						// becomes 0–5000 and 5000–10000.
+						cats.AddRange(MakePriceSubCategory(orgin, high, ((high + low) / 2), title));
+						cats.AddRange(MakePriceSubCategory(orgin, ((high + low) / 2), low, title));
 					}
 				}
 				else if (_resultNum > 0)
