@@ -61,7 +61,7 @@ namespace MiroLix.Search {
 				// A missing file throws FileNotFoundException here, which is logged with the file
 				// name. The inner import catches its own errors, so Close is reached once the file
 				// opens.
-				FileStream fs = new FileStream(name, FileMode.Open);
+				FileStream fs = new FileStream(name, FileMode.Open, FileAccess.Read);
 				val = File<T>.CategoryImportXml(fs);
 				fs.Close();
 			}
