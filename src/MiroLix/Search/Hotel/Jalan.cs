@@ -487,10 +487,11 @@ namespace MiroLix.Search.Hotel
                     }
                     else
                     {
-                        // A plain href link is built here but never stored in the result, so
-                        // paging only goes on through script-driven links.
+                        // A plain href link is taken relative to the site root.
                         nextUrl = Site + HtmlDoc.Decode(nextUrl);
                         Trace.WriteLine(nextUrl);
+                        result["url"] = nextUrl;
+                        result["referer"] = url;
                     }
                 }
             }
