@@ -127,7 +127,7 @@ namespace MiroLix.Search.Hotel
 		    { "送迎備考", "//div[@class = \"shisetsu-main03\"][1]/table/tr[5]/td[3]" },
 		    { "駐車場", "//div[@class = \"shisetsu-main03\"][1]/table/tr[7]/td[3]" },
             
-		    { "シングル部屋数", "//div[@class = \"shisetsu-main03\"][2]/table[1]/tr[2]/td/div/table/tr[1]/td[1]" },
+		    { "シングル部屋数", "//div[@class = \"shisetsu-main03\"][2]/table[1]/tr[2]/td/div/table/tr[2]/td[1]" },
 		    { "シングル広さ", "//div[@class = \"shisetsu-main03\"][2]/table[1]/tr[2]/td/div/table/tr[3]/td[1]" },
 		    { "ダブル部屋数", "//div[@class = \"shisetsu-main03\"][2]/table[1]/tr[2]/td/div/table/tr[2]/td[2]" },
 		    { "ダブル広さ", "//div[@class = \"shisetsu-main03\"][2]/table[1]/tr[2]/td/div/table/tr[3]/td[2]" },
@@ -136,7 +136,7 @@ namespace MiroLix.Search.Hotel
 		    { "スイート部屋数", "//div[@class = \"shisetsu-main03\"][2]/table[1]/tr[2]/td/div/table/tr[2]/td[4]" },
 		    { "スイート広さ", "//div[@class = \"shisetsu-main03\"][2]/table[1]/tr[2]/td/div/table/tr[3]/td[4]" },
 		    { "その他", "//div[@class = \"shisetsu-main03\"][2]/table[1]/tr[2]/td/div/table/tr[2]/td[5]" },
-		    { "その他広さ", "//div[@class = \"shisetsu-main03\"][2]/table[1]/tr[2]/td/div/table/tbody/tr[3]/td[5]" },
+		    { "その他広さ", "//div[@class = \"shisetsu-main03\"][2]/table[1]/tr[2]/td/div/table/tr[3]/td[5]" },
 		    { "総部屋数", "//div[@class = \"shisetsu-main03\"][2]/table[1]/tr[2]/td/div/table/tr[2]/td[6]" },
 		    { "部屋設備", "//div[@class = \"shisetsu-main03\"][2]/table[1]/tr[contains (. , \"部屋設備\")]" },
 		    { "インターネット関連", "//div[@class = \"shisetsu-main03\"][2]/table[1]/tr[contains (. , \"インターネット関連\")]" },
