@@ -75,6 +75,7 @@ namespace MiroLix.Search.Hotel
         public override bool LoadCategory()
         {
             var _1stCategory = new List<SiteCategory>();
+            bool _loaded = true;
             try
             {
                 HtmlDocument _doc = htmldoc.Get("http://www.tripadvisor.jp/AllLocations-g1-Places-World.html", "UTF-8");
@@ -138,7 +139,8 @@ namespace MiroLix.Search.Hotel
             }
             catch (Exception e)
             {
-
+                Trace.WriteLine(e.Message, "Check");
+                _loaded = false;
             }
             // Sorting after the parallel loop gives a stable category order no matter which worker
             // finished first.
@@ -148,7 +150,7 @@ namespace MiroLix.Search.Hotel
             // on the XML export.
             if (_setting["Tripadvisor", "Xml"].Equals(Boolean.TrueString))
                 CategoryExportXml(Xml);
-            return true;
+            return _loaded;
         }
 
         private List<SiteCategory> _LoadCategoryArea(ref SiteCategory site, int level, Action<double> report = null)
@@ -253,7 +255,8 @@ namespace MiroLix.Search.Hotel
             if (_tabCount != null && _tabCount.SelectSingleNode("./b") != null)
             {
                 int.TryParse(_tabCount.SelectSingleNode("./b").InnerText, out total);
-                int.TryParse(_tabCount.SelectSingleNode("./i").InnerText, out numberPerPage);
+                if (_tabCount.SelectSingleNode("./i") != null)
+                    int.TryParse(_tabCount.SelectSingleNode("./i").InnerText, out numberPerPage);
             }
             if (total == 0 && body.SelectNodes(".//div[starts-with(@class,\"listing\")]") != null)
             {
@@ -486,8 +489,8 @@ namespace MiroLix.Search.Hotel
                     _info["phone_number"] = HtmlDoc.Decode(phone.ParentNode.SelectSingleNode(".//div[@class = \"fl\"]").InnerText);
                 }
                 HtmlNode url = body.SelectSingleNode(".//div[contains(@class , \"greenWeb\")]");
-                if (url != null){
-                    url.ParentNode.SelectSingleNode(".//div[@class = \"fl\"]");
+                if (url != null && url.ParentNode.SelectSingleNode(".//div[@class = \"fl\"]") != null){
+                    _info["home_page"] = HtmlDoc.Decode(url.ParentNode.SelectSingleNode(".//div[@class = \"fl\"]").InnerText);
                 }
                 var mail = body.SelectSingleNode(".//div[contains(@class , \"greenEmail\")]");
                 if (mail != null && mail.ParentNode.SelectSingleNode(".//div[@class = \"taLnk hvrIE6 fl\"]") != null)
