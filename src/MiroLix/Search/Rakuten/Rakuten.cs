@@ -231,11 +231,14 @@ namespace MiroLix.Search.Rakuten
                 if (container.Count > 0)
                 {
                     var _po = new ParallelOptions() { MaxDegreeOfParallelism = Math.Min(container.Count, 4) };
-                    System.Threading.Tasks.Parallel.ForEach(container, _po, (rec, loopState) =>
+                    System.Threading.Tasks.Parallel.ForEach(container.ToArray(), _po, (rec, loopState) =>
                     {
                         if (!rec.RefreshDetails())
                         {
-                            container.Remove(rec);
+                            lock (_myLock)
+                            {
+                                container.Remove(rec);
+                            }
                             return;
                         }
                         ProgressChanged(_SearchResultNum,rec);
@@ -354,7 +357,7 @@ namespace MiroLix.Search.Rakuten
                     var parallelResult = Parallel.ForEach(plists, _po, () => new List<Record>(),
                                                          (plist, loopState, n, t) =>
                                                          {
-                                                             t = this._GetProductListUrlSub(plist);
+                                                             t.AddRange(this._GetProductListUrlSub(plist));
                                                              Debug.WriteLine(string.Format("[Result:{0}]{1}", t.Count, plist));
                                                              return t;
                                                          }, r =>
@@ -708,7 +711,7 @@ namespace MiroLix.Search.Rakuten
         }
         private IEnumerable<SiteCategory> _ParseSubCategory(string url, string body, int level)
         {
-            SiteCategory[] container = new SiteCategory[100];
+            List<SiteCategory> container = new List<SiteCategory>();
             int count = 0;
 
             Regex rx = new Regex(@"\{""id"":[0-9]*, ""name"":""[^""]*"", ""count"":[0-9]*[\},]");
@@ -759,7 +762,8 @@ namespace MiroLix.Search.Rakuten
                     {
                         tempCategory.AppendChild(category);
                     }
-                    container[count++] = tempCategory;
+                    container.Add(tempCategory);
+                    count++;
                     body = body.Replace(tempBody, string.Empty);
 
                 }
@@ -778,7 +782,8 @@ namespace MiroLix.Search.Rakuten
                     tempCategory["url"] =  MiroLix.Net.HtmlDoc.Decode( url + "&tcid=" + id);
                     tempCategory["id"] = id;
                     tempCategory["count"] = strCnt;
-                    container[count++] = tempCategory;
+                    container.Add(tempCategory);
+                    count++;
                 }
                 else
                 {
