@@ -77,9 +77,11 @@ namespace MiroLix.Search.Rakuten
 					_cat1["name"] = divImg.Attributes["alt"].Value;
 
 					var _aImgs = td.SelectNodes(".//a/img[@alt != \"\"]");
-					// Math.Min with a Count of 0 would make MaxDegreeOfParallelism 0, and
-					// ParallelOptions throws for that value. Parallel.ForEach also throws when
-					// SelectNodes returns null.
+					if (_aImgs == null || _aImgs.Count == 0)
+					{
+						categories.Add(_cat1);
+						continue;
+					}
 					Parallel.ForEach(_aImgs, new ParallelOptions { MaxDegreeOfParallelism = Math.Min(MaxDegreeOfParallelism, _aImgs.Count) }, _img =>
 					{
 						
@@ -482,9 +484,9 @@ namespace MiroLix.Search.Rakuten
 			int _Count = GetPageResultNum(ref _url, out _countPerPage);
 			// Page estimate: with 1,000 results at 30 per page this gives 1000/30+1 = 34, one more
 			// than needed when the count divides evenly. GetPageResultNum leaves numberPerPage at
-			// 0 when the result text does not show exactly three counts, and this division then
-			// throws.
-			int _pages = _Count / _countPerPage + 1;
+			// 0 when the result text does not show exactly three counts, and the estimate is then
+			// taken as one page.
+			int _pages = _countPerPage > 0 ? _Count / _countPerPage + 1 : 1;
 			// The price range is halved until the page estimate is within _MaxPage or the range is
 			// 100 or narrower. A range that cannot be narrowed further is returned as it stands
 			// even if it is still over the limit.
@@ -515,7 +517,7 @@ namespace MiroLix.Search.Rakuten
 			int _countPerPage;
 
 			int _Count = GetPageResultNum(ref url, out _countPerPage);
-			int _pages = _Count / _countPerPage + 1;
+			int _pages = _countPerPage > 0 ? _Count / _countPerPage + 1 : 1;
 			// When the whole search needs more than _MaxPage pages, it is split by price from 0 up
 			// to 10,000,000. Items priced above that ceiling are not covered by either half.
 			if (_pages > _MaxPage)
@@ -552,7 +554,7 @@ namespace MiroLix.Search.Rakuten
 					// The page count 1 + count/perPage matches the estimate in getPageList. _list
 					// is a plain List filled from parallel workers without a lock, which relies on
 					// MaxDegreeOfParallelism being 1.
-					_list.AddRange(DoScrapSub(_url, 1 + _Count / _countPerPage, _cat["name"]));
+					_list.AddRange(DoScrapSub(_url, 1 + (_countPerPage > 0 ? _Count / _countPerPage : 0), category));
 					GC.Collect();
 					// Stop only prevents new price ranges from starting. A range that is already
 					// running keeps going until DoScrapSub returns.
