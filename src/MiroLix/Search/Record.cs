@@ -323,9 +323,9 @@ namespace MiroLix.Search {
         public virtual bool Valid {
             get {
 				bool ret = false;
-				// FirstID throws when no code is set, before the try is reached. new Uri(string)
+				// When no code is set, ret stays false. new Uri(string)
 				// throws for relative or malformed text, so ret stays false.
-				if (FirstID.Length > 0) {
+				if (ID.Values.Any(t => t.Length > 0)) {
 					try {
 						new Uri(Uri);
 						ret = true;
@@ -449,7 +449,7 @@ namespace MiroLix.Search {
 				Debug.WriteLine("[GetBrief:_price]" + _price, false, 1, 0);
 				return false;
 			}
-			return false;
+			return true;
 
 		}
 
