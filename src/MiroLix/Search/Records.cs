@@ -40,7 +40,7 @@ namespace MiroLix.Search {
 			// Delivery happens under this lock. Constructing, registering or disposing a Records
 			// elsewhere waits until the tick ends.
 			lock (_staticList) {
-				foreach (Records r in _staticList) r.TimerTask(r);
+				foreach (Records r in _staticList.ToList()) r.TimerTask(r);
 			}
 		}
 
@@ -127,11 +127,10 @@ namespace MiroLix.Search {
 		/// </summary>
 		public void Dispose() {
 			// A registered collection polls every second until the timer has delivered, and so
-			// disposed, every record. Called from an event handler, it waits forever: that
-			// handler's record is still unmarked, and the next tick needs the lock the handler
-			// holds.
+			// disposed, every record. Called from an event handler, which already holds the
+			// lock, it does not wait.
 			if (!_staticList.Contains(this)) foreach (var r in Keys) r.Dispose();
-			else while (true) {
+			else while (!Monitor.IsEntered(_staticList)) {
 				// The timer may change values while they are counted; an exception just repeats
 				// the check.
 				try {
