@@ -197,7 +197,7 @@ namespace MiroLix.Search.YesAsia
       {
         node_content = node_content_outterDiv.SelectSingleNode("./div[@class =\"infoContent\"]");
       }
-      if (node_content != null)
+      if (node_content != null && node_content.SelectNodes(".//tr[@valign =\"top\"]") != null)
       {
         IDictionary<string, string> _dic_temp = new Dictionary<string, string>();
         foreach (HtmlNode tr in node_content.SelectNodes(".//tr[@valign =\"top\"]"))
