@@ -512,8 +512,8 @@ namespace MiroLix.Search._5Music
                         // Each form is followed by td cells holding hidden inputs. Each cell
                         // becomes one artist, posted to listartb.asp.
                         HtmlNode node = node2.NextSibling;
-                        while (node.NodeType != HtmlNodeType.Element) node = node.NextSibling;
-                        while (node.Name == "td")
+                        while (node != null && node.NodeType != HtmlNodeType.Element) node = node.NextSibling;
+                        while (node != null && node.Name == "td")
                         {
                             var inputs = node.SelectNodes("./input[@name and @value]");
                             var SiteCategory = new SiteCategory(_CategoryNodeDoc, "L2");
@@ -537,6 +537,7 @@ namespace MiroLix.Search._5Music
                                 list.Add(SiteCategory);
                             }
                             node = node.NextSibling;
+                            while (node != null && node.NodeType != HtmlNodeType.Element) node = node.NextSibling;
                         }
                     }
                     return list;
@@ -590,7 +591,7 @@ namespace MiroLix.Search._5Music
 			try
 			{
 				HtmlNode node0 = html.DocumentNode.SelectSingleNode(@".//tr[contains(. , ""頁次"")]");
-				result = node0 != null;
+				result = node0 != null && node0.SelectNodes(@".//b/a[@href]") != null;
 				if (result)
 				{
 					var nodes = node0.SelectNodes(@".//b/a[@href]");
