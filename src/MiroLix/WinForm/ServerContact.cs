@@ -5,6 +5,7 @@ namespace MiroLix.WinForm
     using System;
     using System.ComponentModel;
     using System.Net;
+    using System.Threading.Tasks;
     using System.Windows.Forms;
 
     public class ServerContact : UserControl
@@ -20,6 +21,7 @@ namespace MiroLix.WinForm
         private Uri _serviceEndpoint;
         private bool _shouldShowMsg;
         private ShouldShowMsg _shouldShowMsgFunc;
+        private bool _polling;
 
         public ServerContact()
         {
@@ -104,29 +106,43 @@ namespace MiroLix.WinForm
             base.ResumeLayout(false);
         }
 
-        private void myTimer_Tick(object sender, EventArgs e)
+        private async void myTimer_Tick(object sender, EventArgs e)
         {
+            if (this._polling)
+            {
+                return;
+            }
+            this._polling = true;
             try
             {
-                WebRequest request = WebRequest.Create(this._serviceEndpoint);
-                // 0x1b7740 ms is 30 minutes. The request runs on the UI thread, so the control
-                // waits that long at most.
-                request.Timeout = 0x1b7740;
-                request.UseDefaultCredentials = true;
-                request.Proxy.Credentials = request.Credentials;
-                using (WebResponse response = request.GetResponse())
+                Uri endpoint = this._serviceEndpoint;
+                string secKey = this._secKey;
+                SecureXml xml = await Task.Run(() =>
                 {
-                    SecureXml xml = new SecureXml(BinaryEditor.ReadBinaryData(response.GetResponseStream()), this._secKey);
-                    // ShouldShowMsgFunc must be set before Start. Any exception lands in the catch
-                    // below.
-                    this._shouldShowMsg = this.ShouldShowMsgFunc(xml, out this._showMsg);
-                }
+                    WebRequest request = WebRequest.Create(endpoint);
+                    // 0x1b7740 ms is 30 minutes. The request runs on a worker thread, so the
+                    // control stays responsive while it waits that long at most.
+                    request.Timeout = 0x1b7740;
+                    request.UseDefaultCredentials = true;
+                    request.Proxy.Credentials = request.Credentials;
+                    using (WebResponse response = request.GetResponse())
+                    {
+                        return new SecureXml(BinaryEditor.ReadBinaryData(response.GetResponseStream()), secKey);
+                    }
+                });
+                // ShouldShowMsgFunc must be set before Start. Any exception lands in the catch
+                // below.
+                this._shouldShowMsg = this.ShouldShowMsgFunc(xml, out this._showMsg);
                 // Only after a successful poll does the interval become 0x36ee80 ms, one hour.
                 // After a failure, the next attempt comes at the current interval.
                 this.myTimer.Interval = 0x36ee80;
             }
             catch (Exception)
             {
+            }
+            finally
+            {
+                this._polling = false;
             }
         }
 
