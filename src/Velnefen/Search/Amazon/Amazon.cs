@@ -389,7 +389,8 @@ namespace Velnefen.Search.Amazon
 
 				// SearchResults is cleared before paging, so duplicate checks apply only within
 				// this category's run.
-				SearchResults.Clear();
+				lock (_myLock)
+					SearchResults.Clear();
 				List<string> x = _Urls;
 				Parallel.ForEach(x, new ParallelOptions()
 				{
@@ -403,8 +404,10 @@ namespace Velnefen.Search.Amazon
 					if(countPerPage == 0) return;
 					// Page count is rounded up by adding one page. For example, 250 results at 24
 					// per page gives 1 + 10 = 11 pages.
-					_Result.AddRange(DoScrapSub(u, (int)(1+page/countPerPage),
-						briefOnly, category["name"]));
+					List<Record> part = DoScrapSub(u, (int)(1+page/countPerPage),
+						briefOnly, category["name"]);
+					lock (_Result)
+						_Result.AddRange(part);
 					// The loop stops cooperatively after the current URL once a stop is requested.
 					if (IsStopRequested && !stat.IsStopped)
 						stat.Stop();
@@ -536,7 +539,7 @@ namespace Velnefen.Search.Amazon
 					{ // Case 2
 						// Fallback for results whose link does not contain the identifier: the
 						// image box's parent anchor is used instead.
-						HtmlNode image = result.SelectSingleNode(@"//div[@class = ""imageBox""]");
+						HtmlNode image = result.SelectSingleNode(@".//div[@class = ""imageBox""]");
 						if(image != null && image.ParentNode.Name.Equals("a"))
 							href = image.ParentNode;
 					}
@@ -566,7 +569,7 @@ namespace Velnefen.Search.Amazon
 			object _lockDoSearchSub = new object();
 			Parallel.ForEach(subset, new ParallelOptions()
 			{
-				MaxDegreeOfParallelism = Math.Min(subset.Count(), MaxDegreeOfParallelism * 2),
+				MaxDegreeOfParallelism = Math.Max(1, Math.Min(subset.Count(), MaxDegreeOfParallelism * 2)),
 			},
 			(result, state) =>
 			{
@@ -613,6 +616,7 @@ namespace Velnefen.Search.Amazon
 		/// </summary>
 		private List<Record> DoScrapSub(string url, int pages, bool briefOnly, string category = "")
 		{
+			List<Record> _merged = new List<Record>();
 			try
 			{
 				Parallel.For(1, pages+1, new ParallelOptions()
@@ -635,8 +639,8 @@ namespace Velnefen.Search.Amazon
 
 						int time = 0;
 						// Refetches up to 100 times while the page lacks the result containers.
-						while (divs == null || divs.Where(d => d.Id != null &&
-							(d.Id.Equals("atfResults") || d.Id.Equals("btfResults") || d.Id.Equals("mainResults"))) == null && time < 100)
+						while ((divs == null || !divs.Any(d => d.Id != null &&
+							(d.Id.Equals("atfResults") || d.Id.Equals("btfResults") || d.Id.Equals("mainResults")))) && time < 100)
 						{ // Reset cookies in order to work with old style search css.
 							doc = htmldoc.Get(newUrl);
 							body = doc.DocumentNode.SelectSingleNode("//html[1]//body[1]");
@@ -666,11 +670,14 @@ namespace Velnefen.Search.Amazon
 				(x) =>
 				{
 					lock (_myLock)
+					{
 						SearchResults.AddRange(x);
+						_merged.AddRange(x);
+					}
 				});
 			}
 			catch(System.Exception e) {}
-			return SearchResults;
+			return _merged;
 		}
 
 		/// <summary>
@@ -979,7 +986,8 @@ namespace Velnefen.Search.Amazon
 							else Trace.Write("Check Link:");
 							Trace.WriteLine(string.Format("[{0}:({1})] {2}",
 								                category["name"], category.Depth, category["url"]));
-							_dir1.Add(category);
+							lock (_myLock)
+								_dir1.Add(category);
 						}
 					});
 				}
@@ -1039,7 +1047,8 @@ namespace Velnefen.Search.Amazon
 							}
 							Trace.WriteLine(string.Format("[{0}:({1})] {2}",
 								category["name"], category.Depth, category["url"]));
-							_dir1.Add(category);
+							lock (_myLock)
+								_dir1.Add(category);
 						});
 				}
 			}
@@ -1084,7 +1093,7 @@ namespace Velnefen.Search.Amazon
 
 		/// <summary>
 		/// Splits a price-range category into narrower ranges when its count exceeds the page cap
-		/// less the tolerance. The count is fetched only when it is missing.
+		/// less the tolerance. The page is always fetched, but its count is stored only when missing.
 		/// </summary>
 		private List<SiteCategory> ScrapSubGetListByPice(SiteCategory price)
 		{
@@ -1092,10 +1101,11 @@ namespace Velnefen.Search.Amazon
 			try
 			{
 				int tmp = 0;
+				string url = price["url"];
+				int count = GetPageResultNum(ref url, out tmp);
 				if(price["count"].Length == 0)
 				{
-					string url = price["url"];
-					price["count"] = GetPageResultNum(ref url, out tmp).ToString();
+					price["count"] = count.ToString();
 					price["url"] = url;
 				}
 				// With 24 per page: 24 * 400 * 0.95 = 9120. This threshold is stricter than
@@ -1254,9 +1264,11 @@ namespace Velnefen.Search.Amazon
 				},
 				(sub, state) =>
 				{
-					result.AddRange(category["feature"].Equals("true")
+					List<Record> part = category["feature"].Equals("true")
 						? DoScrapFeaturedList(sub, briefOnly)
-						: DoScrap(sub, briefOnly));
+						: DoScrap(sub, briefOnly);
+					lock (result)
+						result.AddRange(part);
 					// Relese unused resources
 					GC.Collect();
 					if (IsStopRequested && !state.IsStopped)
@@ -2157,7 +2169,8 @@ namespace Velnefen.Search.Amazon
 										using (AmazonRecord rec = new AmazonRecord((ISearch)this, asin, Area, href))
 										{
 											rec.GetBrief(link);
-											_Result.Add((Record)rec);
+											lock (_Result)
+												_Result.Add((Record)rec);
 											ProgressChanged(ResultNum, rec);
 										}
 									}
