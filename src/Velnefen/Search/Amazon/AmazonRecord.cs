@@ -309,17 +309,16 @@ namespace Velnefen.Search.Amazon
                     foreach (HtmlNode li in salesRank.SelectNodes(".//li[@class =\"zg_hrsr_item\"]"))
                     {
                         string raw_rank = li.SelectSingleNode(".//span[@class =\"zg_hrsr_rank\"]").InnerText;
-                        // "[0-9,]*" can succeed with an empty match at position 0 when the text
-                        // starts with "#". That is why the length is also checked. In that case no
-                        // number is stored.
-                        Regex reg = new Regex("[0-9,]*");
+                        // "[0-9,]+" skips a leading "#" and takes the first run of digits and
+                        // commas. The length is also checked before a number is stored.
+                        Regex reg = new Regex("[0-9,]+");
                         Match m = reg.Match(raw_rank);
                         string rank_name = string.Join("|",
                             li.SelectNodes(".//a")
                             .Select(t => HtmlDoc.Decode(t.InnerText)));
                         if (m.Value.Length  > 0 && m.Success)
                         {
-                            _salesRank.Add(rank_name, Int32.Parse(m.Value));
+                            _salesRank.Add(rank_name, Int32.Parse(m.Value.Replace(",", "")));
                         }
                     }
                 }
@@ -687,10 +686,9 @@ namespace Velnefen.Search.Amazon
                         {
                             foreach (var tr in priceTable.SelectNodes(".//tr"))
                             {
-                                // The regex looks for the literal English "Price:", but the
-                                // replacement strips the local label. For non-English nations the
-                                // match keeps its "Price:" prefix.
-                                Regex reg = new Regex("Price\\:[^0-9]{1,4}[0-9\\,\\.]*");
+                                // The regex looks for this nation's label followed by ":", and
+                                // the replacement strips that label.
+                                Regex reg = new Regex(Regex.Escape(label) + "\\:[^0-9]{1,4}[0-9\\,\\.]*");
                                 Match m = reg.Match(tr.InnerText.Trim().Replace(" ", "").Replace("\n", ""));
                                 if (m.Success)
                                 {
@@ -783,8 +781,8 @@ namespace Velnefen.Search.Amazon
         /// <summary>
         /// Appends to _description rather than replacing it. Repeated calls on a record can
         /// therefore build up text. The bucket headings are matched per nation through
-        /// _productDesc, which has no Japan entry, so the Japanese lookup throws and falls to the
-        /// catch.
+        /// _productDesc, which has no Japan entry, so for Japan no bucket matches and the
+        /// fallbacks are used.
         /// </summary>
         private string GetDescription(HtmlNode body)
         {
@@ -796,7 +794,7 @@ namespace Velnefen.Search.Amazon
                     if (buckets != null && buckets.Count() > 0)
                     {
                         foreach (var bucket in buckets.Where(
-                            (t) => { return (t.ChildNodes.FindFirst("h2") != null && HtmlDoc.Decode(t.ChildNodes.FindFirst("h2").InnerText).ToLower().Contains(_productDesc[_area])); }
+                            (t) => { return (_productDesc.ContainsKey(_area) && t.ChildNodes.FindFirst("h2") != null && HtmlDoc.Decode(t.ChildNodes.FindFirst("h2").InnerText).ToLower().Contains(_productDesc[_area])); }
                                     ))
                         {
                             HtmlNode content = bucket.SelectSingleNode("./div[@class = \"content\"]");
@@ -1332,17 +1330,22 @@ namespace Velnefen.Search.Amazon
             // with a count of 4. Only the download sits inside it, so the parsing of one page
             // never holds up another thread.
             _StockShopInfoLock.WaitOne();
-            HtmlDocument doc = htmldoc.GetAutoEncodingOff(uri, _encode, referer);
-            // The optional half-second pause is taken while still holding the slot, so it also
-            // throttles the other waiting threads, not only this one.
-            if (ShoplistWaitFlag)
+            HtmlDocument doc = null;
+            try
             {
-                Thread.Sleep(500);
+                doc = htmldoc.GetAutoEncodingOff(uri, _encode, referer);
+                // The optional half-second pause is taken while still holding the slot, so it also
+                // throttles the other waiting threads, not only this one.
+                if (ShoplistWaitFlag)
+                {
+                    Thread.Sleep(500);
+                }
             }
-            // Release must follow every WaitOne. GetAutoEncodingOff is called outside the try
-            // block, so if it throws, the slot is never returned and the pool shrinks for the rest
-            // of the process.
-            _StockShopInfoLock.Release();
+            finally
+            {
+                // Release must follow every WaitOne, so it runs even when the download throws.
+                _StockShopInfoLock.Release();
+            }
             try
             {
                 if (!(doc == null || doc.DocumentNode == null || doc.DocumentNode.InnerHtml.Equals(string.Empty)))
