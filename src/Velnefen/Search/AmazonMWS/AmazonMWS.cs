@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using System.Timers;
 using System.Threading;
 using System.IO;
+using System.Globalization;
 using Velnefen.Search.AmazonMWS.Feed;
 using Velnefen.Search.AmazonMWS.Feed.Model;
 using Velnefen.Search.AmazonMWS.Products;
@@ -495,7 +496,7 @@ namespace Velnefen.Search.AmazonMWS
                     var keys = new string[10];
                     cond.Keys.CopyTo(i, keys, 0,
                         Math.Min(10, cond.Keys.Count - i));
-                    var rst = GetMatchingProduct(keys.ToList());
+                    var rst = GetMatchingProduct(keys.Where(p => p != null).ToList());
                     if (rst != null)
                     {
                         foreach (var product in rst)
@@ -600,24 +601,24 @@ namespace Velnefen.Search.AmazonMWS
                         if (height != null)
                         {
                             //cm
-                            _info["height(cm)"] = string.Format("{0:F2}", Double.Parse(height.InnerText) * 2.54);
+                            _info["height(cm)"] = string.Format("{0:F2}", Double.Parse(height.InnerText, CultureInfo.InvariantCulture) * 2.54);
                         }
                         var length = doc.SelectSingleNode(".//PackageDimensions/Length");
                         if (length != null)
                         {
-                            _info["length(cm)"] = string.Format("{0:F2}", Double.Parse(length.InnerText) * 2.54);
+                            _info["length(cm)"] = string.Format("{0:F2}", Double.Parse(length.InnerText, CultureInfo.InvariantCulture) * 2.54);
                         }
                         var width = doc.SelectSingleNode(".//PackageDimensions/Width");
                         if (width != null)
                         {
-                            _info["width(cm)"] = string.Format("{0:F2}", Double.Parse(width.InnerText) * 2.54);
+                            _info["width(cm)"] = string.Format("{0:F2}", Double.Parse(width.InnerText, CultureInfo.InvariantCulture) * 2.54);
                         }
                         // The 0.4535 factor treats the value as pounds. 2 becomes "0.91".
                         var weight = doc.SelectSingleNode(".//PackageDimensions/Weight");
                         if (weight != null)
                         {
                             // kg
-                            _info["weight(kg)"] = string.Format("{0:F2}", Double.Parse(weight.InnerText) * 0.4535);
+                            _info["weight(kg)"] = string.Format("{0:F2}", Double.Parse(weight.InnerText, CultureInfo.InvariantCulture) * 0.4535);
                         }
                     }
                 }
