@@ -307,9 +307,10 @@ namespace MiroLix.Search.AmazonPai
                     foreach (XmlNode node in xml.GetElementsByTagName("Item"))
                     {
                         // Items match on ASIN, ISBN or EAN, and the first matching item that
-                        // carries a SalesRank wins. An item missing one of these elements throws,
-                        // and the catch returns what ret holds.
-                        if(code.Equals(node["ASIN"].InnerText) || code.Equals(node["ItemAttributes"]["ISBN"].InnerText) || code.Equals(node["ItemAttributes"]["EAN"].InnerText))
+                        // carries a SalesRank wins. An item without an ISBN or EAN element is
+                        // matched on the codes it does carry.
+                        XmlElement attrs = node["ItemAttributes"];
+                        if(code.Equals(node["ASIN"].InnerText) || (attrs != null && attrs["ISBN"] != null && code.Equals(attrs["ISBN"].InnerText)) || (attrs != null && attrs["EAN"] != null && code.Equals(attrs["EAN"].InnerText)))
                         {
                             if(node["SalesRank"] != null)
                             {
