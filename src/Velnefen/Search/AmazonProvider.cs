@@ -48,11 +48,12 @@ namespace MiroLix.Search {
         }
 
         public static int CompareByPrice(Provider x, Provider y) {
-            // Never returns 0, so equal prices compare as 1 both ways, which is inconsistent for
-            // sorting. Double.Parse throws if the scraped value is not a number.
+            // Equal prices compare as 0. Double.Parse throws if the scraped value is not a number.
             if ((Double.Parse(HtmlDoc.ScrapeValue(x.Price)) < Double.Parse(HtmlDoc.ScrapeValue(y.Price)))) {
                 return -1;
             }
+            else if (Double.Parse(HtmlDoc.ScrapeValue(x.Price)) == Double.Parse(HtmlDoc.ScrapeValue(y.Price)))
+                return 0;
             else
                 return 1;
         }
