@@ -9,7 +9,7 @@ namespace MiroLix.Search.Ikea
         static IkeaCategory()
         {
             // Built once at type initialization and reused by every lookup.
-            baseUrl = Ikea.Site("jp") + @"//catalog//products//";
+            baseUrl = Ikea.Site("jp") + @"/catalog/products/";
         }
 
         /// <summary>
