@@ -58,8 +58,7 @@ namespace MiroLix.Search.Ikea {
                 uri += "/?";
 
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(uri);
-                HttpWebResponse res = (HttpWebResponse)req.GetResponse();
-
+                using (HttpWebResponse res = (HttpWebResponse)req.GetResponse())
                 // Redirect codes are accepted as success along with 200, so a 301 or 302 response
                 // body is still checked for XML.
                 if (res.StatusCode == HttpStatusCode.OK || res.StatusCode == HttpStatusCode.MovedPermanently || res.StatusCode == HttpStatusCode.Found) {
@@ -261,11 +260,12 @@ namespace MiroLix.Search.Ikea {
                 return (false);
             }
             if (res.StatusCode == HttpStatusCode.OK || res.StatusCode == HttpStatusCode.MovedPermanently || res.StatusCode == HttpStatusCode.Found) {
-                // Only image content types are decoded; the Bitmap takes its data from the stream
-                // before the stream is disposed.
+                // Only image content types are decoded; the decoded Bitmap is copied before the
+                // stream is disposed.
                 if (res.ContentType.StartsWith("image", StringComparison.OrdinalIgnoreCase)) {
-                    using (Stream stream = res.GetResponseStream()) {
-                        _image = new Bitmap(stream);
+                    using (Stream stream = res.GetResponseStream())
+                    using (Bitmap loaded = new Bitmap(stream)) {
+                        _image = new Bitmap(loaded);
                     }
                     return true;
                 }
