@@ -552,10 +552,10 @@ namespace MiroLix.Search
             List<SiteCategory> subList = new List<SiteCategory>();
             // SubCategories must follow MainCategories as a sibling, which matches the order
             // WriteXml uses.
-            xml.ReadToNextSibling("SubCategories");
+            bool hasSub = xml.ReadToNextSibling("SubCategories");
             // Puts the reader back on the element so GetAttribute can read it.
             xml.MoveToElement();
-            num = Int32.Parse(xml.GetAttribute("Number"));
+            num = hasSub ? Int32.Parse(xml.GetAttribute("Number")) : 0;
             if (MainCategories.Count() > 0 && num>0)
             {
                 xml.ReadToFollowing("L0");
