@@ -32,8 +32,8 @@ namespace MiroLix.Search
         private CriticalList _cmdList = new CriticalList(); // condition; the cmd has name.
 
         /// <summary>
-        /// Holds one HashSet per batch, built in the ready state and read again on every pass of
-        /// the running state.
+        /// Holds one HashSet per batch, built in the ready state and cleared once the running
+        /// state has searched them.
         /// </summary>
         private CriticalList _temperoryWorkspace = new CriticalList(); // Temporary Workspace
         #endregion
@@ -44,8 +44,8 @@ namespace MiroLix.Search
             _engine = engine;
             _itemList.Clear();
             _cmdList.Clear();
-            // Created here but started only by Start, and a Thread cannot be started twice, so
-            // Start after Stop on the same instance throws.
+            // Created here but started only by Start; a Thread cannot be started twice, so Start
+            // after Stop creates a new one.
             _myThread = new Thread(ThreadFunction);
         }
         #endregion
@@ -74,7 +74,7 @@ namespace MiroLix.Search
                 return;
             }
 
-            // Once set, this flag is never cleared, so later ticks have no further effect.
+            // The search thread clears this flag after each completed search pass.
             _myThreadGo = true;
         }
         #endregion
@@ -95,9 +95,10 @@ namespace MiroLix.Search
 
                 switch (_myThreadStat)
                 {
-                    // The initial state is wait and nothing in this class moves it to ready, so
-                    // the thread spins here until another caller changes the state.
+                    // The initial state is wait; once the timer has released the thread it moves
+                    // on to ready to build the batches.
                     case State.wait:
+                        _myThreadStat = State.ready;
                         break;
 
                     case State.ready:
@@ -131,14 +132,17 @@ namespace MiroLix.Search
                         break;
 
                     case State.running:
-                        // The state stays running after this pass, so every batch is searched
-                        // again on each loop and results pile up in the pool until Stop.
+                        // Every batch is searched once per pass; afterwards the thread waits for
+                        // the next timer tick.
                         foreach (object obj in _temperoryWorkspace)
                         {
                             // Each batch is passed as a list of strings; an item that is not a
                             // string makes Cast throw on this thread.
                             _resultPool.AddRange(_engine.Do(new Condition() { Category = _cmdList[0] as string, Keys = (obj as HashSet<object>).ToList().Cast<string>().ToList() }));
                         }
+                        _temperoryWorkspace.Clear();
+                        _myThreadGo = false;
+                        if (_myThreadStat == State.running) { _myThreadStat = State.wait; }
                         break;
                 }
                 
@@ -160,6 +164,15 @@ namespace MiroLix.Search
 
             // A second Start while running returns false and changes nothing.
             if (_timer.Enabled) { return result; }
+
+            if (_myThread.ThreadState != ThreadState.Unstarted)
+            {
+                _myThread.Join();
+                _myThread = new Thread(ThreadFunction);
+            }
+            _myThreadGo = false;
+            _myThreadStat = State.wait;
+            _temperoryWorkspace.Clear();
 
             _timer.Enabled = result = true;
             _myThread.Start();
