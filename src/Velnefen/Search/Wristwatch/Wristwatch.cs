@@ -22,6 +22,8 @@ namespace MiroLix.Search.Wristwatch
 
         private List<Record> temp = new List<Record>();
 
+        private readonly object _asyncLock = new object();
+
         #region CONSTRUCTOR
         public Wristwatch()
             : base()
@@ -396,16 +398,16 @@ namespace MiroLix.Search.Wristwatch
         {
             // Only one background search at a time; a call while busy returns false without
             // queuing.
-            if (this.Status.Value == SearchStats.Busy) { return false; }
+            lock (_asyncLock)
+            {
+                if (this.Status.Value == SearchStats.Busy) { return false; }
+                Status.Value = SearchStats.Busy;
+            }
 
             temp.Clear();
 
             Task.Factory.StartNew(() =>
             {
-                // Busy is set inside the task, so two calls arriving together can both pass the
-                // check above.
-                Status.Value = SearchStats.Busy;
-
                 string cat = cond.Category;
                     _GetProductListUrl(cat,ref temp);
                 Status.Value = SearchStats.Idle;
