@@ -595,7 +595,7 @@ namespace MiroLix.Search.Amazon
             List<Record> _list = new List<Record>();
 
             // Up to twice the base parallelism, and never more threads than items.
-            Parallel.ForEach(subset, new ParallelOptions() { MaxDegreeOfParallelism = Math.Min(subset.Count(), base.MaxDegreeOfParallelism * 2) }, (result, state) =>
+            Parallel.ForEach(subset, new ParallelOptions() { MaxDegreeOfParallelism = Math.Max(1, Math.Min(subset.Count(), base.MaxDegreeOfParallelism * 2)) }, (result, state) =>
             {
                 try
                 {
@@ -1317,19 +1317,18 @@ namespace MiroLix.Search.Amazon
             {
                 int numberPerPage = 0;
                 int maxPage = MaxPage;
-                // An empty count means the node has not been measured. Measuring also stores the
-                // per-page size and the base URL.
+                // The page is always measured for its per-page size. An empty count means the node
+                // has not been measured; then the count and the base URL are stored too.
+                string _url = price["url"];
+                int count = GetPageResultNum(ref _url, out numberPerPage, out maxPage);
                 if (price["count"].Length == 0)
                 {
-                    string _url = price["url"];
-                    price["count"] = GetPageResultNum(ref _url, out numberPerPage, out maxPage).ToString();
+                    price["count"] = count.ToString();
                     price["cntPerPage"] = numberPerPage.ToString();
                     price["url"] = _url;
                 }
 
-                // Example: 24 per page × 100 pages × 0.95 = 2280; a count of 3000 gets split. When
-                // the count was already known, numberPerPage stays 0, so any positive count is
-                // split.
+                // Example: 24 per page × 100 pages × 0.95 = 2280; a count of 3000 gets split.
                 if (int.Parse(price["count"]) > numberPerPage * maxPage * (1 - dataLoss))
                 {
                     result.AddRange(MakePriceCategory(price));
