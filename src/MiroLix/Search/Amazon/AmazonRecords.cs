@@ -63,11 +63,10 @@ namespace MiroLix.Search.Amazon
                 HtmlNodeCollection mainNodes = (custmizedHtml != null ? custmizedHtml : htmldoc).Get(url, "UTF-8", "").DocumentNode.SelectSingleNode("//html[1]//body[1]").SelectNodes(".//div");
 
                 int count = 0;
-                // Where returns an empty sequence rather than null, so the second test never holds
-                // and this loop only retries while no div nodes were found at all, at most 100
-                // times.
+                // Retries, at most 100 times, while the page has no div nodes or no result
+                // container.
                 while(
-                    ( mainNodes == null || mainNodes.Where(d => d.Id != null && (d.Id.Equals("atfResults") || d.Id.Equals("btfResults") || d.Id.Equals("mainResults"))) == null ) 
+                    ( mainNodes == null || !mainNodes.Any(d => d.Id != null && (d.Id.Equals("atfResults") || d.Id.Equals("btfResults") || d.Id.Equals("mainResults"))) ) 
                     && count < 100 ){
                     mainNodes = htmldoc.Get(url, "UTF-8", "").DocumentNode.SelectSingleNode("//html[1]//body[1]").SelectNodes(".//div");
                     count++;
