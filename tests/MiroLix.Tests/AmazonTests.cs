@@ -133,6 +133,12 @@ namespace MiroLix.Tests
                 Assert.Equal(new[] { "A1PEN", "A2INK" }, record.ShopList.Select(s => s.ID));
                 Assert.Equal("$11.00", record.ShopList[0].Price);
                 Assert.Equal(2, record.Summary.NewNumber);
+
+                // A Japanese page with a bucket heading: there is no Japanese bucket word, so the
+                // productDescription fallback gives the description.
+                record = new AmazonRecord(new AmazonJP(), "B000000001", Nation.Japan, "http://www.amazon.co.jp/dp/B000000001");
+                Assert.True(record.RefreshDetails(true));
+                Assert.Equal("細字の赤ペン", record.Description);
                 Assert.Empty(Unserved(site));
             }
         }

@@ -1145,9 +1145,9 @@ namespace MiroLix.Search.Amazon
                 if (descnodes != null && descnodes.Count() > 0)
                 {
                     // Only "bucket" divs whose first h2 contains the nation's description word
-                    // count. _productDesc has no Japan entry, so for Japan this throws into the
-                    // catch and no description is found.
-                    foreach (var desc in (from t in descnodes where t.ChildNodes.FindFirst("h2") != null && Net.HtmlDoc.Decode(t.ChildNodes.FindFirst("h2").InnerText).ToLower().Contains(_productDesc[_area]) select t))
+                    // count. _productDesc has no Japan entry, so for Japan no bucket matches and
+                    // the fallbacks below are used.
+                    foreach (var desc in (from t in descnodes where _productDesc.ContainsKey(_area) && t.ChildNodes.FindFirst("h2") != null && Net.HtmlDoc.Decode(t.ChildNodes.FindFirst("h2").InnerText).ToLower().Contains(_productDesc[_area]) select t))
                     {
                         HtmlNode contentNode = desc.SelectSingleNode("./div[@class = \"content\"]");
                         if (contentNode != null)
