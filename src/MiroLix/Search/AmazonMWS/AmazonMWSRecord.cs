@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml;
 
@@ -67,19 +68,19 @@ namespace MiroLix.Search.AmazonMWS
                     if (xmn_height != null)
                     {
                         // Converts inches to centimetres, e.g. 10 becomes "25.40".
-                        _info["height(cm)"] = string.Format("{0:F2}", double.Parse(xmn_height.InnerText) * 2.54);
+                        _info["height(cm)"] = string.Format("{0:F2}", double.Parse(xmn_height.InnerText, CultureInfo.InvariantCulture) * 2.54);
                     }
 
                     var  xmn_length = xml_doc.SelectSingleNode(".//PackageDimensions/Length");
                     if (xmn_length != null)
                     {
-                        _info["length(cm)"] = string.Format("{0:F2}", double.Parse(xmn_length.InnerText) * 2.54);
+                        _info["length(cm)"] = string.Format("{0:F2}", double.Parse(xmn_length.InnerText, CultureInfo.InvariantCulture) * 2.54);
                     }
 
                     var  xmn_width = xml_doc.SelectSingleNode(".//PackageDimensions/Width");
                     if (xmn_width != null)
                     {
-                        _info["width(cm)"] = string.Format("{0:F2}", double.Parse(xmn_width.InnerText) * 2.54);
+                        _info["width(cm)"] = string.Format("{0:F2}", double.Parse(xmn_width.InnerText, CultureInfo.InvariantCulture) * 2.54);
                     }
 
                     var  xmn_weight = xml_doc.SelectSingleNode(".//PackageDimensions/Weight");
@@ -87,7 +88,7 @@ namespace MiroLix.Search.AmazonMWS
                     {
                         // Converts pounds to kilograms, e.g. 2 becomes "0.91" (2 × 0.4535 =
                         // 0.907).
-                        _info["weight(kg)"] = string.Format("{0:F2}", double.Parse(xmn_weight.InnerText) * 0.4535);
+                        _info["weight(kg)"] = string.Format("{0:F2}", double.Parse(xmn_weight.InnerText, CultureInfo.InvariantCulture) * 0.4535);
                     }
                 }
             }
