@@ -38,6 +38,7 @@ namespace MiroLix.Search.Ccr
     #endregion
 
     private List<Record> temp = new List<Record>();
+    private readonly object _asyncLock = new object();
     private object lock4RecordAdd = new object();
 
     /// <summary>
@@ -302,17 +303,18 @@ namespace MiroLix.Search.Ccr
     {
       // Only one background search runs at a time; the result accumulates in the shared temp list,
       // cleared here before the run starts.
-      if (this.Status.Value != SearchStats.Idle)
+      lock (_asyncLock)
       {
-        return false;
+        if (this.Status.Value != SearchStats.Idle)
+        {
+          return false;
+        }
+        this.Status.Value = SearchStats.Busy;
       }
       temp.Clear();
 
       Task.Factory.StartNew(() =>
         {
-          // Status is set inside the task, so a second call arriving before the task starts still
-          // sees Idle.
-          this.Status.Value = SearchStats.Busy;
           string _cat = cond.Category;
           _GetProductListUrl(_cat, ref temp);
           this.Status.Value = SearchStats.Idle;

@@ -853,15 +853,20 @@ namespace MiroLix.Search.Ebay
 
         List<Record> temp = new List<Record>();
 
+        private readonly object _asyncLock = new object();
+
         public override bool DoAsync(Condition cond)
         {
             NewRequst();
             // A call made while a search is running returns false and starts nothing.
-            if (Status.Value == SearchStats.Busy) return false;
+            lock (_asyncLock)
+            {
+                if (Status.Value == SearchStats.Busy) return false;
+                Status.Value = SearchStats.Busy;
+            }
             this.temp.Clear();
             Task.Factory.StartNew(() =>
             {
-                Status.Value = SearchStats.Busy;
                 string Url = string.Empty;
                 switch (cond.Status)
                 {
