@@ -205,45 +205,6 @@ namespace MiroLix.Search.AmazonPai
             }
         }
 
-        /// <summary>
-        /// Saves the first item.
-        /// </summary>
-        /// <param name="node">The node.</param>
-        private void SaveFirstItem(XmlNode node)
-        {
-            try
-            {
-                if ((node["ItemAttributes"] != null && node["ItemAttributes"]["ItemPartNumber"] != null))
-                {
-                    _item_model_number = node["ItemAttributes"]["ItemPartNumber"].InnerText.Trim();
-                }
-                if (node["ItemAttributes"] != null && node["ItemAttributes"]["MPN"] != null)
-                {
-                    _manufacturer_reference = node["ItemAttributes"]["MPN"].InnerText.Trim();
-                }
-                if (node["ItemAttributes"] != null && node["ItemAttributes"]["Model"] != null)
-                {
-                    _model = node["ItemAttributes"]["Model"].InnerText.Trim();
-                }
-                if (node["ItemAttributes"] != null && node["ItemAttributes"]["Title"] != null)
-                {
-                    _name = node["ItemAttributes"]["Title"].InnerText.Trim();
-                }
-                if (node["ItemAttributes"] != null && node["ItemAttributes"]["Studio"] != null)
-                {
-                    _brand = node["ItemAttributes"]["Studio"].InnerText.Trim();
-                }
-                if (node["ItemAttributes"] != null && node["ItemAttributes"]["Publisher"] != null)
-                {
-                    _by = node["ItemAttributes"]["Publisher"].InnerText.Trim();
-                }
-            }
-            catch (Exception ex)
-            {
-                Diagnostics.Debug.WriteLine(ex.ToString());
-            }
-        }
-
         #endregion
 
         #region Protected Member
@@ -264,9 +225,6 @@ namespace MiroLix.Search.AmazonPai
                 // A missing ItemAttributes passes null; the first indexer access throws and the
                 // local catch leaves every field unset.
                 GetItemAttributes(node["ItemAttributes"]);
-                // Runs after GetItemAttributes, so model number, MPN, model, title,
-                // brand and publisher are read again from this item's own attributes.
-                SaveFirstItem(node);
                 #endregion
                 #region SalesRank
                 if (node["SalesRank"] != null)
