@@ -192,9 +192,7 @@ namespace AmazonScraper.MainForms
             }
             foreach (Record record in records)
             {
-                IDictionary<string, string> info;
-                record.GetExtendedInfo(out info);
-                table.Rows.Add(engine.RecordColumn.Select(c => info.ContainsKey(c) ? info[c] : string.Empty).Concat(new[] { string.Empty }).ToArray<object>());
+                table.Rows.Add(Values(record, engine.RecordColumn).Concat(new[] { string.Empty }).ToArray<object>());
             }
             grid.DataSource = table;
             if (autoMail.isActive)
@@ -230,9 +228,7 @@ namespace AmazonScraper.MainForms
             csv.Add(columns);
             foreach (Record record in records)
             {
-                IDictionary<string, string> info;
-                record.GetExtendedInfo(out info);
-                csv.Add(columns.Select(c => info.ContainsKey(c) ? info[c] : string.Empty).ToArray());
+                csv.Add(Values(record, columns));
             }
         }
 
@@ -247,10 +243,18 @@ namespace AmazonScraper.MainForms
             }
             foreach (Record record in records)
             {
-                IDictionary<string, string> info;
-                record.GetExtendedInfo(out info);
-                database.updateTableRecord(SettingCsvFormat.allColumns.Select(c => info.ContainsKey(c) ? info[c] : string.Empty).ToArray());
+                database.updateTableRecord(Values(record, SettingCsvFormat.allColumns));
             }
+        }
+
+        /// <summary>
+        /// 商品の情報を列の順に並べる（無い列は空）
+        /// </summary>
+        private static string[] Values(Record record, IEnumerable<string> columns)
+        {
+            IDictionary<string, string> info;
+            record.GetExtendedInfo(out info);
+            return columns.Select(c => info.ContainsKey(c) ? info[c] : string.Empty).ToArray();
         }
 
         /// <summary>
