@@ -86,7 +86,10 @@ namespace MiroLix.Net
 				Random rand = new Random();
 				string tmp = UserAgent.agent[ rand.Next(UserAgent.agent.Length) ].Trim( new char[] { '"' } );
 				// Draws again until the entry is not mobile-like and, when type is given, starts
-				// with it. If no entry qualifies, this loops without end.
+				// with it. A type that no such entry starts with is dropped, so the draw ends.
+				if ( type != null && !UserAgent.agent.Any( a => !UserAgent.isMobileUA( a.Trim( '"' ) ) && a.Trim( '"' ).StartsWith( type ) ) ) {
+					type = null;
+				}
 				while ( UserAgent.isMobileUA( tmp ) || ( type != null && !tmp.StartsWith( type ) ) ) {
 					tmp = UserAgent.agent[ rand.Next( UserAgent.agent.Length ) ].Trim( new char[] { '"' } );
 				}
