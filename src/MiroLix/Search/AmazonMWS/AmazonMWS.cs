@@ -529,8 +529,10 @@ namespace MiroLix.Search.AmazonMWS
         /// <summary> 送信したフィードの反映チェック </summary>
         private bool checkSubmissionDone(IList<string> SubmissionIdList)
         {
-            // Returns true only when every returned submission reports _DONE_. An unset result or
-            // any exception gives false. A result with no submission entries counts as done.
+            // Returns true only when every returned submission reports _DONE_ or _CANCELLED_ (a
+            // cancelled feed never becomes done; its result call then fails at the service). An
+            // unset result or any exception gives false. A result with no submission entries
+            // counts as done.
             bool isDone = true;
             AmazonMwsFeedClient service = feedService;
 
@@ -546,7 +548,7 @@ namespace MiroLix.Search.AmazonMWS
                     foreach (FeedSubmissionInfo result in response.GetFeedSubmissionListResult.FeedSubmissionInfo)
                     {
                         Console.WriteLine(String.Format("{0}: {1}", result.FeedSubmissionId, result.FeedProcessingStatus));
-                        if (!result.FeedProcessingStatus.Equals(FeedProcessingStatus._DONE_.ToString()))
+                        if (!result.FeedProcessingStatus.Equals(FeedProcessingStatus._DONE_.ToString()) && !result.FeedProcessingStatus.Equals(FeedProcessingStatus._CANCELLED_.ToString()))
                         {
                             isDone = false;
                             break;

@@ -194,7 +194,9 @@ namespace Velnefen.Search.AmazonMWS
                     foreach (FeedSubmissionInfo info in list)
                     {
                         Console.WriteLine("{0}: {1}", info.FeedSubmissionId, info.FeedProcessingStatus);
-                        if (!info.FeedProcessingStatus.Equals(FeedProcessingStatus._DONE_.ToString()))
+                        // A cancelled feed never becomes done, so it ends the wait too; its
+                        // result call then fails at the service.
+                        if (!info.FeedProcessingStatus.Equals(FeedProcessingStatus._DONE_.ToString()) && !info.FeedProcessingStatus.Equals(FeedProcessingStatus._CANCELLED_.ToString()))
                         {
                             ret = false;
                             break;
@@ -269,8 +271,8 @@ namespace Velnefen.Search.AmazonMWS
 
         /// <summary>
         /// Blocks the calling thread. It polls once a minute with no cap on the number of polls, so
-        /// it returns only after the service reports every submission done. It returns false only
-        /// when no submission id was obtained.
+        /// it returns only after the service reports every submission done or cancelled. It returns
+        /// false only when no submission id was obtained.
         /// </summary>
         public bool Reprice(IDictionary<string, string> list)
         {
