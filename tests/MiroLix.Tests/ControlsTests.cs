@@ -166,8 +166,8 @@ namespace MiroLix.Tests
             }
         }
 
-        [Fact]
-        public void BrandCategory2FetchAllWritesACsvPerBrandWithProgressOverAllBrands()
+        /// <summary>Runs body in a new folder as the current directory, then deletes the folder.</summary>
+        static void InFolder(Action<string> body)
         {
             string dir = Path.Combine(Path.GetTempPath(), "controls-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
@@ -175,6 +175,20 @@ namespace MiroLix.Tests
             try
             {
                 Environment.CurrentDirectory = dir;
+                body(dir);
+            }
+            finally
+            {
+                Environment.CurrentDirectory = cwd;
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void BrandCategory2FetchAllWritesACsvPerBrandWithProgressOverAllBrands()
+        {
+            InFolder(dir =>
+            {
                 using (var site = Site())
                 {
                     // A second brand with a category: progress counts the categories of all brands.
@@ -185,14 +199,24 @@ namespace MiroLix.Tests
                     var control = new BrandCategory2 { MySearch = new AmazonUS(), Data = data };
                     var progress = new List<int>();
                     control.OnProgressChanged += (s, p) => progress.Add(p);
-                    bool done = false;
-                    control.OnFetchAllCompleted += (s, e) => done = true;
+                    string error = null;
+                    control.OnFetchAllCompleted += (s, e) => error = ((SearchEventArgs)e).ErrMsg;
                     using (new PumpedContext())
                     {
                         control.FetchAll();
-                        Assert.True(Pump(() => done));
+                        Assert.True(Pump(() => error != null));
+                        Assert.Equal("", error);
+                        Assert.Equal(new[] { 0, 50, 100 }, progress);
+
+                        // A brand whose name can't be a file name: the fetch ends with its error.
+                        error = null;
+                        stationery["name"] = "Pens/Ink";
+                        control.Data = data;
+                        Find<ComboBox>(control, "Brand").SelectedItem = "Pens/Ink";
+                        control.FetchBranch();
+                        Assert.True(Pump(() => error != null));
+                        Assert.NotEqual("", error);
                     }
-                    Assert.Equal(new[] { 0, 50, 100 }, progress);
                 }
 
                 // Books has no subcategories: its file holds the header only.
@@ -201,12 +225,29 @@ namespace MiroLix.Tests
                 Assert.Equal("Department,ASIN,URL", office[0]);
                 Assert.Contains(office, l => l.Contains(",B000000001,http://www.amazon.com/Red-Pen/dp/B000000001"));
                 Assert.Contains(office, l => l.Contains(",B000000002,http://www.amazon.com/Blue-Pen/dp/B000000002"));
-            }
-            finally
+            });
+        }
+
+        [Fact]
+        public void BrandCategoryFetchAllWritesARowPerProduct()
+        {
+            InFolder(dir =>
             {
-                Environment.CurrentDirectory = cwd;
-                Directory.Delete(dir, true);
-            }
+                using (var site = Site())
+                {
+                    var control = new BrandCategory { MySearch = new AmazonUS(), Data = Departments() };
+                    bool done = false;
+                    control.OnFetchAllCompleted += (s, e) => done = true;
+                    using (new PumpedContext())
+                    {
+                        control.FetchAll();
+                        Assert.True(Pump(() => done));
+                    }
+                }
+                string[] office = File.ReadAllLines(Path.Combine(dir, "Office.csv"));
+                Assert.Equal(3, office.Length);
+                Assert.Contains(office, l => l.StartsWith("http://www.amazon.com/Red-Pen/dp/B000000001") && l.Contains(",Red Pen,"));
+            });
         }
 
         [Fact]
@@ -232,6 +273,16 @@ namespace MiroLix.Tests
                 Assert.Equal(new[] { "http://www.amazon.com/s?rh=n11&low-price=1" }, urls);
                 Assert.True(Pump(() => records != null));
                 Assert.Equal(2, records.Count);
+
+                // The second tree's brand has no subcategories: the URL goes on without a path.
+                var bare = new BrandCategory3 { MySearch = new AmazonUS(), Categories = new[] { new SiteCategory(doc, "L0") { ["name"] = "Office" } } };
+                urls.Clear();
+                bare.OnSelectedChanged += (s, e) => urls.Add(e.Url);
+                bool fetched = false;
+                bare.OnFetchCompleted += (s, e) => fetched = true;
+                bare.Data = Departments().Where(c => c["name"] == "Office").ToArray();
+                Assert.Equal(new[] { "http://www.amazon.com/s?rh=n11" }, urls);
+                Assert.True(Pump(() => fetched));
             }
         }
 

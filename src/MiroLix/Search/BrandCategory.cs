@@ -273,6 +273,13 @@ namespace MiroLix.Search
 								{
 									_search.GetProductDetails(ref rec);
 								}
+								// One row a product, in the header's order; the Japanese columns stay empty.
+								_csv.Add(new string[]
+								{
+									rec.Uri, rec.Category, rec.Name, "",
+									rec.ImageLinks.ElementAtOrDefault(0), rec.ImageLinks.ElementAtOrDefault(1), rec.ImageLinks.ElementAtOrDefault(2),
+									rec.Description, "", rec.Price
+								}, null, false);
 							});
 						}
 					});
@@ -291,7 +298,8 @@ namespace MiroLix.Search
 		}
 		private void WorkerFetchAll_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
-			this.FetchAllCompleted(new List<Record>());
+			// A failed fetch still ends, with the error's message in ErrMsg.
+			this.FetchAllCompleted(new List<Record>(), e.Error != null ? e.Error.Message : "");
 		}
 		#endregion
 
@@ -327,10 +335,10 @@ namespace MiroLix.Search
 			add { FetchAllCompletedEvent += value; }
 			remove { FetchAllCompletedEvent -= value; }
 		}
-		protected void FetchAllCompleted(List<Record> data)
+		protected void FetchAllCompleted(List<Record> data, string errMsg)
 		{
 			if (FetchAllCompletedEvent != null)
-				FetchAllCompletedEvent(this, new SearchEventArgs { DataSet = data });
+				FetchAllCompletedEvent(this, new SearchEventArgs { DataSet = data, ErrMsg = errMsg });
 		}
 		#endregion
 

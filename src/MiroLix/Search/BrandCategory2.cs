@@ -299,7 +299,8 @@ namespace MiroLix.Search
 		}
 		private void WorkerFetchAll_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
-			this.FetchAllCompleted(new List<Record>());
+			// A failed fetch still ends, with the error's message in ErrMsg.
+			this.FetchAllCompleted(new List<Record>(), e.Error != null ? e.Error.Message : "");
 		}
 		#endregion
 
@@ -335,10 +336,10 @@ namespace MiroLix.Search
 			add { FetchAllCompletedEvent += value; }
 			remove { FetchAllCompletedEvent -= value; }
 		}
-		protected void FetchAllCompleted(List<Record> data)
+		protected void FetchAllCompleted(List<Record> data, string errMsg)
 		{
 			if (FetchAllCompletedEvent != null)
-				FetchAllCompletedEvent(this, new SearchEventArgs { DataSet = data });
+				FetchAllCompletedEvent(this, new SearchEventArgs { DataSet = data, ErrMsg = errMsg });
 		}
 		#endregion
 

@@ -51,11 +51,11 @@ namespace MiroLix.Search
 		}
 
 		// 取得完了を通知するイベントの定義
-		protected void FetchAllCompleted(List<Record> data)
+		protected void FetchAllCompleted(List<Record> data, string errMsg)
 		{
 			if (FetchAllCompletedEvent != null)
 			{
-				SearchEventArgs ev = new SearchEventArgs { DataSet = data };
+				SearchEventArgs ev = new SearchEventArgs { DataSet = data, ErrMsg = errMsg };
 				FetchAllCompletedEvent(this, ev);
 			}
 		}
@@ -242,13 +242,13 @@ namespace MiroLix.Search
 		private string getCategory1Path()
 		{
 			string path = string.Empty;
-			// Returns empty when the brand is missing or duplicated in data1. Otherwise
-			// Category1's selected name must exist among that brand's subcategories, or First
-			// throws.
+			// Returns empty when the brand is missing or duplicated in data1, or when Category1's
+			// selected name (none, for a brand without subcategories) is not among its
+			// subcategories.
 			if (data1 != null && (data1.Where(d1 => d1["name"].Equals((string)Brand.SelectedItem))).ToArray().Count() == 1)
 			{
 				path = (data1.Where(d1 => d1["name"].Equals((string)Brand.SelectedItem))).First().SubCategory.
-				Where(item => item["name"].Equals((string)Category1.SelectedItem)).First()[3];
+				Where(item => item["name"].Equals((string)Category1.SelectedItem)).Select(item => item[3]).FirstOrDefault() ?? string.Empty;
 			}
 			return path;
 		}
@@ -411,8 +411,9 @@ namespace MiroLix.Search
 
         private void WorkerFetchAll_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // Bulk records are not collected, so completion always carries an empty list.
-            this.FetchAllCompleted(new List<Record>());
+            // Bulk records are not collected, so completion always carries an empty list; a failed
+            // fetch carries the error's message in ErrMsg.
+            this.FetchAllCompleted(new List<Record>(), e.Error != null ? e.Error.Message : "");
         }
 
         #endregion

@@ -46,11 +46,11 @@ namespace Velnefen.Search
         public event EventHandler OnFetchAllCompleted;
 
         //全カテゴリー検索完了イベントを呼び出すメソッド
-        protected void FetchAllCompleted(List<Record> data)
+        protected void FetchAllCompleted(List<Record> data, string errMsg)
         {
             if (OnFetchAllCompleted != null)
             {
-                OnFetchAllCompleted(this, new SearchEventArgs() { DataSet = data });
+                OnFetchAllCompleted(this, new SearchEventArgs() { DataSet = data, ErrMsg = errMsg });
             }
         }
 
@@ -321,6 +321,13 @@ namespace Velnefen.Search
                                         {
                                             _search.GetProductDetails(ref _rec);
                                         }
+                                        // One row a product, in the header's order; the Japanese
+                                        // columns stay empty.
+                                        _csv.Add(new string[] {
+                                            _rec.Uri, _rec.Category, _rec.Name, "",
+                                            _rec.ImageLinks.ElementAtOrDefault(0), _rec.ImageLinks.ElementAtOrDefault(1), _rec.ImageLinks.ElementAtOrDefault(2),
+                                            _rec.Description, "", _rec.Price
+                                        });
                                     } );
                             }
                             _csv.flush("shift_jis");
@@ -345,8 +352,8 @@ namespace Velnefen.Search
         private void WorkerFetchAll_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // The all-categories event always passes an empty list; results go to the CSV files,
-            // not to listeners.
-            FetchAllCompleted(new List<Record>());
+            // not to listeners. A failed fetch carries the error's message in ErrMsg.
+            FetchAllCompleted(new List<Record>(), e.Error != null ? e.Error.Message : "");
         }
         #endregion "イベントハンドラー"
 
