@@ -15,6 +15,20 @@ namespace MiroLix.Tests
     {
         private static Stubs.SiteServer Site(string area) => Sites.Start(area);
 
+        /// <summary>The site stand-in that also keeps the body of each request.</summary>
+        private sealed class BodySite : Stubs.SiteServer
+        {
+            public readonly List<string> Bodies = new List<string>();
+
+            public BodySite(string area) : base(Sites.Folder(area)) { }
+
+            protected override byte[] Respond(string method, string url, string body, out string status, out string type)
+            {
+                lock (Bodies) Bodies.Add(body);
+                return base.Respond(method, url, body, out status, out type);
+            }
+        }
+
         /// <summary>The tree as "level name url" lines, depth first.</summary>
         private static List<string> Tree(IEnumerable<XmlNode> nodes)
         {
@@ -80,12 +94,14 @@ namespace MiroLix.Tests
         [Fact]
         public void AgodaLoadsCountryCityAndTheAreasOfTheCitysPost()
         {
-            using (var site = Site("Agoda"))
+            using (var site = Sites.Start(new BodySite("Agoda")))
             {
                 var agoda = new Agoda();
                 Assert.True(agoda.LoadCategory());
                 Assert.Equal(new[]
                 {
+                    "L0 Malaysia",
+                    "L1 Kuala Lumpur & Selangor http://www.agoda.com/city/kl-my.html",
                     "L0 Thailand",
                     "L1 Bangkok http://www.agoda.com/city/bangkok-th.html",
                     "L2 Silom, Bangkok http://www.agoda.com/city/bangkok-th.html",
@@ -93,6 +109,8 @@ namespace MiroLix.Tests
                 }, Tree(agoda.MainCategories));
                 Assert.Equal("12", SiteCategory.Get(agoda.MainCategories, "Sukhumvit, Bangkok")["count"]);
                 Assert.Contains("POST http://www.agoda.com/city/bangkok-th.html", site.Requests);
+                // The city's name is sent URL-encoded in the search field.
+                Assert.Contains(site.Bodies, b => b.Contains("%24txtSearch=Kuala+Lumpur+%26+Selangor&"));
                 Assert.Empty(site.Missing);
             }
         }
@@ -127,6 +145,9 @@ namespace MiroLix.Tests
                 // Hotel B's page is missing: its row still comes out, with the list's name only.
                 Assert.Equal(new[] { "Hotel B", "", "http://www.agoda.co.th/hotel/b.html" }, new[] { "Name", "NameThailand", "URL" }.Select(k => rows[1][k]));
                 Assert.Equal(new[] { "GET http://www.agoda.co.th/hotel/b.html" }, site.Missing);
+                // Hotel C's page has no star rating, a photo with only src and no extra-bed list.
+                Assert.Equal(new[] { "โรงแรมซี", "3 Silom Rd", "http://img.agoda.net/c1.jpg", "", "Check-in 14:00" },
+                    new[] { "NameThailand", "address", "photo1_url", "photo1_description", "policies" }.Select(k => rows[2][k]));
             }
         }
         [Fact]

@@ -12,7 +12,17 @@ namespace MiroLix.Tests
     {
         internal static Stubs.SiteServer Start(string area)
         {
-            var site = new Stubs.SiteServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", area)).Start();
+            return Start(new Stubs.SiteServer(Folder(area)));
+        }
+
+        internal static string Folder(string area)
+        {
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", area);
+        }
+
+        internal static T Start<T>(T site) where T : Stubs.SiteServer
+        {
+            site.Start();
             WebRequest.DefaultWebProxy = site.Proxy;
             HtmlDoc.RetryCntMax = 0;
             return site;

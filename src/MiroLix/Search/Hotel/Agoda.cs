@@ -257,11 +257,11 @@ namespace MiroLix.Search.Hotel
                 + "Please+enter+the+name+of+a+Country%2C+City%2C+Airport%2C+Area%2C+Landmark+or+Hotel+to+proceed.";
                 searchCommad += "&ctl00%24ctl00%24MainContent%24area_promo%24HomeSearchBox1%24TextSearch1%24tmptextDefault="
                 + "Country+City+Airport+Area+Landmark";
-                // The city name is appended without URL encoding, so it goes into the body exactly
-                // as it was parsed from the page.
+                // The city name is URL-encoded like the other fields, so "&", "+" and non-ASCII
+                // letters reach the search field as parsed from the page.
                 searchCommad +=
                     "&ctl00%24ctl00%24MainContent%24area_promo%24HomeSearchBox1%24TextSearch1%24txtSearch=" +
-                    cat["name"];
+                    WebUtility.UrlEncode(cat["name"]);
                 // The day and month/year dropdown fields repeat the arrival and departure dates in
                 // a second format; they are built from the same variables so both formats stay in
                 // step.

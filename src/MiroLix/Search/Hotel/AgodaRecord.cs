@@ -150,10 +150,10 @@ namespace MiroLix.Search.Hotel
                         HtmlNode pic = image.SelectSingleNode(".//img[@src]");
                         if (pic != null)
                         {
-                            // Photos are listed by their lazy-load "data-original" address, not by
-                            // src.
-                            _imageUri.Add(pic.Attributes["data-original"].Value);
-                            if (!pic.Attributes["title"].Value.Equals(""))
+                            // Photos are listed by their lazy-load "data-original" address, or by
+                            // src when they have none.
+                            _imageUri.Add(pic.GetAttributeValue("data-original", pic.Attributes["src"].Value));
+                            if (!pic.GetAttributeValue("title", "").Equals(""))
                             {
                                 _imageDesc.Add(pic.Attributes["title"].Value);
                             }
@@ -207,7 +207,10 @@ namespace MiroLix.Search.Hotel
 
                     //Extra bed policies
                     HtmlNode extra_policies = policies.SelectSingleNode(".//div[contains(@class ,\"exbeds_list\")]");
-                    _extra_policies = extra_policies.InnerText.Trim();
+                    if (extra_policies != null)
+                    {
+                        _extra_policies = extra_policies.InnerText.Trim();
+                    }
                 }
 
                 //UsefulInfo
@@ -303,7 +306,7 @@ namespace MiroLix.Search.Hotel
                     {
                         _star_rank = "0";
                     }
-
+                }
 
                     //Address + map
                     HtmlNode address = node.SelectSingleNode(".//p[@class = \"fontsmalli sblueboldunder\"]");
@@ -315,7 +318,6 @@ namespace MiroLix.Search.Hotel
                         // whole text. Trimmed on export.
                         _address = split.Substring(0 , split.IndexOf("(") > 0 ? split.IndexOf("(") : split.Length);
                     }
-                }
 
                     //Number of rooms
                     HtmlNode number_of_rooms = node.SelectSingleNode(".//td[@id = \"ctl00_ctl00_MainContent_ContentMain_ThumbPhotos_rRooms\"]");
