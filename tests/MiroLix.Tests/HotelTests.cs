@@ -222,6 +222,10 @@ namespace MiroLix.Tests
                 };
                 Assert.Equal(a, a.ToDictionary(kv => kv.Key, kv => rows[0][kv.Key]));
                 Assert.Equal("札幌市北区2-2", rows[1]["address"]);
+
+                // One hotel where a page holds 20: its one page is fetched.
+                category["url"] = "http://4travel.jp/domestic/area/hokkaido/otaru/hotel/";
+                Assert.Equal("ホテルA", Assert.Single(travel.Scrap(category)).Name);
                 Assert.Empty(site.Missing);
             }
         }

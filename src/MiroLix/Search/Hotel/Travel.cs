@@ -78,10 +78,10 @@ namespace MiroLix.Search.Hotel
             int pageCount;
             if (_GetResultNum(child, out allcount, out cntPerPage))
             {
-                if (allcount > cntPerPage && allcount % cntPerPage > 0)
+                if (allcount % cntPerPage > 0)
                 {
                     // Rounds up so a partial last page is fetched: 45 results at 20 per page gives
-                    // 45/20+1 = 3 pages. When the count fits in one page or divides exactly, plain
+                    // 45/20+1 = 3 pages, and 5 gives 1. When the count divides exactly, plain
                     // division is used instead.
                     pageCount = allcount / cntPerPage + 1;
                 }
