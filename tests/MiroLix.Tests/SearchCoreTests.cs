@@ -117,6 +117,7 @@ namespace MiroLix.Tests
             Assert.Equal("1234,50", Currency.GetValue("EUR 1.234,50", Nation.Germany));
             Assert.Equal("ja-JP", new MiroLix.Search.Search().Culture.NationName);
             Assert.Equal("de-DE", new NationCulture(Nation.Germany).NationName);
+            Assert.Equal("de-AT", new NationCulture(Nation.Austria).NationName);
             Assert.Equal("en-US", new NationCulture(Nation.Global).NationName);
         }
     }

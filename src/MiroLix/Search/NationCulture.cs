@@ -24,7 +24,7 @@ namespace MiroLix.Search
         {
             { Nation.Argentina, new string[]{ "0x2C0A", "es-AR", "Spanish (Argentina)", "Spanish", "Español (Argentina)", "1252", "850", "ARG", "ESS" } },
             { Nation.Australia, new string[]{ "0x0C09", "en-AU", "English (Australia)", "English", "English (Australia)", "1252", "850", "AUS", "ENA" } },
-            { Nation.Austria, new string[]{ "0x0009", "en", "English", "English", "English", "1252", "437", "USA", "ENU" } },
+            { Nation.Austria, new string[]{ "0x0C07", "de-AT", "German (Austria)", "German", "Deutsch (Österreich)", "1252", "850", "AUT", "DEA" } },
             { Nation.Belgium, new string[]{ "0x0813", "nl-BE", "Dutch (Belgium)", "Dutch", "Nederlands (België)", "1252", "850", "BEL", "NLB" } },
             { Nation.Brazil, new string[]{ "0x0416", "pt-BR", "Portuguese (Brazil)", "Portuguese", "Português (Brasil)", "1252", "850", "BRA", "PTB" } },
             { Nation.Canada, new string[]{ "0x1009", "en-CA", "English (Canada)", "English", "English (Canada)", "1252", "850", "CAN", "ENC" } },
