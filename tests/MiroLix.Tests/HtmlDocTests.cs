@@ -107,6 +107,10 @@ namespace MiroLix.Tests
                 .Select(a => a.Trim('"')).ToArray();
             UserAgent.FixedAgent = false;   // Agoda's constructor sets it for the whole process
             Assert.Contains(UserAgent.Random(), agents);
+            // A type that no agent starts with still gives an agent (the draw ends).
+            var draw = System.Threading.Tasks.Task.Run(() => UserAgent.Random(-1, "NoSuchBrowser/"));
+            Assert.True(draw.Wait(10000));
+            Assert.Contains(draw.Result, agents);
             UserAgent.FixedAgent = true;
             try
             {
@@ -117,6 +121,15 @@ namespace MiroLix.Tests
             {
                 UserAgent.FixedAgent = false;
             }
+        }
+
+        [Fact]
+        public void CookieValueFindsACookieByNameAndPath()
+        {
+            var client = new HttpClientEx("http://site.test/page.html", new CookieContainer());
+            client.AddCookie(new Cookie("session", "abc", "/", "site.test"));
+            Assert.Equal("abc", client.CookieValue("session", "/"));
+            Assert.Equal("", client.CookieValue("session", "/other"));
         }
 
         [Fact]

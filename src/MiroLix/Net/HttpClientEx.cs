@@ -408,7 +408,7 @@ namespace MiroLix.Net {
 				}
 
 				foreach ( Cookie cookie in _cookie.GetCookies( new Uri( string.Format( "http://{0}/", domain ) ) ) ) {
-					if ( path.Equals( pathList as string ) && cookie.Name.Equals( name ) ) {
+					if ( path.Equals( cookie.Path ) && cookie.Name.Equals( name ) ) {
 						return cookie.Value;
 					}
 					Debug.WriteLine( string.Format( "Name = {0} ; Domain = {1}", cookie.Name, cookie.Domain ) );
