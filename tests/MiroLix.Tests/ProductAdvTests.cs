@@ -73,7 +73,7 @@ namespace MiroLix.Tests
                     typeof(ProductAdv).GetField("m_sync", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(adv, context);
                     host.Controls.Add(adv);
                     var dialog = (AddPaApiForm)typeof(ProductAdv).GetField("_addPaApiForm", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(adv);
-                    string refused = null, done = null;
+                    string refused = null, done = null, stopped = null;
                     var seen = new List<string>();
                     ThreadExceptionEventHandler onError = (s, e) => seen.Add(e.Exception.ToString());
                     Application.ThreadException += onError;
@@ -107,17 +107,23 @@ namespace MiroLix.Tests
                     host.Shown += (s, e) => host.BeginInvoke((Action)(() =>
                     {
                         timer.Start();
-                        Find<Button>(adv, "btnAdd").PerformClick();
-                        accounts = Find<ListView>(adv, "listAmazonAccount").Items.Count;
                         Find<Label>(adv, "lblInputFile").Text = Path.Combine(dir, "input.csv");
                         Find<Label>(adv, "lblOutputFile").Text = output;
                         typeof(ProductAdv).GetMethod("enableExtractButton", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(adv, null);
                         SynchronizationContext.SetSynchronizationContext(context);
+                        // Extract with no account yet: the run fails, is reported as stopped and
+                        // gives the buttons back.
+                        Find<Button>(adv, "btnExtract").PerformClick();
+                        while (Find<Button>(adv, "btnExtract").Text != "Extract" && DateTime.Now < until) Application.DoEvents();
+                        stopped = Find<Button>(adv, "btnExtract").Text + " " + string.Join(",", seen);
+                        Find<Button>(adv, "btnAdd").PerformClick();
+                        accounts = Find<ListView>(adv, "listAmazonAccount").Items.Count;
                         Find<Button>(adv, "btnExtract").PerformClick();
                     }));
                     Application.Run(host);
                     Application.ThreadException -= onError;
 
+                    Assert.Equal("Extract Warn", stopped);
                     Assert.Equal("True False The Product Advertising API refused this account.", refused);
                     Assert.Equal(1, accounts);
                     Assert.True(new FileInfo(Path.Combine(dir, "accounts.bin")).Length > 4);

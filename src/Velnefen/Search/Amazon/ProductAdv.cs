@@ -493,7 +493,9 @@ namespace MiroLix.Search.Amazon
         {
             m_sync.Post(delegate
             {
-                Job job = e.Result as Job;
+                // A worker that failed with anything but a CSV error has no result: it counts
+                // as stopped too.
+                Job job = e.Error == null ? e.Result as Job : new Job() { Type = -1, Argument = null };
 
                 progressBar.Value = 100;
                 switch (job.Type)
@@ -734,8 +736,8 @@ namespace MiroLix.Search.Amazon
         /// <summary>
         /// Runs the lookup on each nation's endpoint and then merges the results per input row.
         /// Japan must be among searchArray: the merged key set starts from the Japan results, and
-        /// each row's record list reads the Japan entry directly. The returned CSV holds the rows
-        /// that did not produce an output line.
+        /// a row that Japan did not return fails in ChkAsin. The returned CSV holds the rows that
+        /// did not produce an output line.
         /// </summary>
         private CSV SubApiJob(AmazonPai[] searchArray, CSV input, ref CSV output, Action<double> reponse)
         {
@@ -780,7 +782,7 @@ namespace MiroLix.Search.Amazon
                 foreach (var _key in id)
                 {
                     IDictionary<Nation, List<Record>> list = new Dictionary<Nation, List<Record>>();
-                    list.Add(Nation.Japan, new List<Record> { _ResultArray[Nation.Japan][_key] });
+                    if (_ResultArray[Nation.Japan].ContainsKey(_key)) list.Add(Nation.Japan, new List<Record> { _ResultArray[Nation.Japan][_key] });
                     if (_ResultArray.ContainsKey(Nation.UnitedStates) && _ResultArray[Nation.UnitedStates].ContainsKey(_key)) list.Add(Nation.UnitedStates, new List<Record>{ _ResultArray[Nation.UnitedStates][_key] });
                     if (_ResultArray.ContainsKey(Nation.UnitedKingdom) && _ResultArray[Nation.UnitedKingdom].ContainsKey(_key)) list.Add(Nation.UnitedKingdom, new List<Record> { _ResultArray[Nation.UnitedKingdom][_key] });
                     if (_ResultArray.ContainsKey(Nation.Canada) && _ResultArray[Nation.Canada].ContainsKey(_key)) list.Add(Nation.Canada, new List<Record> { _ResultArray[Nation.Canada][_key] });
