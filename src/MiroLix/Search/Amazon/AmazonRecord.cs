@@ -629,14 +629,14 @@ namespace MiroLix.Search.Amazon
                                        select shop).Count();
 
                 // Unlike UpdateSummary, the page price is ignored here. Only new offers whose
-                // stock text contains the nation's in-stock phrase are considered, and _chkStock
-                // has entries for Japan and the United States only, so any other nation throws
-                // KeyNotFoundException into the catch.
+                // stock text contains the nation's in-stock phrase are considered; _chkStock has
+                // entries for Japan and the United States only, so other nations consider every
+                // new offer.
                 string price = string.Empty;
                 price = int.MaxValue.ToString();
                 _summary.NewLowestPrice = HtmlDoc.FormatPrice(price, Engine.Site);
 
-                foreach (var shop in _shops.Where(shop => (int)shop.Level == 1 && shop.Stock.Contains(_chkStock[_area])))
+                foreach (var shop in _shops.Where(shop => (int)shop.Level == 1 && shop.Stock.Contains(_chkStock.ContainsKey(_area) ? _chkStock[_area] : "")))
                 {
                     string shopprice = HtmlDoc.ScrapeValue(shop.Price);
                     if (double.Parse(price) > double.Parse(shopprice))

@@ -438,8 +438,7 @@ namespace Velnefen.Search.Amazon
         /// <summary>
         /// Like UpdateSummary, but new offers only count when their stock text contains this
         /// nation's in-stock phrase, and the page's own price is ignored. _chkStock has entries
-        /// only for Japan and the United States, so for other nations the lookup throws as soon as
-        /// a level-1 shop is tested, and the summary is left partly updated.
+        /// only for Japan and the United States, so for other nations every new offer counts.
         /// </summary>
         public void UpdateSummaryInStock()
         {
@@ -450,7 +449,7 @@ namespace Velnefen.Search.Amazon
                 string lowest_price = string.Empty;
                 lowest_price = int.MaxValue.ToString();
                 this._summary.NewLowestPrice = HtmlDoc.FormatPrice(lowest_price, Engine.Site);
-                var query = _shops.Where(shop => (shop.Level == 1 && shop.Stock.Contains(_chkStock[_area])));
+                var query = _shops.Where(shop => (shop.Level == 1 && shop.Stock.Contains(_chkStock.ContainsKey(_area) ? _chkStock[_area] : "")));
                 foreach (var shop in query)
                 {
                     string scrapeValue = HtmlDoc.ScrapeValue(shop.Price);
