@@ -149,15 +149,19 @@ namespace MiroLix.Search.Amazon
                     else
                     {
                         AmazonRecord newRec = new AmazonRecord(Engine, result.Attributes["name"].Value, Engine.Area, HtmlDoc.Decode(zoomLink.Attributes["href"].Value), category);
-                        // Only records whose detail refresh succeeds are added; stopAtNum is not
-                        // applied in this pass.
+                        // Only records whose detail refresh succeeds are added; reaching stopAtNum
+                        // (above zero) stops the loop.
                         if (newRec.RefreshDetails(true))
                         {
-                            // Nothing in this loop calls Stop, so this check only matters if the
-                            // state is stopped elsewhere.
-                            if (!state.IsStopped)
+                            // Records are added one at a time, so none passes the limit.
+                            lock (state)
                             {
-                                Add(newRec);
+                                if (!state.IsStopped)
+                                {
+                                    Add(newRec);
+                                    if (stopAtNum > 0 && this.Count() >= stopAtNum)
+                                        state.Stop();
+                                }
                             }
                         }
                     }
