@@ -2133,8 +2133,6 @@ namespace Velnefen.Search.Amazon
 				#region Check result bumber of page
 				int numberPerPage = 0;
 				ResultNum = GetResultNum(body, out numberPerPage);
-				ResultNum = 526516;
-				numberPerPage = 24;
 				if(ResultNum == 0)
 				{
 					ProgressChanged(100, null);
