@@ -52,7 +52,7 @@ namespace MiroLix.Devices {
 		private void Attaching(object sender, EventArrivedEventArgs e) {
 			if(watcher.IndexOf(sender as ManagementEventWatcher) != 0) return;
 			
-			foreach(var p in (e.NewEvent["TargetInstance"] as ManagementBaseObject).Properties) {
+			foreach(var p in e.NewEvent.Properties) {
 				Console.WriteLine(p.Name+" = "+p.Value);
 			}
 			// With no subscribers the event is null and raising is skipped.
@@ -62,7 +62,7 @@ namespace MiroLix.Devices {
 		private void Detaching(object sender, EventArrivedEventArgs e) {
 			if(watcher.IndexOf(sender as ManagementEventWatcher) != 1) return;
 			
-			foreach(var p in (e.NewEvent["TargetInstance"] as ManagementBaseObject).Properties) {
+			foreach(var p in e.NewEvent.Properties) {
 				Console.WriteLine(p.Name+" = "+p.Value);
 			}
 			if(DeviceDetach != null) DeviceDetach();
@@ -71,7 +71,7 @@ namespace MiroLix.Devices {
 		private void Changed(object sender, EventArrivedEventArgs e) {
 			if(watcher.IndexOf(sender as ManagementEventWatcher) != 2) return;
 			
-			foreach(var p in (e.NewEvent["TargetInstance"] as ManagementBaseObject).Properties) {
+			foreach(var p in e.NewEvent.Properties) {
 				Console.WriteLine(p.Name+" = "+p.Value);
 			}
 			if(DeviceChanged != null) DeviceChanged();
