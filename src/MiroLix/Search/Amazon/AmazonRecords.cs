@@ -76,6 +76,10 @@ namespace MiroLix.Search.Amazon
                 // is swallowed below, leaving the returned list empty.
                 foreach (HtmlNode main in mainNodes.Where(d => d.Id != null && (d.Id.Equals("atfResults") || d.Id.Equals("btfResults") || d.Id.Equals("mainResults"))))
                 {
+                    // A limit reached in an earlier container (atfResults, then btfResults) ends
+                    // the scrape.
+                    if (stopAtNum > 0 && this.Count() >= stopAtNum)
+                        break;
                     IEnumerable<HtmlNode> subset = main.SelectNodes(".//*").Where(d => d.Id != null && d.Id.StartsWith("result_"));
                     // details true runs the parallel pass that fetches details, false runs the
                     // sequential pass without detail lookup.
