@@ -79,14 +79,15 @@ namespace Stubs
         {
             while (!_stopped && DateTime.Now < until)
             {
-                if (!_listener.Pending())
-                {
-                    Thread.Sleep(20);
-                    continue;
-                }
                 TcpClient client;
                 try
                 {
+                    // Dispose may stop the listener at any moment, so Pending can throw too.
+                    if (!_listener.Pending())
+                    {
+                        Thread.Sleep(20);
+                        continue;
+                    }
                     client = _listener.AcceptTcpClient();
                 }
                 catch (Exception)

@@ -108,9 +108,11 @@ namespace MiroLix.Tests
             UserAgent.FixedAgent = false;   // Agoda's constructor sets it for the whole process
             Assert.Contains(UserAgent.Random(), agents);
             // A type that no agent starts with still gives an agent (the draw ends).
-            var draw = System.Threading.Tasks.Task.Run(() => UserAgent.Random(-1, "NoSuchBrowser/"));
-            Assert.True(draw.Wait(10000));
-            Assert.Contains(draw.Result, agents);
+            string drawn = null;
+            var draw = new System.Threading.Thread(() => drawn = UserAgent.Random(-1, "NoSuchBrowser/")) { IsBackground = true };
+            draw.Start();
+            Assert.True(draw.Join(10000));
+            Assert.Contains(drawn, agents);
             UserAgent.FixedAgent = true;
             try
             {
