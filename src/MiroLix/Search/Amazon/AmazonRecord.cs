@@ -635,8 +635,9 @@ namespace MiroLix.Search.Amazon
                 string price = string.Empty;
                 price = int.MaxValue.ToString();
                 _summary.NewLowestPrice = HtmlDoc.FormatPrice(price, Engine.Site);
+                string inStock = _chkStock.ContainsKey(_area) ? _chkStock[_area] : "";
 
-                foreach (var shop in _shops.Where(shop => (int)shop.Level == 1 && shop.Stock.Contains(_chkStock.ContainsKey(_area) ? _chkStock[_area] : "")))
+                foreach (var shop in _shops.Where(shop => (int)shop.Level == 1 && shop.Stock.Contains(inStock)))
                 {
                     string shopprice = HtmlDoc.ScrapeValue(shop.Price);
                     if (double.Parse(price) > double.Parse(shopprice))

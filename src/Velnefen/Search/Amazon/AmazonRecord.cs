@@ -449,7 +449,8 @@ namespace Velnefen.Search.Amazon
                 string lowest_price = string.Empty;
                 lowest_price = int.MaxValue.ToString();
                 this._summary.NewLowestPrice = HtmlDoc.FormatPrice(lowest_price, Engine.Site);
-                var query = _shops.Where(shop => (shop.Level == 1 && shop.Stock.Contains(_chkStock.ContainsKey(_area) ? _chkStock[_area] : "")));
+                string inStock = _chkStock.ContainsKey(_area) ? _chkStock[_area] : "";
+                var query = _shops.Where(shop => (shop.Level == 1 && shop.Stock.Contains(inStock)));
                 foreach (var shop in query)
                 {
                     string scrapeValue = HtmlDoc.ScrapeValue(shop.Price);
