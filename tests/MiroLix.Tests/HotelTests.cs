@@ -141,6 +141,7 @@ namespace MiroLix.Tests
                     { "photo2_url", "http://img.agoda.net/a2.jpg" }, { "photo2_description", "" },
                     { "ร้านอาหาร", "True" }, { "คาสิโน", "False" }, { "URL", "http://www.agoda.co.th/hotel/a.html" },
                 };
+                // A paragraph outside the facility section (nearby places) is no facility.
                 Assert.Equal(expected, expected.ToDictionary(kv => kv.Key, kv => row[kv.Key]));
                 // Hotel B's page is missing: its row still comes out, with the list's name only.
                 Assert.Equal(new[] { "Hotel B", "", "http://www.agoda.co.th/hotel/b.html" }, new[] { "Name", "NameThailand", "URL" }.Select(k => rows[1][k]));

@@ -168,9 +168,10 @@ namespace MiroLix.Search.Hotel
                 }
 
                 //Feature
-                if (node.SelectSingleNode(".//div[@class = \"content_facility\"]") != null)
+                HtmlNode facility = node.SelectSingleNode(".//div[@class = \"content_facility\"]");
+                if (facility != null)
                 {
-                    foreach (HtmlNode feature in node.SelectNodes(".//p[@class = \"black\"]|.//p[@class = \"gray\"]"))
+                    foreach (HtmlNode feature in facility.SelectNodes(".//p[@class = \"black\"]|.//p[@class = \"gray\"]"))
                     {
                         // Dictionary.Add throws on a repeated facility name. That ends parsing
                         // through the catch below.
