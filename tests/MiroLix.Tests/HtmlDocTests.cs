@@ -17,9 +17,7 @@ namespace MiroLix.Tests
 
         public HtmlDocTests()
         {
-            _site = new Stubs.SiteServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "HtmlDoc")).Start();
-            WebRequest.DefaultWebProxy = _site.Proxy;
-            HtmlDoc.RetryCntMax = 0;
+            _site = Sites.Start("HtmlDoc");
             UserAgent.Interval = 10;
         }
 

@@ -19,10 +19,7 @@ namespace MiroLix.Tests
         static Stubs.SiteServer Start()
         {
             string pages = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SitePages");
-            var site = new Stubs.PaApiServer(Path.Combine(pages, "paapi.txt"), PaApiTests.Key, PaApiTests.Secret, 0, pages).Start();
-            WebRequest.DefaultWebProxy = site.Proxy;
-            HtmlDoc.RetryCntMax = 0;
-            return site;
+            return Sites.Start(new Stubs.PaApiServer(Path.Combine(pages, "paapi.txt"), PaApiTests.Key, PaApiTests.Secret, 0, pages));
         }
 
         /// <summary>

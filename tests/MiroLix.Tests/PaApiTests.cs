@@ -18,10 +18,7 @@ namespace MiroLix.Tests
 
         static Stubs.SiteServer Start()
         {
-            var server = new Stubs.PaApiServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "PaApi", "items.txt"), Key, Secret).Start();
-            WebRequest.DefaultWebProxy = server.Proxy;
-            HtmlDoc.RetryCntMax = 0;
-            return server;
+            return Sites.Start(new Stubs.PaApiServer(Path.Combine(Sites.Folder("PaApi"), "items.txt"), Key, Secret));
         }
 
         [Fact]

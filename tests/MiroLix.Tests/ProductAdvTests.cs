@@ -54,13 +54,11 @@ namespace MiroLix.Tests
             Directory.CreateDirectory(dir);
             string cwd = Directory.GetCurrentDirectory();
             Directory.SetCurrentDirectory(dir);
-            var items = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "PaApi", "items.txt");
-            using (var server = new Stubs.PaApiServer(items, Key, Secret).Start())
+            var items = Path.Combine(Sites.Folder("PaApi"), "items.txt");
+            using (var server = Sites.Start(new Stubs.PaApiServer(items, Key, Secret)))
             using (var host = new Form())
             using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
             {
-                WebRequest.DefaultWebProxy = server.Proxy;
-                HtmlDoc.RetryCntMax = 0;
                 System.IO.File.WriteAllLines("input.csv", new[] { "B000000001", "B000000002", "B000000003" });
                 string output = Path.Combine(dir, "output.csv");
                 var previous = SynchronizationContext.Current;

@@ -13,10 +13,8 @@ namespace MiroLix.Tests
         [Fact]
         public void RecordDetailsGivePriceStockAndImages()
         {
-            using (var site = new Stubs.SiteServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "YesAsia")).Start())
+            using (var site = Sites.Start("YesAsia"))
             {
-                WebRequest.DefaultWebProxy = site.Proxy;
-                HtmlDoc.RetryCntMax = 0;
                 var record = new YesAsinRecord(new YesAsia("ja"), "http://www.yesasia.com/jp/1004/info.html", "ja");
                 Assert.True(record.RefreshDetails());
                 IDictionary<string, string> row;
